@@ -1,0 +1,110 @@
+using System.Collections;
+using RalbeTo.UI;
+using RalbeTo.Forums.Components;
+
+namespace RalbeTo.Forums.Admin.UI
+{
+	/// <summary>
+	///		Lists banned words for inline editing by the admin utility.
+	/// </summary>
+	internal class BannedWordsList : RalbeTo.UI.InlineEditListBase
+	{
+		const int WordColumn = 1;
+		const int ReplacementColumn = 2;
+
+		public BannedWordsList()
+		{
+		}
+
+		static RalbeTo.UI.ListColumnCollection columns = null;
+		#region Static Methods
+		static void BuildColumnCollection()
+		{
+			columns = new ListColumnCollection();
+			columns.Add( new ListColumn( WordColumn , "Censored Word" , "" , "60%" , typeof( TextListColumnEditor ) )  );
+			columns.Add( new ListColumn( ReplacementColumn , "Replacement" , "" , "36%" , typeof( TextListColumnEditor ) )  );
+		}
+		#endregion
+		#region Property Overrides
+		protected override ListColumnCollection Columns
+		{
+			get
+			{
+				if( columns == null )
+					BuildColumnCollection();
+				return columns;
+			}
+		}
+
+		protected override System.Collections.ICollection DataRows
+		{
+			get
+			{
+				return BannedWord.GetEditList ();
+			}
+		}
+		#endregion
+
+		#region Method Overrides
+
+		protected override object GetID(object row)
+		{
+			return ( ( BannedWord ) row ).ID;
+		}
+
+		protected override object GetValue(object row, ListColumn column)
+		{
+			switch( ( int ) column.ID )
+			{
+				case WordColumn:
+					return ( ( BannedWord ) row ).Word;
+				case ReplacementColumn:
+					return ( ( BannedWord ) row ).ReplacementWord;
+				default:
+					return null;
+			}
+		}
+
+		protected override bool Insert(IDictionary values)
+		{
+			BannedWord bw = BannedWord.NewBannedWord ( values[ WordColumn ] as string , values[ ReplacementColumn ] as string );
+			if( bw.IsValid )
+			{
+				bw.Save ();
+				return true;
+			}
+			else
+			{
+				RalbeTo.Context.Current.AddInvalidComponent( bw );
+				return false;
+			}
+		}
+
+		protected override bool Update(object id, IDictionary values)
+		{
+			BannedWord bw = BannedWord.GetEditList().FindByID ( ( int ) id ).Clone() as BannedWord;
+			if( bw != null )
+			{
+				bw.Word = values[ WordColumn ] as string;
+				bw.ReplacementWord = values [ ReplacementColumn ] as string;
+				if( bw.IsValid )
+				{
+					bw.Save();
+					return true;
+				}
+				else
+				{
+					RalbeTo.Context.Current.AddInvalidComponent( bw );
+					return false;
+				}
+			}
+			return true;
+		}
+
+		protected override void Delete(object id)
+		{
+			BannedWord.Delete ( (int) id );
+		}
+		#endregion
+	}
+}

@@ -1,0 +1,6 @@
+namespace RalbeTo.Forums.UI
+{
+using System;
+
+	internal delegate void CategorySelectedEventHandler(Object sender, CategorySelectedEventArgs e);
+}

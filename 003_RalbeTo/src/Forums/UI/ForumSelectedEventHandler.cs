@@ -1,0 +1,6 @@
+namespace RalbeTo.Forums.UI
+{
+using System;
+
+	internal delegate void ForumSelectedEventHandler(Object sender, ForumSelectedEventArgs e);
+}

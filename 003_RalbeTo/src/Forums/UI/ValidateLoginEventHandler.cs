@@ -1,0 +1,7 @@
+namespace RalbeTo.Forums.UI
+{
+using RalbeTo;
+using System;
+
+	internal delegate void ValidateLoginEventHandler(Object sender, ValidateLoginEventArgs e);
+}

@@ -1,0 +1,6 @@
+namespace RalbeTo.Menu
+{
+	using System;
+
+	internal delegate void MenuDisplayCallback(Object sender, MenuDisplayEventArgs e);
+}

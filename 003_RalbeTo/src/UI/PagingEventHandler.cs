@@ -1,0 +1,6 @@
+namespace RalbeTo.UI
+{
+	using System;
+
+	internal delegate void PagingEventHandler(Object sender, PagingEventArgs e);
+}

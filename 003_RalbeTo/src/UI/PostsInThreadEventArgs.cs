@@ -1,0 +1,11 @@
+namespace RalbeTo.UI
+{
+	using RalbeTo.Forums.UI;
+	using System;
+
+	/// <summary>
+	/// Defined in this file but carries PreUserSaveEventArgs, which are raised before a user is
+	/// saved.
+	/// </summary>
+	internal delegate void PreUserSaveEventHandler(Object sender, PreUserSaveEventArgs e);
+}
