@@ -9,7 +9,6 @@ namespace RalbeTo.UI
 	/// Handlers receive the requested page index and can veto the change through
 	/// PagingEventArgs.Cancel.
 	/// </summary>
-	internal delegate void PagingEventHandler(object sender, PagingEventArgs e);
 
 	[DefaultEvent("PageChanged")]
 	internal class Paging : ControlBase, INamingContainer, IPostBackEventHandler
