@@ -115,6 +115,7 @@ namespace SqlServerStandIn
 		public string Database;
 		public object Identity;	// @@IDENTITY: null or long
 		public long RowCount;	// @@ROWCOUNT
+		public Batch Batch;	// the batch running now
 		readonly TcpClient client;
 		readonly NetworkStream net;
 		int packetSize = 4096;
@@ -274,6 +275,7 @@ namespace SqlServerStandIn
 			c.CreateFunction("getdate", () => DateTime.Now.ToString(SqlType.DateFormat, CultureInfo.InvariantCulture), false);
 			c.CreateFunction("getutcdate", () => DateTime.UtcNow.ToString(SqlType.DateFormat, CultureInfo.InvariantCulture), false);
 			c.CreateFunction("newid", () => Guid.NewGuid().ToString("D").ToUpperInvariant(), false);
+			c.CreateFunction("datalength", (object v) => v == null || v is DBNull ? null : v is byte[] b ? b.Length : v is string t ? t.Length * 2L : (long?)8, true);
 			return c;
 		}
 

@@ -186,7 +186,7 @@ namespace SqlServerStandIn
 			switch (k.U)
 			{
 				case "SELECT":
-					if (prev == "UNION" || prev == "ALL" || prev == "EXCEPT" || prev == "INTERSECT" || first == "CREATE" || first == "ALTER") return false;
+					if (prev == "UNION" || prev == "ALL" || prev == "EXCEPT" || prev == "INTERSECT" || first == "CREATE" || first == "ALTER" || first == "WITH") return false;
 					return first != "INSERT" || s.Any(x => x.Is("VALUES") || x.Is("SELECT"));
 				case "SET": return first != "UPDATE" && first != "ALTER" && prev != "DELETE" && prev != "UPDATE";
 				case "UPDATE": case "DELETE": return prev != "ON" && prev != "FOR";
@@ -242,7 +242,7 @@ namespace SqlServerStandIn
 		public readonly Dictionary<string, Var> Vars = new Dictionary<string, Var>(StringComparer.OrdinalIgnoreCase);
 		public readonly List<object> Output = new List<object>();	// ResultSet or long (rows affected)
 
-		public Batch(Session session) { s = session; }
+		public Batch(Session session) { s = session; session.Batch = this; }
 
 		public void Run(List<Parser.Stmt> list)
 		{
@@ -452,6 +452,7 @@ namespace SqlServerStandIn
 				}
 				catch (SqliteException e)
 				{
+					if (e.SqliteErrorCode == 1) Console.Error.WriteLine("stand-in: " + e.Message + " in: " + sql);
 					throw Map(e);
 				}
 			}
@@ -510,6 +511,8 @@ namespace SqlServerStandIn
 				bool fallback = d == null || d == "INTEGER" || d == "TEXT" || d == "REAL" || d == "BLOB";
 				if (t == null && !fallback) t = SqlType.FromName(d);
 				if (t == null) t = FromValues(rs.Rows, i);
+				if (t.Ty == Ty.Decimal && t.Scale == 0)
+					t = new SqlType(Ty.Decimal, rs.Rows.Select(row => row[i] == null ? 0 : (decimal.GetBits(Convert.ToDecimal(row[i], CultureInfo.InvariantCulture))[3] >> 16) & 0xFF).DefaultIfEmpty(0).Max());
 				if (t.Ty == Ty.NVarChar || t.Ty == Ty.VarBinary)
 					t = new SqlType(t.Ty, 0, rs.Rows.Any(row => row[i] != null && (row[i] is byte[] b ? b.Length > 8000 : Convert.ToString(row[i], CultureInfo.InvariantCulture).Length > 4000)));
 				rs.Types[i] = t;
@@ -665,11 +668,14 @@ namespace SqlServerStandIn
 							continue;
 						case "DELETE":
 							r.Add(k);
-							if (next != null && !next.Is("FROM")) r.Add(new Tok(K.Word, "FROM"));
+							if (r.Count == 1 && next != null && !next.Is("FROM")) r.Add(new Tok(K.Word, "FROM"));
 							continue;
+						case "TRUNCATE":
+							if (next != null && next.Is("TABLE")) { r.Add(new Tok(K.Word, "DELETE")); r.Add(new Tok(K.Word, "FROM")); i++; continue; }
+							break;
 						case "INSERT":
 							r.Add(k);
-							if (next != null && !next.Is("INTO")) r.Add(new Tok(K.Word, "INTO"));
+							if (r.Count == 1 && next != null && !next.Is("INTO")) r.Add(new Tok(K.Word, "INTO"));
 							continue;
 						case "WITH":
 							if (next != null && next.IsSym("(") && i + 2 < t.Count && t[i + 2].Is("NOLOCK")) { i += 3; continue; }
@@ -693,6 +699,11 @@ namespace SqlServerStandIn
 							break;
 					}
 				}
+				if (k.IsSym("+") && (next != null && (next.K == K.Str || IsText(next, s)) || r.Count > 0 && (r[r.Count - 1].K == K.Str || IsText(r[r.Count - 1], s))))
+				{
+					r.Add(new Tok(K.Sym, "||"));	// T-SQL joins strings with +
+					continue;
+				}
 				if (k.IsSym("(")) depth++;
 				if (k.IsSym(")"))
 				{
@@ -703,6 +714,11 @@ namespace SqlServerStandIn
 			}
 			CloseLimit(r, limits, limitDepth, 0);
 			return Parser.Emit(r);
+		}
+
+		static bool IsText(Tok t, Session s)
+		{
+			return t.K == K.Var && s.Batch != null && s.Batch.Vars.TryGetValue(t.T, out Var v) && v.Type.Ty == Ty.NVarChar;
 		}
 
 		static void CloseLimit(List<Tok> r, Stack<string> limits, Stack<int> depths, int depth)
@@ -861,8 +877,7 @@ namespace SqlServerStandIn
 					continue;
 				}
 				if (k.Is("CLUSTERED") || k.Is("NONCLUSTERED") || k.Is("ROWGUIDCOL") || k.Is("ASC") || k.Is("DESC")) continue;
-				if (k.Is("CONSTRAINT")) { i++; continue; }
-				if (k.Is("COLLATE")) { i++; continue; }
+				if (k.Is("CONSTRAINT") || k.Is("COLLATE") || k.Is("FOREIGN")) { i++; continue; }
 				if (k.Is("NOT") && i + 2 < def.Count && def[i + 1].Is("FOR")) { i += 2; continue; }
 				if (k.Is("PRIMARY"))
 				{
