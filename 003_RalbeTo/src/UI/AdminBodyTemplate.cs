@@ -6,7 +6,6 @@ using System.Web.UI.HtmlControls;
 
 using RalbeTo;
 using RalbeTo.Web;
-using RalbeTo.Collections;
 using RalbeTo.Components.Theme;
 
 namespace RalbeTo.UI
@@ -88,7 +87,7 @@ namespace RalbeTo.UI
 			{
 				System.Collections.IDictionary msgParams = new System.Collections.Specialized.ListDictionary();
 
-				if(Settings.Current.License.KeyType == RalbeTo.Licensing.LicenseKeyType.Trial)
+				if(Settings.Current.License.KeyType == RalbeTo.Licensing.LicenseKeyType.Demo)
 				{
 					// Zero days left still counts as an active trial; only a negative count shows
 					// the expired notice.

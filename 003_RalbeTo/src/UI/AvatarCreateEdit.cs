@@ -3,7 +3,6 @@ using System.Web.UI;
 using System.Web.UI.HtmlControls;
 using System.Web.UI.WebControls;
 using RalbeTo.Components.Theme;
-using RalbeTo.Collections;
 using RalbeTo.Components;
 using RalbeTo.Forums;
 

@@ -6,7 +6,6 @@ using System.Web.UI;
 using System.Web.UI.WebControls;
 using System.Web.UI.HtmlControls;
 using System.Collections;
-using RalbeTo.Configuration;
 using RalbeTo.UI;
 using RalbeTo.Components.Theme;
 using RalbeTo.Menu;

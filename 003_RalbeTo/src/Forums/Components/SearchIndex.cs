@@ -6,8 +6,7 @@ using System.Threading;
 
 using RalbeTo.Components;
 using RalbeTo.Core;
-using RalbeTo.Security.User;
-using TextFilter;
+using static RalbeTo.Security.User;
 
 namespace RalbeTo.Forums.Components {
 	/// <summary>

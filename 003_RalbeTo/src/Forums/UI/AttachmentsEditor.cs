@@ -7,7 +7,6 @@ using System.Web.UI;
 using System.Web.UI.HtmlControls;
 using System.Web;
 using System.IO;
-using RalbeTo.Net;
 
 namespace RalbeTo.Forums.UI
 {

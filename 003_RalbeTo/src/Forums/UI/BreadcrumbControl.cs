@@ -4,8 +4,7 @@ using System.Web.UI;
 using System.Collections;
 using RalbeTo;
 using RalbeTo.UI;
-using RalbeTo.Security.User;
-using RalbeTo.Text;
+using static RalbeTo.Security.User;
 using RalbeTo.Forums.Components;
 
 namespace RalbeTo.Forums.UI

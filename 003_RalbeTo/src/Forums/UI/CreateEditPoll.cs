@@ -6,8 +6,6 @@ using System.Web.UI.WebControls;
 using System.Web.UI.HtmlControls;
 using RalbeTo;
 using RalbeTo.UI;
-using RalbeTo.Data.SqlClient;
-using RalbeTo.Configuration;
 
 namespace RalbeTo.Forums.UI
 {

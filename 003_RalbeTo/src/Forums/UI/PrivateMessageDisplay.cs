@@ -5,9 +5,8 @@ using System.Web.UI;
 using RalbeTo;
 using RalbeTo.UI;
 using RalbeTo.Security;
-using RalbeTo.Security.User;
+using static RalbeTo.Security.User;
 using RalbeTo.Forums.Components;
-using RalbeTo.Forums.Components.TextFilter;
 
 namespace RalbeTo.Forums.UI
 {

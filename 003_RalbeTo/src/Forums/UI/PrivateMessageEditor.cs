@@ -10,9 +10,9 @@ using System.Web.UI.WebControls;
 using RalbeTo;
 using RalbeTo.UI;
 using RalbeTo.Security;
-using RalbeTo.Security.User;
+using static RalbeTo.Security.User;
 using RalbeTo.Forums.Components;
-using RalbeTo.Forums.Components.TextFilter;
+using static RalbeTo.Forums.Components.TextFilter;
 
 namespace RalbeTo.Forums.UI
 {

@@ -3,7 +3,6 @@ using System.Web;
 using System.Web.UI;
 using System.Web.UI.WebControls;
 using System.Web.UI.HtmlControls;
-using RalbeTo.Configuration;
 using RalbeTo.UI;
 using RalbeTo.Menu;
 using RalbeTo.Forums.Admin.UI;

@@ -7,7 +7,6 @@ using System.Web.UI;
 using System.Web.UI.HtmlControls;
 using RalbeTo.Forums.Admin.UI;
 using RalbeTo.UI;
-using RalbeTo.UI.WebControls;
 using RalbeTo.Menu;
 using System.Web.UI.WebControls;
 using RalbeTo.Components;

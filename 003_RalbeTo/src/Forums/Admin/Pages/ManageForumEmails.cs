@@ -6,12 +6,9 @@ using System.Web.UI;
 using System.Web.UI.HtmlControls;
 using RalbeTo.Forums;
 using RalbeTo.UI;
-using RalbeTo.UI.WebControls;
 using RalbeTo.Forums.Admin.UI;
-using RalbeTo.Data.SqlClient;
 using RalbeTo.Menu;
 using System.Web.UI.WebControls;
-using RalbeTo.UI.Specialized;
 
 namespace RalbeTo.Forums.Admin.Pages
 {

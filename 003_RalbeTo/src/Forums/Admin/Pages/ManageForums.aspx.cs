@@ -4,7 +4,6 @@ namespace RalbeTo.Forums.Admin.Pages
 	using System.Web.UI.WebControls;
 	using RalbeTo.UI;
 	using RalbeTo.Forums.Admin.UI;
-	using RalbeTo.Util;
 	using RalbeTo.Forums.Components;
 	using RalbeTo.Security;
 

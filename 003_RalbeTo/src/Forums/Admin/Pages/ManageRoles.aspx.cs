@@ -3,10 +3,8 @@ namespace RalbeTo.Forums.Admin.Pages
 	using System;
 	using System.Web.UI.WebControls;
 	using RalbeTo.UI;
-	using RalbeTo.Util;
 	using RalbeTo.Security;
 	using RalbeTo.Menu;
-    using RalbeTo.Menu.Configuration;
     using RalbeTo.Forums.Components;
 
 	/// <summary>

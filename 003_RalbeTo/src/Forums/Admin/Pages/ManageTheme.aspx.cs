@@ -12,7 +12,6 @@ using RalbeTo;
 using RalbeTo.Forums;
 using RalbeTo.UI;
 using RalbeTo.Menu;
-using RalbeTo.Cache;
 using RalbeTo.Forums.Components;
 using RalbeTo.Forums.Components.Theme;
 using RalbeTo.Forums.Admin.UI;

@@ -1,7 +1,4 @@
-using RalbeTo.Data;
-using RalbeTo.Payloads;
 using RalbeTo.Security;
-using RalbeTo.Validation;
 using System;
 using System.Web;
 namespace RalbeTo.Forums.Components.Web
@@ -17,7 +14,7 @@ namespace RalbeTo.Forums.Components.Web
 		}
 		void System.Web.IHttpHandler.ProcessRequest(HttpContext context)
 		{
-			RalbeTo.Payloads.Context.Init();
+			RalbeTo.Context.Init();
 			ForumContext.Init();
 			ForumContext.Current.InitFromQueryString();
 			User user = User.LoadUser(ForumContext.Current.UserID);

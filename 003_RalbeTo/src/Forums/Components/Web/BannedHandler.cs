@@ -1,4 +1,3 @@
-using RalbeTo.Payloads.Crypto;
 using System.Web;
 namespace RalbeTo.Forums.Components.Web
 {

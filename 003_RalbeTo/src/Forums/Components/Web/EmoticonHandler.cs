@@ -1,6 +1,4 @@
 using RalbeTo.Forums.Components.Theme;
-using RalbeTo.Payloads;
-using RalbeTo.Validation;
 using System;
 using System.IO;
 using System.Web;

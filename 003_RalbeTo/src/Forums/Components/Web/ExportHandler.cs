@@ -1,7 +1,5 @@
 using RalbeTo.Forums.Components.Theme;
-using RalbeTo.Payloads;
 using RalbeTo.Security;
-using RalbeTo.Validation;
 using System;
 using System.IO;
 using System.Web;

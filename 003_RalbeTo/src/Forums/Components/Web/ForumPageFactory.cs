@@ -1,4 +1,3 @@
-using RalbeTo.Payloads;
 using System.Web;
 namespace RalbeTo.Forums.Components.Web
 {

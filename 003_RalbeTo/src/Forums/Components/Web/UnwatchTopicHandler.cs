@@ -1,4 +1,3 @@
-using RalbeTo.Payloads;
 using RalbeTo.Security;
 using System.Web;
 namespace RalbeTo.Forums.Components.Web

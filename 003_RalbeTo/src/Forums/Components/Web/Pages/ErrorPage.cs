@@ -7,7 +7,6 @@ namespace RalbeTo.Forums.Components.Web.Pages {
 	using System.Web.UI.HtmlControls;
 	using System.Web.UI.WebControls;
 	using RalbeTo.Forums.UI;
-	using RalbeTo.Forums.Layouts;
 	using RalbeTo.UI;
 	using System.Collections;
 
@@ -55,7 +54,7 @@ namespace RalbeTo.Forums.Components.Web.Pages {
 
 			IDictionary Parameters = base.GetLayoutProvider().GetParameterSet();
 			Parameters["Title"] = string.Format("Error - {0}",ForumApplication.SiteName);
-			if (Settings.Current.License.KeyType == RalbeTo.Licensing.LicenseKeyType.Trial) {
+			if (Settings.Current.License.KeyType == RalbeTo.Licensing.LicenseKeyType.Demo) {
 				// Trial licences add the remaining days to the title, for example "Error - Site --
 				// RalbeTo Forums Trial Version (12 Days Left)".
 				Parameters["Title"] = string.Format("{0} -- RalbeTo Forums Trial Version ({1} Days Left)", Parameters["Title"], Settings.Current.License.DaysLeft);

@@ -7,7 +7,6 @@ namespace RalbeTo.Forums.Components.Web.Pages {
 	using System.Web.UI.HtmlControls;
 	using System.Web.UI.WebControls;
 	using RalbeTo.Forums.UI;
-	using RalbeTo.Forums.Layouts;
 	using RalbeTo.UI;
 	using System.Collections;
 
@@ -57,7 +56,7 @@ namespace RalbeTo.Forums.Components.Web.Pages {
 			} else {
 				Parameters["Title"] = ForumApplication.SiteName;
 			}
-			if (Settings.Current.License.KeyType == RalbeTo.Licensing.LicenseKeyType.Trial) {
+			if (Settings.Current.License.KeyType == RalbeTo.Licensing.LicenseKeyType.Demo) {
 				// The trial suffix goes on after the category or site title has been chosen.
 				Parameters["Title"] = string.Format("{0} -- RalbeTo Forums Trial Version ({1} Days Left)", Parameters["Title"], Settings.Current.License.DaysLeft);
 			}

@@ -7,7 +7,6 @@ namespace RalbeTo.Forums.Components.Web.Pages {
 	using System.Web.UI.HtmlControls;
 	using System.Web.UI.WebControls;
 	using RalbeTo.Forums.UI;
-	using RalbeTo.Forums.Layouts;
 	using RalbeTo.UI;
 	using System.Collections;
 
@@ -57,7 +56,7 @@ namespace RalbeTo.Forums.Components.Web.Pages {
 
 			IDictionary Parameters = base.GetLayoutProvider().GetParameterSet();
 			Parameters["Title"] = string.Format("Membership List - {0}", ForumApplication.SiteName);
-			if (Settings.Current.License.KeyType == RalbeTo.Licensing.LicenseKeyType.Trial) {
+			if (Settings.Current.License.KeyType == RalbeTo.Licensing.LicenseKeyType.Demo) {
 				// The trial suffix wraps whatever title came before, so it always ends up at the
 				// end of the title.
 				Parameters["Title"] = string.Format("{0} -- RalbeTo Forums Trial Version ({1} Days Left)", Parameters["Title"], Settings.Current.License.DaysLeft);

@@ -7,7 +7,6 @@ namespace RalbeTo.Forums.Components.Web.Pages {
 	using System.Web.UI.HtmlControls;
 	using System.Web.UI.WebControls;
 	using RalbeTo.Forums.UI;
-	using RalbeTo.Forums.Layouts;
 	using RalbeTo.UI;
 	using System.Collections;
 
@@ -49,7 +48,7 @@ namespace RalbeTo.Forums.Components.Web.Pages {
 			IDictionary Parameters = base.GetLayoutProvider().GetParameterSet();
 			// The title is fixed, with no post details, so it never reads the forum context.
 			Parameters["Title"] = string.Format("Delete Post - {0}",ForumApplication.SiteName);
-			if (Settings.Current.License.KeyType == RalbeTo.Licensing.LicenseKeyType.Trial) {
+			if (Settings.Current.License.KeyType == RalbeTo.Licensing.LicenseKeyType.Demo) {
 				Parameters["Title"] = string.Format("{0} -- RalbeTo Forums Trial Version ({1} Days Left)", Parameters["Title"], Settings.Current.License.DaysLeft);
 			}
 			writer.Write(GetLayout("SD_Forum__Pages").ApplySection("DefaultHeader", Parameters));

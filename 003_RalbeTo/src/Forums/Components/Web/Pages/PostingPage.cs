@@ -7,7 +7,6 @@ namespace RalbeTo.Forums.Components.Web.Pages {
 	using System.Web.UI.HtmlControls;
 	using System.Web.UI.WebControls;
 	using RalbeTo.Forums.UI;
-	using RalbeTo.Forums.Layouts;
 	using RalbeTo.UI;
 	using System.Collections;
 
@@ -60,7 +59,7 @@ namespace RalbeTo.Forums.Components.Web.Pages {
 
 			// If none of the branches above match, such as editing with only a forum ID, no title
 			// is set here. The trial suffix then formats whatever the parameter set already holds.
-			if (Settings.Current.License.KeyType == RalbeTo.Licensing.LicenseKeyType.Trial) {
+			if (Settings.Current.License.KeyType == RalbeTo.Licensing.LicenseKeyType.Demo) {
 				Parameters["Title"] = string.Format("{0} -- RalbeTo Forums Trial Version ({1} Days Left)", Parameters["Title"], Settings.Current.License.DaysLeft);
 			}
 			writer.Write(GetLayout("SD_Forum__Pages").ApplySection("DefaultHeader", Parameters));

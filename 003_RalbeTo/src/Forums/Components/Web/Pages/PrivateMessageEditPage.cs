@@ -7,7 +7,6 @@ namespace RalbeTo.Forums.Components.Web.Pages {
 	using System.Web.UI.HtmlControls;
 	using System.Web.UI.WebControls;
 	using RalbeTo.Forums.UI;
-	using RalbeTo.Forums.Layouts;
 	using RalbeTo.UI;
 	using System.Collections;
 
@@ -53,7 +52,7 @@ namespace RalbeTo.Forums.Components.Web.Pages {
 			// The title always says "Compose New Private Message", whatever state the editor is
 			// in.
 			Parameters["Title"] = string.Format("Compose New Private Message - {0}", ForumApplication.SiteName);
-			if (Settings.Current.License.KeyType == RalbeTo.Licensing.LicenseKeyType.Trial) {
+			if (Settings.Current.License.KeyType == RalbeTo.Licensing.LicenseKeyType.Demo) {
 				Parameters["Title"] = string.Format("{0} -- RalbeTo Forums Trial Version ({1} Days Left)", Parameters["Title"], Settings.Current.License.DaysLeft);
 			}
 			// The layout header and footer come from the same "SD_Forum__Pages" layout as the

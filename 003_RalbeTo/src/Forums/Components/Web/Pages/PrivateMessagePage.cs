@@ -7,13 +7,9 @@ using System.Web.UI;
 using System.Web.UI.WebControls;
 using System.Web.UI.HtmlControls;
 using RalbeTo;
-using RalbeTo.Security.User;
-using RalbeTo.Security.Role;
-using RalbeTo.Database;
 using RalbeTo.Forums;
 using RalbeTo.Forums.UI;
 using RalbeTo.UI;
-using RalbeTo.Logging;
 
 namespace RalbeTo.Forums.Components.Web.Pages
 {
@@ -99,7 +95,7 @@ namespace RalbeTo.Forums.Components.Web.Pages
 
             // The trial notice is added after the view title is chosen. It must come before the
             // header is written, because the header reads Title.
-            if (Settings.Current.License.KeyType == RalbeTo.Licensing.LicenseKeyType.Trial)
+            if (Settings.Current.License.KeyType == RalbeTo.Licensing.LicenseKeyType.Demo)
             {
                 paramSet["Title"] = string.Format("{0} -- RalbeTo Forums Trial Version ({1} Days Left)", paramSet["Title"], Settings.Current.License.DaysLeft);
             }

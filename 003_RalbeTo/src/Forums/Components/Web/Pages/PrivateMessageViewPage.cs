@@ -7,13 +7,9 @@ using System.Web.UI;
 using System.Web.UI.WebControls;
 using System.Web.UI.HtmlControls;
 using RalbeTo;
-using RalbeTo.Security.User;
-using RalbeTo.Security.Role;
-using RalbeTo.Database;
 using RalbeTo.Forums;
 using RalbeTo.Forums.UI;
 using RalbeTo.UI;
-using RalbeTo.Logging;
 
 namespace RalbeTo.Forums.Components.Web.Pages
 {
@@ -70,7 +66,7 @@ namespace RalbeTo.Forums.Components.Web.Pages
 
             // The trial suffix is appended to the existing title, for example "View Private
             // Message - Site -- ... (12 Days Left)".
-            if (Settings.Current.License.KeyType == RalbeTo.Licensing.LicenseKeyType.Trial)
+            if (Settings.Current.License.KeyType == RalbeTo.Licensing.LicenseKeyType.Demo)
             {
                 paramSet["Title"] = paramSet["Title"] + string.Format(" -- RalbeTo Forums Trial Version ({0} Days Left)", Settings.Current.License.DaysLeft);
             }

@@ -7,13 +7,10 @@ using System.Web.UI;
 using System.Web.UI.WebControls;
 using System.Web.UI.HtmlControls;
 using RalbeTo;
-using RalbeTo.Security.User;
-using RalbeTo.Security.Role;
-using RalbeTo.Database;
+using static RalbeTo.Security.User;
 using RalbeTo.Forums;
 using RalbeTo.Forums.UI;
 using RalbeTo.UI;
-using RalbeTo.Logging;
 
 namespace RalbeTo.Forums.Components.Web.Pages
 {
@@ -68,7 +65,7 @@ namespace RalbeTo.Forums.Components.Web.Pages
 
             // The trial notice is appended before the header is written, because the header reads
             // Title.
-            if (Settings.Current.License.KeyType == RalbeTo.Licensing.LicenseKeyType.Trial)
+            if (Settings.Current.License.KeyType == RalbeTo.Licensing.LicenseKeyType.Demo)
             {
                 paramSet["Title"] = paramSet["Title"] + string.Format(" -- RalbeTo Forums Trial Version ({0} Days Left)", Settings.Current.License.DaysLeft);
             }

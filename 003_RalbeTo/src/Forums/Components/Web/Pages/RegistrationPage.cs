@@ -7,13 +7,9 @@ using System.Web.UI.WebControls;
 using System.Web.UI.HtmlControls;
 using System.Collections;
 using RalbeTo;
-using RalbeTo.Security.User;
-using RalbeTo.Security.Role;
-using RalbeTo.Database;
 using RalbeTo.Forums;
 using RalbeTo.Forums.UI;
 using RalbeTo.UI;
-using RalbeTo.Logging;
 
 namespace RalbeTo.Forums.Components.Web.Pages
 {
@@ -64,7 +60,7 @@ namespace RalbeTo.Forums.Components.Web.Pages
 
             // For a trial licence the remaining days are appended, for example "Registration -
             // Site -- ... (5 Days Left)".
-            if (Settings.Current.License.KeyType == RalbeTo.Licensing.LicenseKeyType.Trial)
+            if (Settings.Current.License.KeyType == RalbeTo.Licensing.LicenseKeyType.Demo)
             {
                 paramSet["Title"] = paramSet["Title"] + string.Format(" -- RalbeTo Forums Trial Version ({0} Days Left)", Settings.Current.License.DaysLeft);
             }

@@ -7,13 +7,9 @@ using System.Web.UI.WebControls;
 using System.Web.UI.HtmlControls;
 using System.Collections;
 using RalbeTo;
-using RalbeTo.Security.User;
-using RalbeTo.Security.Role;
-using RalbeTo.Database;
 using RalbeTo.Forums;
 using RalbeTo.Forums.UI;
 using RalbeTo.UI;
-using RalbeTo.Logging;
 
 namespace RalbeTo.Forums.Components.Web.Pages
 {
@@ -85,7 +81,7 @@ namespace RalbeTo.Forums.Components.Web.Pages
 
 			paramSet["Title"] = string.Format("Login - {0}", ForumApplication.SiteName);
 
-            if (Settings.Current.License.KeyType == RalbeTo.Licensing.LicenseKeyType.Trial)
+            if (Settings.Current.License.KeyType == RalbeTo.Licensing.LicenseKeyType.Demo)
             {
                 paramSet["Title"] = string.Format("{0} -- RalbeTo Forums Trial Version ({1} Days Left)", paramSet["Title"], Settings.Current.License.DaysLeft);
             }

@@ -1,7 +1,6 @@
 using RalbeTo.Forums.UI;
 using RalbeTo.Security;
 using RalbeTo.UI;
-using RalbeTo.Validation;
 using RalbeTo.Forums;
 namespace RalbeTo.Forums.Components.Web.Pages
 {

@@ -1,7 +1,6 @@
 using RalbeTo.Forums.UI;
 using RalbeTo.Security;
 using RalbeTo.UI;
-using RalbeTo.Validation;
 using RalbeTo.Forums;
 using System;
 namespace RalbeTo.Forums.Components.Web.Pages
@@ -45,7 +44,7 @@ namespace RalbeTo.Forums.Components.Web.Pages
 			parameterSet["Title"] = string.Format("Split Topic - {0}", ForumApplication.SiteName);
 			// On a trial licence the days-left suffix is appended to the title already set, giving
 			// for example "Split Topic - Site -- RalbeTo Forums Trial Version (12 Days Left)".
-			if (Settings.Current.License.KeyType == RalbeTo.Licensing.LicenseKeyType.Trial)
+			if (Settings.Current.License.KeyType == RalbeTo.Licensing.LicenseKeyType.Demo)
 			{
 				parameterSet["Title"] = string.Format("{0} -- RalbeTo Forums Trial Version ({1} Days Left)", parameterSet["Title"], Settings.Current.License.DaysLeft);
 			}

@@ -1,7 +1,6 @@
 using RalbeTo.Forums.UI;
 using RalbeTo.Security;
 using RalbeTo.UI;
-using RalbeTo.Validation;
 using RalbeTo.Forums;
 using System;
 namespace RalbeTo.Forums.Components.Web.Pages
@@ -46,7 +45,7 @@ namespace RalbeTo.Forums.Components.Web.Pages
 			parameterSet["Title"] = string.Format("Edit Account Settings - {0}", ForumApplication.SiteName);
 			// The trial suffix wraps the title set just above, so it has to come after that
 			// assignment.
-			if (Settings.Current.License.KeyType == RalbeTo.Licensing.LicenseKeyType.Trial)
+			if (Settings.Current.License.KeyType == RalbeTo.Licensing.LicenseKeyType.Demo)
 			{
 				parameterSet["Title"] = string.Format("{0} -- RalbeTo Forums Trial Version ({1} Days Left)", parameterSet["Title"], Settings.Current.License.DaysLeft);
 			}
