@@ -38,241 +38,6 @@ namespace RalbeTo
 		private string _dbConnection = null;
 		private bool _installing = false;
 
-		#region Setting Collections
-
-		/// <summary>
-		/// Collection of <see cref="Category"/> objects.
-		/// </summary>
-		public class CategoryCollection : System.Collections.CollectionBase
-		{
-			/// <summary>
-			/// Creates a new instance of the <see cref="CategoryCollection"/> class.
-			/// </summary>
-			public CategoryCollection()
-			{
-			}
-
-
-			/// <summary>
-			/// Adds a category to the collection.
-			/// </summary>
-			/// <param name="category">The category.</param>
-			/// <returns>The number of items in the collection.</returns>
-			public int Add(Category category)
-			{
-				return base.InnerList.Add(category);
-			}
-
-
-			/// <summary>
-			/// Gets or sets the <see cref="Category"/> object at the given
-			/// index within the collection.
-			/// </summary>
-			public Category this[int i]
-			{
-				get
-				{
-					return (Category)base.InnerList[i];
-				}
-
-				set
-				{
-					base.InnerList[i] = value;
-				}
-			}
-		}
-
-		/// <summary>
-		/// Object which holds a categorical structure for a
-		/// collection of <see cref="Setting"/> objects.
-		/// </summary>
-		public class Category
-		{
-			private string _name;
-			private string _description;
-			private SettingCollection _settings = new SettingCollection();
-
-
-			/// <summary>
-			/// Returns a new instance of the <see cref="Category"/>
-			/// class.
-			/// </summary>
-			/// <param name="name">Name of the category.</param>
-			/// <param name="description">Description of the category.</param>
-			public Category(string name, string description)
-			{
-				_name = name;
-				_description = description;
-			}
-
-
-			/// <summary>
-			/// Gets the name of the category.
-			/// </summary>
-			public string Name
-			{
-				get
-				{
-					return _name;
-				}
-			}
-
-			/// <summary>
-			/// Gets the category description.
-			/// </summary>
-			public string Description
-			{
-				get
-				{
-					return _description;
-				}
-			}
-
-			/// <summary>
-			/// Gets a collection of the settings for this category.
-			/// </summary>
-			public SettingCollection Settings
-			{
-				get
-				{
-					return _settings;
-				}
-			}
-		}
-
-		/// <summary>
-		/// Collection of <see cref="Setting"/> objects.
-		/// </summary>
-		public class SettingCollection : System.Collections.CollectionBase
-		{
-			/// <summary>
-			/// Creates a new instance of the <see cref="SettingCollection"/> class.
-			/// </summary>
-			public SettingCollection()
-			{
-			}
-
-
-			/// <summary>
-			/// Adds a setting to the collection.
-			/// </summary>
-			/// <param name="setting">The setting.</param>
-			/// <returns>The number of items in the collection.</returns>
-			public int Add(Setting setting)
-			{
-				return base.InnerList.Add(setting);
-			}
-
-
-			/// <summary>
-			/// Gets or sets the <see cref="Setting"/> object at the given
-			/// index within the collection.
-			/// </summary>
-			public Setting this[int i]
-			{
-				get
-				{
-					return (Setting)base.InnerList[i];
-				}
-
-				set
-				{
-					base.InnerList[i] = value;
-				}
-			}
-		}
-
-		/// <summary>
-		/// A configuration Setting that can be defined at the
-		/// application level.
-		/// </summary>
-		public class Setting
-		{
-			private Guid _id;
-			private string _name;
-			private string _description;
-			private string _defaultValue;
-			private Type _editorType;
-
-
-			/// <summary>
-			/// Returns a new instance of the <see cref="Setting"/>
-			/// class.
-			/// </summary>
-			/// <param name="id">A unique Identifier for this setting.</param>
-			/// <param name="name">Name of the setting.</param>
-			/// <param name="description">Description of the setting.</param>
-			/// <param name="defaultValue">Default value of the setting if none is defined.</param>
-			/// <param name="editorType">The <see cref="Type"/> of the UI control which will be used to edit this setting.</param>
-			public Setting(Guid id, string name, string description, string defaultValue, Type editorType)
-			{
-				_id = id;
-				_name = name;
-				_description = description;
-				_defaultValue = defaultValue;
-				_editorType = editorType;
-			}
-
-
-			/// <summary>
-			/// Gets the unique Identifier of the setting.
-			/// </summary>
-			public Guid ID
-			{
-				get
-				{
-					return _id;
-				}
-			}
-
-			/// <summary>
-			/// Gets the name of the setting.
-			/// </summary>
-			public string Name
-			{
-				get
-				{
-					return _name;
-				}
-			}
-
-			/// <summary>
-			/// Gets the setting description.
-			/// </summary>
-			public string Description
-			{
-				get
-				{
-					return _description;
-				}
-			}
-
-			/// <summary>
-			/// Gets the default value if none is defined.
-			/// </summary>
-			public string DefaultValue
-			{
-				get
-				{
-					return _defaultValue;
-				}
-			}
-
-			/// <summary>
-			/// Gets the <see cref="Type"/> of the UI control which
-			/// will be used during configuration changes.
-			/// </summary>
-			public Type EditorType
-			{
-				get
-				{
-					return _editorType;
-				}
-			}
-		}
-
-		#endregion
-
 
 		private Settings()
 		{
@@ -670,4 +435,242 @@ namespace RalbeTo
 		}
 		#endregion
 	}
+}
+
+namespace RalbeTo.Core.Settings
+{
+	#region Setting Collections
+
+	/// <summary>
+	/// Collection of <see cref="Category"/> objects.
+	/// </summary>
+	public class CategoryCollection : System.Collections.CollectionBase
+	{
+		/// <summary>
+		/// Creates a new instance of the <see cref="CategoryCollection"/> class.
+		/// </summary>
+		public CategoryCollection()
+		{
+		}
+
+
+		/// <summary>
+		/// Adds a category to the collection.
+		/// </summary>
+		/// <param name="category">The category.</param>
+		/// <returns>The number of items in the collection.</returns>
+		public int Add(Category category)
+		{
+			return base.InnerList.Add(category);
+		}
+
+
+		/// <summary>
+		/// Gets or sets the <see cref="Category"/> object at the given
+		/// index within the collection.
+		/// </summary>
+		public Category this[int i]
+		{
+			get
+			{
+				return (Category)base.InnerList[i];
+			}
+
+			set
+			{
+				base.InnerList[i] = value;
+			}
+		}
+	}
+
+	/// <summary>
+	/// Object which holds a categorical structure for a
+	/// collection of <see cref="Setting"/> objects.
+	/// </summary>
+	public class Category
+	{
+		private string _name;
+		private string _description;
+		private SettingCollection _settings = new SettingCollection();
+
+
+		/// <summary>
+		/// Returns a new instance of the <see cref="Category"/>
+		/// class.
+		/// </summary>
+		/// <param name="name">Name of the category.</param>
+		/// <param name="description">Description of the category.</param>
+		public Category(string name, string description)
+		{
+			_name = name;
+			_description = description;
+		}
+
+
+		/// <summary>
+		/// Gets the name of the category.
+		/// </summary>
+		public string Name
+		{
+			get
+			{
+				return _name;
+			}
+		}
+
+		/// <summary>
+		/// Gets the category description.
+		/// </summary>
+		public string Description
+		{
+			get
+			{
+				return _description;
+			}
+		}
+
+		/// <summary>
+		/// Gets a collection of the settings for this category.
+		/// </summary>
+		public SettingCollection Settings
+		{
+			get
+			{
+				return _settings;
+			}
+		}
+	}
+
+	/// <summary>
+	/// Collection of <see cref="Setting"/> objects.
+	/// </summary>
+	public class SettingCollection : System.Collections.CollectionBase
+	{
+		/// <summary>
+		/// Creates a new instance of the <see cref="SettingCollection"/> class.
+		/// </summary>
+		public SettingCollection()
+		{
+		}
+
+
+		/// <summary>
+		/// Adds a setting to the collection.
+		/// </summary>
+		/// <param name="setting">The setting.</param>
+		/// <returns>The number of items in the collection.</returns>
+		public int Add(Setting setting)
+		{
+			return base.InnerList.Add(setting);
+		}
+
+
+		/// <summary>
+		/// Gets or sets the <see cref="Setting"/> object at the given
+		/// index within the collection.
+		/// </summary>
+		public Setting this[int i]
+		{
+			get
+			{
+				return (Setting)base.InnerList[i];
+			}
+
+			set
+			{
+				base.InnerList[i] = value;
+			}
+		}
+	}
+
+	/// <summary>
+	/// A configuration Setting that can be defined at the
+	/// application level.
+	/// </summary>
+	public class Setting
+	{
+		private Guid _id;
+		private string _name;
+		private string _description;
+		private string _defaultValue;
+		private Type _editorType;
+
+
+		/// <summary>
+		/// Returns a new instance of the <see cref="Setting"/>
+		/// class.
+		/// </summary>
+		/// <param name="id">A unique Identifier for this setting.</param>
+		/// <param name="name">Name of the setting.</param>
+		/// <param name="description">Description of the setting.</param>
+		/// <param name="defaultValue">Default value of the setting if none is defined.</param>
+		/// <param name="editorType">The <see cref="Type"/> of the UI control which will be used to edit this setting.</param>
+		public Setting(Guid id, string name, string description, string defaultValue, Type editorType)
+		{
+			_id = id;
+			_name = name;
+			_description = description;
+			_defaultValue = defaultValue;
+			_editorType = editorType;
+		}
+
+
+		/// <summary>
+		/// Gets the unique Identifier of the setting.
+		/// </summary>
+		public Guid ID
+		{
+			get
+			{
+				return _id;
+			}
+		}
+
+		/// <summary>
+		/// Gets the name of the setting.
+		/// </summary>
+		public string Name
+		{
+			get
+			{
+				return _name;
+			}
+		}
+
+		/// <summary>
+		/// Gets the setting description.
+		/// </summary>
+		public string Description
+		{
+			get
+			{
+				return _description;
+			}
+		}
+
+		/// <summary>
+		/// Gets the default value if none is defined.
+		/// </summary>
+		public string DefaultValue
+		{
+			get
+			{
+				return _defaultValue;
+			}
+		}
+
+		/// <summary>
+		/// Gets the <see cref="Type"/> of the UI control which
+		/// will be used during configuration changes.
+		/// </summary>
+		public Type EditorType
+		{
+			get
+			{
+				return _editorType;
+			}
+		}
+	}
+
+	#endregion
 }
