@@ -161,7 +161,7 @@ namespace RalbeTo
 					if(dirBase == null)
 						dirBase = HttpContext.Current.Request.ApplicationPath;
 
-					ubInstance.Path = Path.Combine(dirBase, path.Substring(2));
+					ubInstance.Path = Path.Combine(dirBase, path.Substring(2).Replace('\\', '/'));
 					ubInstance.Query = string.Empty;
 					return ubInstance.ToString();
 				}
@@ -173,7 +173,7 @@ namespace RalbeTo
 				if(dirBase == null)
 					dirBase = Environment.CurrentDirectory;
 
-				builder.Path = Path.Combine(dirBase, path.Substring(2));
+				builder.Path = Path.Combine(dirBase, path.Substring(2).Replace('\\', '/'));
 				return builder.ToString();
 			}
 
@@ -199,7 +199,7 @@ namespace RalbeTo
 				else
 					dirBase = Path.Combine(HttpContext.Current.Request.PhysicalApplicationPath, dirBase);
 
-				return Path.Combine(dirBase, path.Substring(2));
+				return Path.Combine(dirBase, path.Substring(2).Replace('\\', Path.DirectorySeparatorChar));
 			}
 
 			return path;
@@ -267,7 +267,7 @@ namespace RalbeTo
 		public static string GetLicenseHash()
 		{
 			SHA1Managed instance = new SHA1Managed();
-			byte[] data = instance.ComputeHash(System.Text.Encoding.Default.GetBytes(Settings.Current.License.Key));
+			byte[] data = instance.ComputeHash(System.Text.Encoding.Default.GetBytes(Settings.Current.License.Key == null ? string.Empty : Settings.Current.License.Key));
 
 			StringBuilder builder = new StringBuilder(data.Length * 2);
 			foreach(byte b in data)

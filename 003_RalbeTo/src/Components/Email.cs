@@ -155,7 +155,7 @@ namespace RalbeTo.Components
 					for(int i=0; i<_to.Length; ++i)
 					{
 						BrokenRules.Assert("ToReq" + i, "To is a required field.", "To", _to[i] == string.Empty);
-						BrokenRules.Assert("ToLen" + i, "To must be 128 characters or less.", "To", _to[i].Length > 64);
+						BrokenRules.Assert("ToLen" + i, "To must be 128 characters or less.", "To", _to[i].Length > 128);
 						BrokenRules.Assert("ToSemi" + i, "To cannot contain semi-colons.", "To", _to[i].IndexOf(';') != -1);
 					}
 				}
@@ -177,7 +177,7 @@ namespace RalbeTo.Components
 				for(int i=0; i<_cc.Length; ++i)
 				{
 					BrokenRules.Assert("CCReq" + i, "CC is a required field.", "CC", _cc[i] == string.Empty);
-					BrokenRules.Assert("CCLen" + i, "CC must be 128 characters or less.", "CC", _cc[i].Length > 64);
+					BrokenRules.Assert("CCLen" + i, "CC must be 128 characters or less.", "CC", _cc[i].Length > 128);
 					BrokenRules.Assert("CCSemi" + i, "CC cannot contain semi-colons.", "CC", _cc[i].IndexOf(';') != -1);
 				}
 				MarkDirty();
@@ -198,7 +198,7 @@ namespace RalbeTo.Components
 				for(int i=0; i<_bcc.Length; ++i)
 				{
 					BrokenRules.Assert("BCCReq" + i, "BCC is a required field.", "BCC", _bcc[i] == string.Empty);
-					BrokenRules.Assert("BCCLen" + i, "BCC must be 128 characters or less.", "BCC", _bcc[i].Length > 64);
+					BrokenRules.Assert("BCCLen" + i, "BCC must be 128 characters or less.", "BCC", _bcc[i].Length > 128);
 					BrokenRules.Assert("BCCSemi" + i, "BCC cannot contain semi-colons.", "BCC", _bcc[i].IndexOf(';') != -1);
 				}
 				MarkDirty();
@@ -508,7 +508,7 @@ namespace RalbeTo.Components
 							// transaction, so overlapping timer runs do not pick up the same
 							// batch. Rows with fewer attempts come first, then the oldest, so new
 							// mail is not held back by mail that keeps failing.
-							command.CommandText = string.Format("select TOP {1} id, created, sender, recipients, cc, bcc, subject, body, priority, bodyformat, attemptstosend from {0} where locked = 0 order by attemptstosend, created;Update {0} set locked = 1 where id = any (select TOP {1} id from Email where locked = 0 order by attemptstosend, created);", Settings.Current.FormatTableName(tableName), EmailsPerCycle);
+							command.CommandText = string.Format("select TOP {1} id, created, sender, recipients, cc, bcc, subject, body, priority, bodyformat, attemptstosend from {0} where locked = 0 order by attemptstosend, created;Update {0} set locked = 1 where id = any (select TOP {1} id from {0} where locked = 0 order by attemptstosend, created);", Settings.Current.FormatTableName(tableName), EmailsPerCycle);
 							using(IDataReader reader = command.ExecuteReader())
 							{
 								while(reader.Read())

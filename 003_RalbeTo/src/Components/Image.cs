@@ -270,7 +270,7 @@ namespace RalbeTo.Components
 						cmd.Parameters.Add( "@extension", this._extension );
 						cmd.Parameters.Add( "@contentType", this._contentType);
 						cmd.Parameters.Add( "@created", this._created );
-						cmd.Parameters.Add( "@fileSize", this._filesize );
+						cmd.Parameters.Add( "@filesize", this._filesize );
 						cmd.Parameters.Add( "@userID", this._userID );
 						cmd.Parameters.Add( "@content", this._image);
 						// The trailing SELECT @@IDENTITY returns the new image id as the scalar
