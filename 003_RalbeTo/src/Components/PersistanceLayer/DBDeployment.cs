@@ -1,0 +1,93 @@
+using System;
+using System.Data;
+using System.Data.SqlClient;
+using RalbeTo.Components.Deployment;
+
+namespace RalbeTo.Components.PersistanceLayer
+{
+	/// <summary>
+	/// Creates the database tables of the library and the forums in an empty database.
+	/// </summary>
+	public class DBDeployment : DeploymentBase
+	{
+		#region Tables
+
+		/// <summary>
+		/// Logical table name and column definitions of every table; the name is passed through
+		/// the context's table name format before use.
+		/// </summary>
+		private static readonly string[,] tables = new string[,]
+		{
+			{ "Settings", "id uniqueidentifier NOT NULL PRIMARY KEY, settingsValue ntext NULL" },
+			{ "IP", "id int IDENTITY(1,1) PRIMARY KEY, ip nvarchar(64) NOT NULL" },
+			{ "sdUserSession", "id int IDENTITY(1,1) PRIMARY KEY, userID int NOT NULL, ipID int NOT NULL, started datetime NOT NULL, agent nvarchar(256) NULL, referrer nvarchar(1024) NULL, startpage nvarchar(1024) NULL" },
+			// Avatar.imageID has no foreign key: Avatar.Delete removes the image before the avatar.
+			{ "Image", "id int IDENTITY(1,1) PRIMARY KEY, filename nvarchar(256) NOT NULL, extension nvarchar(256) NOT NULL, contentType nvarchar(64) NOT NULL, created datetime NOT NULL, filesize bigint NOT NULL, content image NOT NULL, userID int NOT NULL, ipID int NOT NULL" },
+			{ "Avatar", "id int IDENTITY(1,1) PRIMARY KEY, imageID int NOT NULL, isLibraryItem bit NOT NULL" },
+			// The insert leaves out locked, so it must default to 0 for the queue to pick the row up.
+			{ "Email", "id int IDENTITY(1,1) PRIMARY KEY, created datetime NOT NULL, sender nvarchar(128) NOT NULL, recipients ntext NOT NULL, cc ntext NULL, bcc ntext NULL, subject nvarchar(512) NOT NULL, body ntext NOT NULL, priority int NOT NULL, bodyformat int NOT NULL, attemptstosend int NOT NULL, locked bit NOT NULL DEFAULT 0" },
+			{ "Exception", "id int IDENTITY(1,1) PRIMARY KEY, Occurred datetime NOT NULL, LinkedAssemblies ntext NULL, ExceptionType nvarchar(512) NULL, ExceptionMessage ntext NULL, CurrentStackTrace ntext NULL, StackTrace ntext NULL, Source nvarchar(512) NULL, Site nvarchar(512) NULL, IP nvarchar(64) NULL, UserAgent ntext NULL, HttpReferrer ntext NULL, HttpVerb nvarchar(16) NULL, HttpUrl ntext NULL" },
+			{ "Attachment", "id int IDENTITY(1,1) PRIMARY KEY, filename nvarchar(256) NOT NULL, messageID int NULL, extension nvarchar(256) NOT NULL, contentType nvarchar(64) NOT NULL, fileSize int NOT NULL, created datetime NOT NULL, content image NOT NULL" },
+			{ "BannedExtensions", "id int IDENTITY(1,1) PRIMARY KEY, extension nvarchar(16) NOT NULL" },
+			{ "SearchIndex", "messageID int NOT NULL, word nvarchar(64) NOT NULL, occurence int NOT NULL, score float NOT NULL" },
+		};
+
+		#endregion
+
+		public DBDeployment()
+		{
+		}
+
+		/// <summary>
+		/// Creates every table in the database of the context's connection, naming them through
+		/// the context's table name format; nothing is created when one of them fails.
+		/// </summary>
+		public override void Execute(DeploymentContext context)
+		{
+			using (SqlConnection conn = new SqlConnection(context.DBConnection))
+			{
+				conn.Open();
+
+				// Several components read in snapshot transactions, which the database must allow;
+				// this cannot run inside a transaction.
+				using (SqlCommand command = conn.CreateCommand())
+				{
+					command.CommandText = string.Format("ALTER DATABASE [{0}] SET ALLOW_SNAPSHOT_ISOLATION ON", conn.Database);
+					command.ExecuteNonQuery();
+				}
+
+				SqlTransaction tx = conn.BeginTransaction(IsolationLevel.Serializable);
+				try
+				{
+					for (int i = 0; i < tables.GetLength(0); i++)
+					{
+						using (SqlCommand command = conn.CreateCommand())
+						{
+							command.Transaction = tx;
+							command.CommandText = string.Format("CREATE TABLE {0} ({1})", FormatTableName(context.DBTableFormat, tables[i, 0]), tables[i, 1]);
+							command.ExecuteNonQuery();
+						}
+					}
+					tx.Commit();
+				}
+				catch
+				{
+					tx.Rollback();
+					throw;
+				}
+			}
+		}
+
+		/// <summary>
+		/// Formats a table name as Settings.FormatTableName does: a null or blank format leaves
+		/// the name bare.
+		/// </summary>
+		private static string FormatTableName(string format, string tableName)
+		{
+			if (format == null || format.Trim() == string.Empty)
+				return tableName;
+
+			return String.Format(format, tableName);
+		}
+	}
+}
