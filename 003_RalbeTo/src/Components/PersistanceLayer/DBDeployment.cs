@@ -57,7 +57,7 @@ namespace RalbeTo.Components.PersistanceLayer
 			{ "ForumPermission", "id int IDENTITY(1,1) PRIMARY KEY, roleID int NOT NULL, forumID int NULL, canView bit NOT NULL, canRead bit NOT NULL, canPost bit NOT NULL, canReply bit NOT NULL, canAttach bit NOT NULL, canEdit bit NOT NULL, canDelete bit NOT NULL, canSticky bit NOT NULL, canAnnounce bit NOT NULL, canCreatePoll bit NOT NULL, canDeletePoll bit NOT NULL, canVote bit NOT NULL, canModerate bit NOT NULL, canEditOthers bit NOT NULL" },
 			{ "BannedWords", "id int IDENTITY(1,1) PRIMARY KEY, word nvarchar(64) NOT NULL, replacement nvarchar(64) NOT NULL" },
 			{ "Poll", "id int IDENTITY(1,1) PRIMARY KEY, topicID int NOT NULL, question nvarchar(256) NOT NULL" },
-			{ "PollOption", "id int IDENTITY(1,1) PRIMARY KEY, pollID int NOT NULL, text ntext NOT NULL, sortOrder int NOT NULL" },
+			{ "PollOption", "id int IDENTITY(1,1) PRIMARY KEY, pollID int NOT NULL, optionText ntext NOT NULL, sortOrder int NOT NULL" },
 			{ "PollVote", "pollID int NOT NULL, optionID int NOT NULL, userID int NOT NULL, PRIMARY KEY (pollID, userID)" },
 		};
 
