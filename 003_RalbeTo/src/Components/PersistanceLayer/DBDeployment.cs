@@ -21,8 +21,8 @@ namespace RalbeTo.Components.PersistanceLayer
 			{ "Settings", "id uniqueidentifier NOT NULL PRIMARY KEY, settingsValue ntext NULL" },
 			{ "IP", "id int IDENTITY(1,1) PRIMARY KEY, ip nvarchar(64) NOT NULL" },
 			{ "sdUserSession", "id int IDENTITY(1,1) PRIMARY KEY, userID int NOT NULL, ipID int NOT NULL, started datetime NOT NULL, agent nvarchar(256) NULL, referrer nvarchar(1024) NULL, startpage nvarchar(1024) NULL" },
-			// Avatar.imageID has no foreign key: Avatar.Delete removes the image before the avatar.
 			{ "Image", "id int IDENTITY(1,1) PRIMARY KEY, filename nvarchar(256) NOT NULL, extension nvarchar(256) NOT NULL, contentType nvarchar(64) NOT NULL, created datetime NOT NULL, filesize bigint NOT NULL, content image NOT NULL, userID int NOT NULL, ipID int NOT NULL" },
+			// Avatar.imageID has no foreign key: Avatar.Delete removes the image before the avatar.
 			{ "Avatar", "id int IDENTITY(1,1) PRIMARY KEY, imageID int NOT NULL, isLibraryItem bit NOT NULL" },
 			// The insert leaves out locked, so it must default to 0 for the queue to pick the row up.
 			{ "Email", "id int IDENTITY(1,1) PRIMARY KEY, created datetime NOT NULL, sender nvarchar(128) NOT NULL, recipients ntext NOT NULL, cc ntext NULL, bcc ntext NULL, subject nvarchar(512) NOT NULL, body ntext NOT NULL, priority int NOT NULL, bodyformat int NOT NULL, attemptstosend int NOT NULL, locked bit NOT NULL DEFAULT 0" },
