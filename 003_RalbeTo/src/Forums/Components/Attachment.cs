@@ -334,10 +334,9 @@ namespace RalbeTo.Forums.Components {
      _messageID = Settings.Current.NullIntID; // new add attachment objs -> unlink
      using (SqlCommand cm = cn.CreateCommand()) {
       cm.Transaction = trans;
-      // The copy is made inside the database, so the content is never loaded into memory. The
-      // source table name here is literal rather than FormatTableName. When no row has @id,
+      // The copy is made inside the database, so the content is never loaded into memory. When no row has @id,
       // nothing is inserted and @@IDENTITY holds whatever the last identity on the connection was.
-      cm.CommandText = string.Format("INSERT INTO {0} (messageID, filename, extension, contentType, fileSize, created, content) SELECT null, filename, extension, contentType, fileSize, @created, content FROM Attachment WHERE (id = @id); SELECT @@IDENTITY;", Settings.Current.FormatTableName(tableName));
+      cm.CommandText = string.Format("INSERT INTO {0} (messageID, filename, extension, contentType, fileSize, created, content) SELECT null, filename, extension, contentType, fileSize, @created, content FROM {0} WHERE (id = @id); SELECT @@IDENTITY;", Settings.Current.FormatTableName(tableName));
       cm.Parameters.Add("@id", _id);
       cm.Parameters.Add("@created", _created);
       _id = Convert.ToInt32(cm.ExecuteScalar());

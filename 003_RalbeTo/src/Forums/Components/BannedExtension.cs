@@ -74,7 +74,7 @@ namespace RalbeTo.Forums.Components {
    for (int i = 0; i < proxies.Length; i++) {
     proxies[i] = (BannedExtensionProxy)list[i];
    }
-   // The root element is "BannedExtensions", with one BannedExtension element per item. Import
+   // The root element is "BannedExtensions", with one BannedExtensionProxy element per item. Import
    // must use the same root attribute or deserialising fails.
    XmlSerializer s = new XmlSerializer(typeof(BannedExtensionProxy[]), new XmlRootAttribute(BannedExtension.tableName));
    s.Serialize(output, proxies);

@@ -26,15 +26,14 @@ namespace RalbeTo.Forums.Components {
 			private double _score = 0;
 			private int _occurence = 0;
 			public Keyword(string word) {
-				_word = word.ToLower();
+				Word = word.ToLower();
 			}
 
 			public string Word {
 				get {
 					return _word;
 				}
-				// Only the setter caps words at 64 characters. The constructor stores the word at
-				// full length.
+				// Words are capped at 64 characters, the width of the word column.
 				set {
 					if (value.Length > 64) {
 						_word = value.Substring(0,64);
