@@ -211,7 +211,7 @@ namespace RalbeTo.Forums.UI
 		{
 			// Redirect happens only when the save succeeds. Otherwise the page renders again with
 			// the validation summary.
-			if( SaveMessage(false) ) this.Context.Response.Redirect( ForumContext.Current.BuildUrl(string.Format("{0}?{1}{2}", ForumApplication.Current.Pages["c018cb0c-25ab-44b0-aa9e-1aeea1292ef1"], ForumContext.ForumActionQueryStringKey, "pms")), true );
+			if( SaveMessage(false) ) this.Context.Response.Redirect( ForumContext.Current.BuildUrl(string.Format("{0}?{1}={2}", ForumApplication.Current.Pages["c018cb0c-25ab-44b0-aa9e-1aeea1292ef1"], ForumContext.ForumActionQueryStringKey, "pms")), true );
 		}
 
 		private void saveDraftButton_Click(object sender, EventArgs e)
@@ -238,7 +238,7 @@ namespace RalbeTo.Forums.UI
 
 		private bool SaveMessage(bool asDraft)
 		{
-			if( CurrentUser.IsGuest || ForumContext.Current.PrivateMessageEditMode == PrivateMessageEditMode.Unset ) throw new SecurityViolationException();
+			if( CurrentUser.IsGuest || ForumContext.Current.PrivateMessageEditMode == PrivateMessageEditMode.None ) throw new SecurityViolationException();
 
 			PrivateMessage msg = null;
 			// A null ID means a new message. Otherwise the stored message must be the member's own
