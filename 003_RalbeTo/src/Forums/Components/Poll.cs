@@ -62,12 +62,12 @@ namespace RalbeTo.Forums.Components {
 					if (p != null) {
 						using (SqlCommand cm = cn.CreateCommand()) {
 							cm.Transaction = trans;
-							cm.CommandText = string.Format("select o.id, o.text, (select count(*) from {1} v where v.optionID = o.id) as votes from {0} o where o.pollID = @id order by o.sortOrder",
+							cm.CommandText = string.Format("select o.id, o.optionText, (select count(*) from {1} v where v.optionID = o.id) as votes from {0} o where o.pollID = @id order by o.sortOrder",
 								Settings.Current.FormatTableName(optionTableName), Settings.Current.FormatTableName(voteTableName));
 							cm.Parameters.Add("@id", p._id);
 							using (SqlDataReader reader = cm.ExecuteReader()) {
 								while (reader.Read())
-									p._options.Add(new PollOption(Convert.ToInt32(reader["id"]), Convert.ToString(reader["text"]), Convert.ToInt32(reader["votes"])));
+									p._options.Add(new PollOption(Convert.ToInt32(reader["id"]), Convert.ToString(reader["optionText"]), Convert.ToInt32(reader["votes"])));
 							}
 						}
 					}
@@ -231,7 +231,7 @@ namespace RalbeTo.Forums.Components {
 						PollOption o = (PollOption)_options[i];
 						using (SqlCommand cm = cn.CreateCommand()) {
 							cm.Transaction = trans;
-							cm.CommandText = string.Format("insert into {0} (pollID, text, sortOrder) values (@id, @text, @sortOrder);SELECT @@IDENTITY", Settings.Current.FormatTableName(optionTableName));
+							cm.CommandText = string.Format("insert into {0} (pollID, optionText, sortOrder) values (@id, @text, @sortOrder);SELECT @@IDENTITY", Settings.Current.FormatTableName(optionTableName));
 							cm.Parameters.Add("@id", _id);
 							cm.Parameters.Add("@text", o.Text);
 							cm.Parameters.Add("@sortOrder", i);
