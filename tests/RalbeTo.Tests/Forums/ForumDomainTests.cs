@@ -1,8 +1,8 @@
 using System;
-using System.IO;
+using System.Data.SqlClient;
 using System.Threading;
-using System.Web;
 using RalbeTo.Components;
+using RalbeTo.Components.Deployment;
 using RalbeTo.Components.PersistanceLayer;
 using RalbeTo.Forums.Components;
 using RalbeTo.Security;
@@ -12,7 +12,8 @@ namespace RalbeTo.Tests.Forums
 {
 	/// <summary>
 	/// The forum's data classes on a fresh database: an administrator sets up (as the installer does,
-	/// with Installing on), members post through a request context that has them signed in.
+	/// with Installing on), then members act. Outside a request User.CurrentUser is the guest user,
+	/// so the acting member is made the guest row of the test database.
 	/// </summary>
 	[Collection("Database")]
 	public class ForumDomainTests : IDisposable
@@ -23,7 +24,10 @@ namespace RalbeTo.Tests.Forums
 
 		public ForumDomainTests(SqlServerFixture db)
 		{
-			Settings.Current.SetDBConnection(db.NewDatabase());
+			DeploymentContext deployment = new DeploymentContext();
+			deployment.DBConnection = db.NewDatabase();
+			new DBDeployment().Execute(deployment);
+			Settings.Current.SetDBConnection(deployment.DBConnection);
 			Settings.Current.Installing = true;
 			members = Role.NewRole();
 			members.Name = "Members";
@@ -36,16 +40,13 @@ namespace RalbeTo.Tests.Forums
 			fp.Save();
 			general = NewForum(NewCategory("Talk").ID, "General");
 			Settings.Current.Installing = false;
-
-			HttpContext.Current = new HttpContext(new HttpRequest("index.aspx", "http://127.0.0.1/index.aspx", ""), new HttpResponse(new StringWriter()));
-			Context.Init();
 			SignIn(alice);
 		}
 
 		public void Dispose()
 		{
-			HttpContext.Current = null;
 			Settings.Current.Installing = false;
+			Settings.Current.ClearDBConnection();
 		}
 
 		private User NewMember(string name)
@@ -78,7 +79,19 @@ namespace RalbeTo.Tests.Forums
 
 		private static void SignIn(User u)
 		{
-			Context.Current.Data["__sd__currentUser"] = u;
+			Execute("update {0} set isGuest = 0;update {0} set isGuest = 1 where id = @id", User.tableName, u.ID);
+		}
+
+		private static object Execute(string sql, string table, object value)
+		{
+			using (SqlConnection cn = new SqlConnection(Settings.Current.DBConnection))
+			{
+				cn.Open();
+				SqlCommand cm = cn.CreateCommand();
+				cm.CommandText = string.Format(sql, Settings.Current.FormatTableName(table));
+				cm.Parameters.Add("@id", value);
+				return cm.ExecuteScalar();
+			}
 		}
 
 		private Message Post(int topicID, string subject, string body)
@@ -204,14 +217,7 @@ namespace RalbeTo.Tests.Forums
 
 		private static int QueuedMailsTo(string address)
 		{
-			using (System.Data.SqlClient.SqlConnection cn = new System.Data.SqlClient.SqlConnection(Settings.Current.DBConnection))
-			{
-				cn.Open();
-				System.Data.SqlClient.SqlCommand cm = cn.CreateCommand();
-				cm.CommandText = string.Format("select count(*) from {0} where recipients = @to", Settings.Current.FormatTableName("Email"));
-				cm.Parameters.Add("@to", address);
-				return Convert.ToInt32(cm.ExecuteScalar());
-			}
+			return Convert.ToInt32(Execute("select count(*) from {0} where recipients = @id", "Email", address));
 		}
 
 		[Fact]
