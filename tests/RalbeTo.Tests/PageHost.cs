@@ -169,16 +169,44 @@ namespace RalbeTo.Tests
 			public readonly ManualResetEvent Done = new ManualResetEvent(false);
 			public readonly MemoryStream Output = new MemoryStream();
 			public readonly Response Response = new Response();
-			private string method, cookieHeader;
+			private string page, query, method, cookieHeader;
 			private byte[] body;
 
 			public Request(string page, string query, string method, byte[] body, string cookieHeader)
 				: base(page, query, TextWriter.Null)
 			{
+				this.page = page;
+				this.query = query;
 				this.method = method;
 				this.body = body;
 				this.cookieHeader = cookieHeader;
 				Response.Status = 200;
+			}
+
+			// SimpleWorkerRequest would take what follows the page's first '/' for path info.
+			public override string GetUriPath()
+			{
+				return "/" + page;
+			}
+
+			public override string GetFilePath()
+			{
+				return "/" + page;
+			}
+
+			public override string GetPathInfo()
+			{
+				return String.Empty;
+			}
+
+			public override string GetFilePathTranslated()
+			{
+				return Path.Combine(GetAppPathTranslated(), page);
+			}
+
+			public override string GetRawUrl()
+			{
+				return "/" + page + (query.Length == 0 ? "" : "?" + query);
 			}
 
 			public override string GetHttpVerbName()
