@@ -614,6 +614,8 @@ namespace RalbeTo.Forums.Installation
 			try
 			{
 				RalbeTo.Licensing.KeyService ks = new RalbeTo.Licensing.KeyService();
+				if (System.Configuration.ConfigurationSettings.AppSettings["RalbeTo.Licensing.KeyService.Url"] != null)
+					ks.Url = System.Configuration.ConfigurationSettings.AppSettings["RalbeTo.Licensing.KeyService.Url"];
 				licenseKeyCtrl.Text = ks.GetDemoKey();
 			}
 			catch
