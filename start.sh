@@ -29,7 +29,7 @@ export RALBETO_DATA="$data"
 export MONO_IOMAP=all
 
 dotnet build RalbeTo.sln
-mkdir -p "$run" "$logs" "$data/sql" "$data/mail"
+mkdir -p "$run" "$logs" "$data/sql" "$data/mail/cur" "$data/mail/new" "$data/mail/tmp"
 
 # web.config: the MSI custom action GenerateConfigFile writes it into TARGETDIR from its embedded template.
 # Mono's installutil cannot hand it TARGETDIR (it gives installers no InstallContext), so the action is run
