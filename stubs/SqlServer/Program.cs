@@ -108,7 +108,7 @@ namespace SqlServerStandIn
 	/// <summary>One client connection: the TDS conversation and its SQLite connection.</summary>
 	public sealed class Session
 	{
-		public const int BusySeconds = 20;
+		public const int BusySeconds = 10;
 		public readonly Server Server;
 		public readonly int Spid;
 		public SqliteConnection Conn;

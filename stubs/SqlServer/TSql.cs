@@ -191,8 +191,6 @@ namespace SqlServerStandIn
 				case "SET": return first != "UPDATE" && first != "ALTER" && prev != "DELETE" && prev != "UPDATE";
 				case "UPDATE": case "DELETE": return prev != "ON" && prev != "FOR";
 				case "INSERT": return prev != "FOR";
-				case "END": case "ELSE": case "BEGIN": return true;
-				case "COMMIT": case "ROLLBACK": return true;
 				default: return true;
 			}
 		}
@@ -351,7 +349,7 @@ namespace SqlServerStandIn
 					}
 					break;
 			}
-			Execute(t, true);
+			Execute(t);
 		}
 
 		/// <summary>SELECT @a = x, @b = y [FROM ...]: no result set; the last row wins; no row leaves the variables as they were.</summary>
@@ -408,7 +406,7 @@ namespace SqlServerStandIn
 		}
 
 		/// <summary>Runs one statement, translated; a SELECT gives a result set, DML a row count.</summary>
-		void Execute(List<Tok> t, bool output)
+		void Execute(List<Tok> t)
 		{
 			string verb = t[0].U;
 			SqlType[] hints = verb == "SELECT" ? Hints(t) : null;
@@ -897,7 +895,7 @@ namespace SqlServerStandIn
 					if (isIdentity) continue;
 					r.Add(W("DEFAULT"));
 					r.Add(new Tok(K.Sym, "("));
-					r.AddRange(Functions(def.GetRange(start, i - start + 1)));
+					r.AddRange(Functions(def.GetRange(start, i - start + 1), SqlType.FromName(typeName)));
 					r.Add(new Tok(K.Sym, ")"));
 					continue;
 				}
@@ -906,11 +904,16 @@ namespace SqlServerStandIn
 			return r;
 		}
 
-		/// <summary>GETDATE()/GETUTCDATE() in defaults as SQLite expressions.</summary>
-		static IEnumerable<Tok> Functions(List<Tok> e)
+		/// <summary>GETDATE()/GETUTCDATE() in defaults as SQLite expressions, datetime literals as stored.</summary>
+		static IEnumerable<Tok> Functions(List<Tok> e, SqlType type)
 		{
 			for (int i = 0; i < e.Count; i++)
 			{
+				if (e[i].K == K.Str && type != null && type.Ty == Ty.DateTime && DateTime.TryParse(e[i].T, CultureInfo.InvariantCulture, DateTimeStyles.None, out DateTime d))
+				{
+					yield return new Tok(K.Str, d.ToString(SqlType.DateFormat, CultureInfo.InvariantCulture));
+					continue;
+				}
 				if ((e[i].Is("GETDATE") || e[i].Is("GETUTCDATE") || e[i].Is("CURRENT_TIMESTAMP")) )
 				{
 					yield return Raw("strftime('%Y-%m-%d %H:%M:%f', 'now'" + (e[i].Is("GETUTCDATE") ? "" : ", 'localtime'") + ")");
