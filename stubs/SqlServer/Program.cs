@@ -326,7 +326,8 @@ namespace SqlServerStandIn
 				}
 				if (!Regex.IsMatch(proc, @"^((sys|dbo)\.)?sp_executesql$", RegexOptions.IgnoreCase)) throw new SqlError(2812, "Could not find stored procedure '" + proc + "'.");
 				string sql = (string)ps[0].Item3, declaration = ps.Count > 1 ? (string)ps[1].Item3 ?? "" : "";
-				foreach (List<Tok> d in Parser.SplitCommas(Parser.Tokenize(declaration), 0, Parser.Tokenize(declaration).Count))
+				List<Tok> declared = Parser.Tokenize(declaration);
+				foreach (List<Tok> d in Parser.SplitCommas(declared, 0, declared.Count))
 				{
 					if (d.Count < 2 || d[0].K != K.Var) continue;
 					int end = d.Count;
