@@ -38,7 +38,7 @@ namespace RalbeTo.Tests.Deployment
 			context.DBTableFormat = "sd_{0}";
 			context.LicenseKey = "not a key";
 			context.RootUsername = " root ";
-			context.RootPassword = "secret1";
+			context.RootPassword = "s&cret<1";
 			context.RootEmail = "root@example.com";
 			context.GuestUsername = "guest";
 			context.InstallDefaultBannedWords = bannedWords;
@@ -57,7 +57,7 @@ namespace RalbeTo.Tests.Deployment
 
 			Assert.Equal("not a key", Settings.Current.GetValue(CoreSettingsProvider.LicenseKey));
 
-			User root = User.LoadUser("root", "secret1");
+			User root = User.LoadUser("root", "s&cret<1");
 			Assert.True(root.IsRoot);
 			Assert.True(root.HasPermission(SiteAdministrator));
 			int administrators = Settings.Current.NullIntID;

@@ -114,8 +114,8 @@ namespace RalbeTo.Forums.Deployment
                 }
 
                 IDictionary d = new ListDictionary();
-                // Values are trimmed before substitution; a null value here throws and ends up as
-                // the generic error below.
+                // Values are trimmed and escaped for XML before substitution; a null value here
+                // throws and ends up as the generic error below.
                 d["AdminUsername"] = PrepareForDefaultParam(context.RootUsername);
                 d["AdminPassword"] = PrepareForDefaultParam(context.RootPassword);
                 d["AdminEmail"] = PrepareForDefaultParam(context.RootEmail);
@@ -156,7 +156,7 @@ namespace RalbeTo.Forums.Deployment
 
         private string PrepareForDefaultParam(string param)
         {
-            return param.Trim();
+            return System.Security.SecurityElement.Escape(param.Trim());
         }
 
         private void SaveBannedExtensions(ForumsDeploymentContext context)
