@@ -16,7 +16,7 @@ namespace RalbeTo.Tests
 	/// and the fields of the last page's form, so a postback sends __VIEWSTATE, __EVENTVALIDATION and the other
 	/// fields back with the ones a test changes.
 	/// </summary>
-	public class PageHost : MarshalByRefObject, IDisposable
+	public class PageHost : IDisposable
 	{
 		/// <summary>What the application answered.</summary>
 		[Serializable]
@@ -28,8 +28,7 @@ namespace RalbeTo.Tests
 		}
 
 		private string root;
-		private Dictionary<string, string> cookies = new Dictionary<string, string>();
-		private NameValueCollection form = new NameValueCollection();
+		private Client client;
 
 		/// <summary>
 		/// Copies <paramref name="webRoot"/> (its bin/ included) to a new temporary folder, lets
@@ -37,15 +36,15 @@ namespace RalbeTo.Tests
 		/// </summary>
 		public static PageHost Start(string webRoot, Action<string> prepare)
 		{
-			string root = Path.Combine(Path.GetTempPath(), "pagehost-" + Guid.NewGuid().ToString("N"));
-			Copy(webRoot, root);
+			PageHost host = new PageHost();
+			host.root = Path.Combine(Path.GetTempPath(), "pagehost-" + Guid.NewGuid().ToString("N"));
+			Copy(webRoot, host.root);
 			string self = typeof(PageHost).Assembly.Location;
-			File.Copy(self, Path.Combine(Path.Combine(root, "bin"), Path.GetFileName(self)), true);
+			File.Copy(self, Path.Combine(Path.Combine(host.root, "bin"), Path.GetFileName(self)), true);
 			if (prepare != null)
-				prepare(root);
+				prepare(host.root);
 
-			PageHost host = (PageHost)ApplicationHost.CreateApplicationHost(typeof(PageHost), "/", root);
-			host.root = root;
+			host.client = (Client)ApplicationHost.CreateApplicationHost(typeof(Client), "/", host.root);
 			return host;
 		}
 
@@ -58,14 +57,9 @@ namespace RalbeTo.Tests
 				Copy(dir, Path.Combine(to, Path.GetFileName(dir)));
 		}
 
-		public override object InitializeLifetimeService()
-		{
-			return null;
-		}
-
 		public Response Get(string url)
 		{
-			return Send("GET", url, null);
+			return client.Send("GET", url, null);
 		}
 
 		/// <summary>
@@ -75,91 +69,109 @@ namespace RalbeTo.Tests
 		/// </summary>
 		public Response Post(string url, params string[] fields)
 		{
-			NameValueCollection values = new NameValueCollection(form);
-			for (int i = 0; i < fields.Length; i += 2)
-			{
-				values.Remove(fields[i]);
-				if (fields[i + 1] != null)
-					values[fields[i]] = fields[i + 1];
-			}
-
-			StringBuilder body = new StringBuilder();
-			foreach (string name in values.AllKeys)
-				body.Append(body.Length == 0 ? "" : "&").Append(HttpUtility.UrlEncode(name)).Append('=').Append(HttpUtility.UrlEncode(values[name]));
-			return Send("POST", url, body.ToString());
+			return client.Post(url, fields);
 		}
 
-		private Response Send(string method, string url, string body)
-		{
-			StringBuilder cookieHeader = new StringBuilder();
-			foreach (KeyValuePair<string, string> cookie in cookies)
-				cookieHeader.Append(cookieHeader.Length == 0 ? "" : "; ").Append(cookie.Key).Append('=').Append(cookie.Value);
-
-			int q = url.IndexOf('?');
-			Request request = new Request(q < 0 ? url.TrimStart('/') : url.Substring(0, q).TrimStart('/'), q < 0 ? String.Empty : url.Substring(q + 1),
-				method, body == null ? null : Encoding.UTF8.GetBytes(body), cookieHeader.ToString());
-			HttpRuntime.ProcessRequest(request);
-			request.Done.WaitOne();
-
-			Response response = request.Response;
-			response.Body = Encoding.UTF8.GetString(request.Output.ToArray());
-			string[] setCookies = response.Headers.GetValues("Set-Cookie");
-			if (setCookies != null)
-				foreach (string setCookie in setCookies)
-				{
-					string pair = setCookie.Split(';')[0];
-					int eq = pair.IndexOf('=');
-					if (eq > 0)
-						cookies[pair.Substring(0, eq).Trim()] = pair.Substring(eq + 1);
-				}
-			if (response.Body.IndexOf("<form", StringComparison.OrdinalIgnoreCase) != -1)
-				form = ReadForm(response.Body);
-			return response;
-		}
-
-		/// <summary>The fields a browser would send: inputs (not the buttons), ticked boxes, chosen options, text areas.</summary>
-		private static NameValueCollection ReadForm(string html)
-		{
-			NameValueCollection fields = new NameValueCollection();
-			foreach (Match input in Regex.Matches(html, @"<input\s[^>]*>", RegexOptions.IgnoreCase))
-			{
-				string type = Attribute(input.Value, "type") ?? "text";
-				string name = Attribute(input.Value, "name");
-				if (name == null || type == "submit" || type == "button" || type == "image" || type == "file")
-					continue;
-				if ((type == "checkbox" || type == "radio") && Attribute(input.Value, "checked") == null)
-					continue;
-				fields[name] = Attribute(input.Value, "value") ?? (type == "checkbox" ? "on" : String.Empty);
-			}
-			foreach (Match select in Regex.Matches(html, @"<select\s([^>]*)>(.*?)</select>", RegexOptions.IgnoreCase | RegexOptions.Singleline))
-			{
-				MatchCollection options = Regex.Matches(select.Groups[2].Value, @"<option\s[^>]*>", RegexOptions.IgnoreCase);
-				Match chosen = null;
-				foreach (Match option in options)
-					if (chosen == null || Attribute(option.Value, "selected") != null && Attribute(chosen.Value, "selected") == null)
-						chosen = option;
-				if (chosen != null)
-					fields[Attribute("<" + select.Groups[1].Value, "name")] = Attribute(chosen.Value, "value");
-			}
-			foreach (Match area in Regex.Matches(html, @"<textarea\s([^>]*)>(.*?)</textarea>", RegexOptions.IgnoreCase | RegexOptions.Singleline))
-				fields[Attribute("<" + area.Groups[1].Value, "name")] = HttpUtility.HtmlDecode(area.Groups[2].Value);
-			return fields;
-		}
-
-		private static string Attribute(string tag, string name)
-		{
-			Match m = Regex.Match(tag, @"\s" + name + @"(\s*=\s*(""(?<v>[^""]*)""|'(?<v>[^']*)'|(?<v>[^\s>]+)))?", RegexOptions.IgnoreCase);
-			return m.Success ? HttpUtility.HtmlDecode(m.Groups["v"].Value) : null;
-		}
-
+		/// <summary>Unloads the application and deletes the copy.</summary>
 		public void Dispose()
 		{
-			try
+			AppDomain.Unload(client.Domain);
+			Directory.Delete(root, true);
+		}
+
+		/// <summary>The browser's side, in the application's domain: cookies, the last form, requests.</summary>
+		internal class Client : MarshalByRefObject
+		{
+			private Dictionary<string, string> cookies = new Dictionary<string, string>();
+			private NameValueCollection form = new NameValueCollection();
+
+			public AppDomain Domain
 			{
-				Directory.Delete(root, true);
+				get { return AppDomain.CurrentDomain; }
 			}
-			catch (IOException)
+
+			public override object InitializeLifetimeService()
 			{
+				return null;
+			}
+
+			public Response Post(string url, string[] fields)
+			{
+				NameValueCollection values = new NameValueCollection(form);
+				for (int i = 0; i < fields.Length; i += 2)
+				{
+					values.Remove(fields[i]);
+					if (fields[i + 1] != null)
+						values[fields[i]] = fields[i + 1];
+				}
+
+				StringBuilder body = new StringBuilder();
+				foreach (string name in values.AllKeys)
+					body.Append(body.Length == 0 ? "" : "&").Append(HttpUtility.UrlEncode(name)).Append('=').Append(HttpUtility.UrlEncode(values[name]));
+				return Send("POST", url, body.ToString());
+			}
+
+			public Response Send(string method, string url, string body)
+			{
+				StringBuilder cookieHeader = new StringBuilder();
+				foreach (KeyValuePair<string, string> cookie in cookies)
+					cookieHeader.Append(cookieHeader.Length == 0 ? "" : "; ").Append(cookie.Key).Append('=').Append(cookie.Value);
+
+				int q = url.IndexOf('?');
+				Request request = new Request(q < 0 ? url.TrimStart('/') : url.Substring(0, q).TrimStart('/'), q < 0 ? String.Empty : url.Substring(q + 1),
+					method, body == null ? null : Encoding.UTF8.GetBytes(body), cookieHeader.ToString());
+				HttpRuntime.ProcessRequest(request);
+				request.Done.WaitOne();
+
+				Response response = request.Response;
+				response.Body = Encoding.UTF8.GetString(request.Output.ToArray());
+				string[] setCookies = response.Headers.GetValues("Set-Cookie");
+				if (setCookies != null)
+					foreach (string setCookie in setCookies)
+					{
+						string pair = setCookie.Split(';')[0];
+						int eq = pair.IndexOf('=');
+						if (eq > 0)
+							cookies[pair.Substring(0, eq).Trim()] = pair.Substring(eq + 1);
+					}
+				if (response.Body.IndexOf("<form", StringComparison.OrdinalIgnoreCase) != -1)
+					form = ReadForm(response.Body);
+				return response;
+			}
+
+			/// <summary>The fields a browser would send: inputs (not the buttons), ticked boxes, chosen options, text areas.</summary>
+			private static NameValueCollection ReadForm(string html)
+			{
+				NameValueCollection fields = new NameValueCollection();
+				foreach (Match input in Regex.Matches(html, @"<input\s[^>]*>", RegexOptions.IgnoreCase))
+				{
+					string type = Attribute(input.Value, "type") ?? "text";
+					string name = Attribute(input.Value, "name");
+					if (name == null || type == "submit" || type == "button" || type == "image" || type == "file")
+						continue;
+					if ((type == "checkbox" || type == "radio") && Attribute(input.Value, "checked") == null)
+						continue;
+					fields[name] = Attribute(input.Value, "value") ?? (type == "checkbox" ? "on" : String.Empty);
+				}
+				foreach (Match select in Regex.Matches(html, @"<select\s([^>]*)>(.*?)</select>", RegexOptions.IgnoreCase | RegexOptions.Singleline))
+				{
+					MatchCollection options = Regex.Matches(select.Groups[2].Value, @"<option\s[^>]*>", RegexOptions.IgnoreCase);
+					Match chosen = null;
+					foreach (Match option in options)
+						if (chosen == null || Attribute(option.Value, "selected") != null && Attribute(chosen.Value, "selected") == null)
+							chosen = option;
+					if (chosen != null)
+						fields[Attribute("<" + select.Groups[1].Value, "name")] = Attribute(chosen.Value, "value");
+				}
+				foreach (Match area in Regex.Matches(html, @"<textarea\s([^>]*)>(.*?)</textarea>", RegexOptions.IgnoreCase | RegexOptions.Singleline))
+					fields[Attribute("<" + area.Groups[1].Value, "name")] = HttpUtility.HtmlDecode(area.Groups[2].Value);
+				return fields;
+			}
+
+			private static string Attribute(string tag, string name)
+			{
+				Match m = Regex.Match(tag, @"\s" + name + @"(\s*=\s*(""(?<v>[^""]*)""|'(?<v>[^']*)'|(?<v>[^\s>]+)))?", RegexOptions.IgnoreCase);
+				return m.Success ? HttpUtility.HtmlDecode(m.Groups["v"].Value) : null;
 			}
 		}
 
