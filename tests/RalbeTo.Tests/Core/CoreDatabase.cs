@@ -30,7 +30,7 @@ namespace RalbeTo.Tests.Core
 		/// <summary>
 		/// Creates the permissions, a Moderators role holding the banned IP permission, and the users
 		/// root "admin", guest "Guest", "mod" (a moderator) and "plain" (no role), all with the password
-		/// "secret", as the installer does.
+		/// "secret", and their profiles, as the installer does.
 		/// </summary>
 		public static void Seed()
 		{
@@ -46,6 +46,11 @@ namespace RalbeTo.Tests.Core
 				+ "<UserProxy><Username>plain</Username><Password>secret</Password><Email>plain@example.com</Email></UserProxy>"
 				+ "</DefaultUsers>";
 			User.ImportDefaultUsers(new StringReader(users));
+
+			int total;
+			foreach (User.ReadOnlyUser user in User.GetPagedList(0, 10, out total))
+				UserProfile.LoadForUser(user.ID);
+			Xunit.Assert.Equal(4, total);
 		}
 	}
 }
