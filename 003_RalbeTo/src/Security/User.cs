@@ -1000,8 +1000,8 @@ namespace RalbeTo.Security
 				user.Username = proxy.Username;
 				if(proxy.PasswordHash != null && proxy.PasswordHash.Length > 0)
 				{
-					user.Password = string.Empty;
 					user._passwordHash = proxy.PasswordHash;
+					user.BrokenRules.Assert("Password", null, "Password", false);
 				}
 				else
 				{

@@ -2,6 +2,7 @@ namespace RalbeTo.Tests.Core
 {
 	using System;
 	using System.IO;
+	using System.Linq;
 	using System.Web;
 	using System.Web.Hosting;
 	using RalbeTo.Security;
@@ -99,6 +100,28 @@ namespace RalbeTo.Tests.Core
 			Assert.False(user.BrokenRules.IsBroken("Username"));
 			user.Password = "abcd";
 			Assert.True(user.IsValid);
+		}
+
+		[Fact]
+		public void Exported_roles_and_default_users_import_into_a_new_database()
+		{
+			CoreDatabase.Open(fixture);
+			CoreDatabase.Seed();
+			MemoryStream roles = new MemoryStream(), users = new MemoryStream();
+			Role.ExportAll(roles);
+			User.ExportDefaultUsers(users);
+
+			CoreDatabase.Open(fixture);
+			Permission.Sync();
+			Assert.True(Role.ImportAll(new MemoryStream(roles.ToArray())));
+			User.ImportDefaultUsers(new StreamReader(new MemoryStream(users.ToArray())));
+
+			User admin = User.LoadUser("admin", "secret");
+			Assert.True(admin.IsRoot);
+			Assert.True(User.GetGuestUser().IsGuest);
+			Assert.Throws<System.Security.SecurityException>(() => User.LoadUser("mod", "secret"));
+			Role.ReadOnlyRole moderators = Assert.Single(Role.LoadAll().Cast<Role.ReadOnlyRole>());
+			Assert.Equal(new[] { BannedIP.ManagePermission }, Role.LoadRole(moderators.ID).Permissions);
 		}
 
 		[Fact]
