@@ -7,15 +7,17 @@ namespace RalbeTo.UI.SettingsUI
 {
 	/// <summary>
 	/// Edits a whole number setting that may not be negative (0 is allowed: it means "unlimited"
-	/// for some settings).  A value that is no such number keeps the setting's previous value.
+	/// for some settings).
 	/// </summary>
-	internal class PostiveIntegerEditor : TextBox, ISettingEditor
+	internal class PostiveIntegerEditor : ControlBase, INamingContainer, ISettingEditor
 	{
-		private string _value = null;
+		private string _name;
+		private CustomValidator validInteger;
+		private TextBox editor;
 
 		public PostiveIntegerEditor(Setting setting)
-			: base()
 		{
+			_name = setting.Name;
 		}
 
 		/// <summary>
@@ -26,31 +28,59 @@ namespace RalbeTo.UI.SettingsUI
 			get { return int.MaxValue; }
 		}
 
-		protected override void AddAttributesToRender(HtmlTextWriter writer)
+		protected override void CreateChildControls()
 		{
-			writer.AddAttribute(HtmlTextWriterAttribute.Class, "textBox");
-			base.AddAttributesToRender(writer);
+			validInteger = new CustomValidator();
+			editor = new TextBox();
+
+			Controls.Add(validInteger);
+			Controls.Add(editor);
+
+			validInteger.ServerValidate += new ServerValidateEventHandler(validInteger_ServerValidate);
+
+			editor.ID = "editorBox";
+			editor.CssClass = "textBox";
+
+			validInteger.ControlToValidate = editor.ID;
+			validInteger.EnableClientScript = false;
+			validInteger.ErrorMessage = (MaxValue == int.MaxValue)
+				? String.Format("{0} must be a whole number of 0 or more.", _name)
+				: String.Format("{0} must be a whole number from 0 to {1}.", _name, MaxValue);
+			validInteger.Text = "*";
+			validInteger.Display = ValidatorDisplay.Dynamic;
+
+			base.CreateChildControls();
+		}
+
+		protected override void Render(HtmlTextWriter writer)
+		{
+			// Only the text box is drawn; validation errors show up in the editor's summary row.
+			editor.RenderControl(writer);
 		}
 
 		#region ISettingEditor Members
 
-		string ISettingEditor.SettingValue
+		public string SettingValue
 		{
 			get
 			{
-				int number;
-				if(int.TryParse(this.Text.Trim(), out number) && number >= 0 && number <= MaxValue)
-					return number.ToString();
-
-				return _value;
+				EnsureChildControls();
+				return editor.Text.Trim();
 			}
+
 			set
 			{
-				_value = value;
-				this.Text = value;
+				EnsureChildControls();
+				editor.Text = value;
 			}
 		}
 
 		#endregion
+
+		private void validInteger_ServerValidate(object source, ServerValidateEventArgs args)
+		{
+			int number;
+			args.IsValid = int.TryParse(args.Value.Trim(), out number) && number >= 0 && number <= MaxValue;
+		}
 	}
 }
