@@ -214,6 +214,35 @@ namespace RalbeTo.Components {
 		public static void Delete(Guid uniqueID) {
 			Execute("delete from {0} where uniqueID = @uniqueID", null, uniqueID);
 		}
+
+		/// <summary>
+		/// Loads the template with the given id.
+		/// </summary>
+		public static EmailTemplate LoadEmailTemplate(int id) {
+			EmailTemplate t = null;
+			using (SqlConnection cn = new SqlConnection(Settings.Current.DBConnection)) {
+				cn.Open();
+				SqlTransaction trans = cn.BeginTransaction(IsolationLevel.ReadCommitted);
+				try {
+					using (SqlCommand cm = cn.CreateCommand()) {
+						cm.Transaction = trans;
+						cm.CommandText = string.Format("select id, uniqueID, name, subject, body from {0} where id = @id", Settings.Current.FormatTableName(tableName));
+						cm.Parameters.Add("@id", id);
+						using (SqlDataReader reader = cm.ExecuteReader()) {
+							if (reader.Read())
+								t = new EmailTemplate(reader);
+						}
+					}
+					trans.Commit();
+				} catch {
+					trans.Rollback();
+					throw;
+				}
+			}
+			if (t == null)
+				throw new DataNotFoundException(typeof(EmailTemplate), id);
+			return t;
+		}
 		#endregion
 	}
 }

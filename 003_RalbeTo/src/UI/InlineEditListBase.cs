@@ -362,7 +362,7 @@ namespace RalbeTo.UI {
 				for( int i = 0; i < _parent.Columns.Count; i++ )
 				{
 					ListColumn col = _parent.Columns[i];
-					ListColumnControl ctrl = col.GetEditControlInstance( _isEditing ? CreateEditMode.Edit : CreateEditMode.Clone );
+					ListColumnControl ctrl = col.GetEditControlInstance( _isEditing ? CreateEditMode.Edit : CreateEditMode.Unset );
 					this.Controls.Add( ctrl );
 					editors.Add( ctrl );
 				}

@@ -1,0 +1,96 @@
+using System;
+using System.Web.UI;
+using System.Web.UI.HtmlControls;
+using System.Web.UI.WebControls;
+using RalbeTo.Core;
+using RalbeTo.UI;
+using RalbeTo.Forums.Components;
+
+namespace RalbeTo.Forums.Admin.UI
+{
+	/// <summary>
+	/// Uploads a banned words file (as exported) and adds its words to the banned words, or
+	/// replaces them all.
+	/// </summary>
+	internal class ImportBannedWord : ControlBase, INamingContainer
+	{
+		private HtmlInputFile fileBox;
+		private CheckBox replaceBox;
+		private Button importButton;
+		private ComponentValidationSummary validationSummary;
+
+		public ImportBannedWord()
+		{
+		}
+
+		protected override void CreateChildControls()
+		{
+			fileBox = new HtmlInputFile();
+			fileBox.ID = "fileBox";
+			Controls.Add(fileBox);
+
+			replaceBox = new CheckBox();
+			replaceBox.ID = "replaceBox";
+			replaceBox.Text = "Replace the present banned words";
+			Controls.Add(replaceBox);
+
+			importButton = new Button();
+			importButton.ID = "importButton";
+			importButton.Text = "Import";
+			importButton.Click += new EventHandler(importButton_Click);
+			Controls.Add(importButton);
+
+			validationSummary = new ComponentValidationSummary();
+			Controls.Add(validationSummary);
+		}
+
+		private static object SuccessEvent = new object();
+		public event EventHandler Success
+		{
+			add { Events.AddHandler(SuccessEvent, value); }
+			remove { Events.RemoveHandler(SuccessEvent, value); }
+		}
+
+		private void importButton_Click(object sender, EventArgs e)
+		{
+			if (fileBox.PostedFile == null || fileBox.PostedFile.ContentLength == 0)
+			{
+				RalbeTo.Context.Current.AddInvalidComponent(new DummyCom("Choose a banned words file to import."));
+				return;
+			}
+			if (!BannedWord.ImportAll(fileBox.PostedFile.InputStream, replaceBox.Checked))
+			{
+				RalbeTo.Context.Current.AddInvalidComponent(new DummyCom("The file is not a banned words file."));
+				return;
+			}
+			EventHandler handler = (EventHandler)Events[SuccessEvent];
+			if (handler != null)
+				handler(this, EventArgs.Empty);
+		}
+
+		protected override void Render(HtmlTextWriter writer)
+		{
+			writer.Write("<table cellpadding=\"0\" cellspacing=\"0\" class=\"{0}\">", CreateEditFormBase.TableClass);
+			writer.Write("<tr><td class=\"{0}\" colspan=\"2\">", CreateEditFormBase.ValidationSummaryRowClass);
+			validationSummary.RenderControl(writer);
+			writer.Write("</td></tr><tr><td class=\"{0}\">Banned Words File</td><td class=\"{1}\">", CreateEditFormBase.LabelCellClass, CreateEditFormBase.ControlCellClass);
+			fileBox.RenderControl(writer);
+			writer.Write("<br />");
+			replaceBox.RenderControl(writer);
+			writer.Write("</td></tr><tr><td class=\"{0}\" colspan=\"2\">", CreateEditFormBase.ButtonsRowClass);
+			importButton.RenderControl(writer);
+			writer.Write("</td></tr></table>");
+		}
+
+		/// <summary>
+		/// Carries one broken rule, so the summary shows why the import failed.
+		/// </summary>
+		private class DummyCom : ComponentBase
+		{
+			public DummyCom(string error)
+			{
+				BrokenRules.Assert("Import", error, true);
+			}
+		}
+	}
+}
