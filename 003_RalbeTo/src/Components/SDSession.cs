@@ -113,5 +113,40 @@ namespace RalbeTo.Components
 			}
 			return sessionID;
 		}
+
+		/// <summary>
+		/// The users of the sessions started within the last sessionLength minutes, one entry per
+		/// user and IP (so the guest user appears once for each address).
+		/// </summary>
+		public static int[] GetActiveUserIDs(int sessionLength)
+		{
+			System.Collections.ArrayList ids = new System.Collections.ArrayList();
+			using(SqlConnection connection = new SqlConnection(Settings.Current.DBConnection))
+			{
+				connection.Open();
+				SqlTransaction trans = connection.BeginTransaction(System.Data.IsolationLevel.ReadCommitted);
+				try
+				{
+					using(SqlCommand command = connection.CreateCommand())
+					{
+						command.Transaction = trans;
+						command.CommandText = string.Format("SELECT DISTINCT userID, ipID FROM {0} WHERE started >= @created", Settings.Current.FormatTableName(tableName));
+						command.Parameters.Add("@created", DateTime.UtcNow.AddMinutes(-sessionLength));
+						using(SqlDataReader reader = command.ExecuteReader())
+						{
+							while(reader.Read())
+								ids.Add(System.Convert.ToInt32(reader["userID"]));
+						}
+					}
+					trans.Commit();
+				}
+				catch
+				{
+					trans.Rollback();
+					throw;
+				}
+			}
+			return (int[])ids.ToArray(typeof(int));
+		}
 	}
 }

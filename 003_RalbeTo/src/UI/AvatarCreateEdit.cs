@@ -118,7 +118,7 @@ namespace RalbeTo.UI
 			// delete checkbox decides.
 			if(_uploadFile.PostedFile != null && _uploadFile.PostedFile.ContentLength != 0 && _uploadFile.PostedFile.FileName != String.Empty)
 			{
-				Image img = Image.NewImage();				
+				RalbeTo.Components.Image img = RalbeTo.Components.Image.NewImage();				
 				img.Filename = System.IO.Path.GetFileName(_uploadFile.PostedFile.FileName);
 				img.FileSize = _uploadFile.PostedFile.ContentLength;
 				img.ContentType = _uploadFile.PostedFile.ContentType;
@@ -127,7 +127,7 @@ namespace RalbeTo.UI
 				// again, so a failed resize is reported too.
 				if(img.IsValid)
 				{
-					img.SavedImage = Image.GetThumbnail(_uploadFile.PostedFile.InputStream, ForumApplication.AvatarWidth, ForumApplication.AvatarHeight);
+					img.SavedImage = RalbeTo.Components.Image.GetThumbnail(_uploadFile.PostedFile.InputStream, ForumApplication.AvatarWidth, ForumApplication.AvatarHeight);
 				}
 
 				if(!img.IsValid)
@@ -147,7 +147,7 @@ namespace RalbeTo.UI
 				if(!av.IsValid) 
 				{
 					// Removes the image just saved so it isn't left without an avatar.
-					if(img.IsNew) Image.Delete(img.ID);
+					if(img.IsNew) RalbeTo.Components.Image.Delete(img.ID);
 
 					throw new Exception("Invalid avatar -- this should NEVER happen");
 				}

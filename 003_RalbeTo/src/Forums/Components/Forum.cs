@@ -299,6 +299,32 @@ namespace RalbeTo.Forums.Components {
 		}
 		#endregion
 
+		#region Statistics
+		/// <summary>
+		/// The number of messages in a forum's topics.
+		/// </summary>
+		public static int CountPosts(int forumID) {
+			using (SqlConnection cn = new SqlConnection(Settings.Current.DBConnection)) {
+				cn.Open();
+				SqlTransaction trans = cn.BeginTransaction(IsolationLevel.ReadCommitted);
+				try {
+					int count;
+					using (SqlCommand cm = cn.CreateCommand()) {
+						cm.Transaction = trans;
+						cm.CommandText = string.Format("select count(*) from {0} where forumID = @id and isPrivate = 0", Settings.Current.FormatTableName(Message.tableName));
+						cm.Parameters.Add("@id", forumID);
+						count = Convert.ToInt32(cm.ExecuteScalar());
+					}
+					trans.Commit();
+					return count;
+				} catch {
+					trans.Rollback();
+					throw;
+				}
+			}
+		}
+		#endregion
+
 		#region Support classes
 		[Serializable]
 		private class Criteria {

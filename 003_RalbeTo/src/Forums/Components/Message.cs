@@ -251,6 +251,58 @@ namespace RalbeTo.Forums.Components {
 				page.Add(LoadMessage(ids[i]));
 			return (Message[])page.ToArray(typeof(Message));
 		}
+
+		/// <summary>
+		/// One zero-based page of public messages: of a topic, of a user, from an IP address or
+		/// awaiting moderation (each filter applies when set: NullIntID, null and false leave it
+		/// off), posted after a date, in posting order or newest first; total counts every match.
+		/// </summary>
+		public static Message[] LoadPage(int topicID, int userID, string ip, bool awaitingModeration, DateTime postedAfter, bool newestFirst, int currentPage, int pageSize, out int total) {
+			ArrayList ids = new ArrayList();
+			using (SqlConnection cn = new SqlConnection(Settings.Current.DBConnection)) {
+				cn.Open();
+				SqlTransaction trans = cn.BeginTransaction(IsolationLevel.ReadCommitted);
+				try {
+					using (SqlCommand cm = cn.CreateCommand()) {
+						cm.Transaction = trans;
+						cm.CommandText = string.Format("select {0}.id from {0} where {0}.isPrivate = 0", Settings.Current.FormatTableName(tableName));
+						if (topicID != Settings.Current.NullIntID) {
+							cm.CommandText += string.Format(" and {0}.topicID = @topicID", Settings.Current.FormatTableName(tableName));
+							cm.Parameters.Add("@topicID", topicID);
+						}
+						if (userID != Settings.Current.NullIntID) {
+							cm.CommandText += string.Format(" and {0}.userID = @userID", Settings.Current.FormatTableName(tableName));
+							cm.Parameters.Add("@userID", userID);
+						}
+						if (ip != null) {
+							cm.CommandText += string.Format(" and {0}.ipID in (select id from {1} where ip = @ip)", Settings.Current.FormatTableName(tableName), Settings.Current.FormatTableName(RalbeTo.Components.IP.tableName));
+							cm.Parameters.Add("@ip", ip);
+						}
+						if (awaitingModeration)
+							cm.CommandText += string.Format(" and {0}.isApproved = 0", Settings.Current.FormatTableName(tableName));
+						if (postedAfter != Settings.Current.NullDateTime) {
+							cm.CommandText += string.Format(" and {0}.created >= @postedAfter", Settings.Current.FormatTableName(tableName));
+							cm.Parameters.Add("@postedAfter", postedAfter);
+						}
+						cm.CommandText += string.Format(" order by {0}.created {1}, {0}.id {1}", Settings.Current.FormatTableName(tableName), newestFirst ? "desc" : "asc");
+						using (SqlDataReader reader = cm.ExecuteReader()) {
+							while (reader.Read())
+								ids.Add(Convert.ToInt32(reader["id"]));
+						}
+					}
+					trans.Commit();
+				} catch {
+					trans.Rollback();
+					throw;
+				}
+			}
+
+			total = ids.Count;
+			ArrayList page = new ArrayList();
+			for (int i = currentPage * pageSize; i < ids.Count && i < (currentPage + 1) * pageSize; i++)
+				page.Add(LoadMessage((int)ids[i]));
+			return (Message[])page.ToArray(typeof(Message));
+		}
 		#endregion
 
 		#region Data access

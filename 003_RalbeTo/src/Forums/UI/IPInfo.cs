@@ -32,7 +32,7 @@ namespace RalbeTo.Forums.UI {
 					throw new SecurityViolationException();
 			}
 
-			Theme.ILayoutProvider provider = GetLayoutProvider();
+			RalbeTo.Components.Theme.ILayoutProvider provider = GetLayoutProvider();
 			IDictionary set = provider.GetParameterSet();
 
 			// Determine the country of the IP and display it along with it

@@ -143,7 +143,7 @@ namespace RalbeTo.Forums.UI
 		{
 			EnsureSecurity();
 
-			Theme.ILayoutProvider provider = this.GetLayoutProvider();
+			RalbeTo.Components.Theme.ILayoutProvider provider = this.GetLayoutProvider();
 			IDictionary set = provider.GetParameterSet();
 
 			set["Subject"] = HttpUtility.HtmlEncode(this.Subject);
