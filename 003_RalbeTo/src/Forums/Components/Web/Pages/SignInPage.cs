@@ -23,7 +23,7 @@ namespace RalbeTo.Forums.Components.Web.Pages
 		/// </summary>
 		private SignInOutControl signInOut;
 		private ForumMenu fMenu;
-		private Login loginCtr;
+		private RalbeTo.Forums.UI.Login loginCtr;
 		private BreadcrumbControl breadcrumb;
 		private System.Web.UI.HtmlControls.HtmlForm pageForm;
 		private RalbeTo.Forums.UI.TemplatedInnerForm _inner;
