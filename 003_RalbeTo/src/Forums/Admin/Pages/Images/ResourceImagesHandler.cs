@@ -7,13 +7,13 @@ namespace RalbeTo.Forums.Admin.Pages.Images {
     public class ResourceImagesHandler : IHttpHandler {
         void IHttpHandler.ProcessRequest(HttpContext context) {
             // The resource name is the handler's namespace plus the file name without its
-            // extension. For example, ".../Images/logo.gif" looks up
-            // "RalbeTo.Forums.Admin.Pages.Images.logo". Names that differ only by extension map
-            // to the same resource.
+            // extension. For example, ".../images/editIcon.gif.aspx" looks up
+            // "RalbeTo.Forums.Admin.Pages.Images.editIcon.gif".
             string resourceName = String.Format("{0}.{1}", this.GetType ().Namespace, Path.GetFileNameWithoutExtension(context.Request.Path));
 
-            // Any extension other than jpg, jpeg, png or gif leaves ContentType null.
-            context.Response.ContentType = GetContentType(context.Request.Path);
+            // The type comes from the resource's own extension (gif in "editIcon.gif.aspx"); any
+            // extension other than jpg, jpeg, png or gif leaves ContentType null.
+            context.Response.ContentType = GetContentType(Path.GetFileNameWithoutExtension(context.Request.Path));
 
             // GetManifestResourceStream returns null when no resource matches, and reading Length
             // then throws.
