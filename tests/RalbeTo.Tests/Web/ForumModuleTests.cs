@@ -1,0 +1,82 @@
+using System;
+using System.Data.SqlClient;
+using System.IO;
+using System.Security;
+using RalbeTo.Components.Deployment;
+using RalbeTo.Components.PersistanceLayer;
+using RalbeTo.Security;
+using Xunit;
+
+namespace RalbeTo.Tests.Web
+{
+	/// <summary>
+	/// The web root with the web.config its setup action writes from the template (the database added), served by
+	/// the page host: ForumModule in front of every request, the handlers at the template's URLs.
+	/// </summary>
+	[Collection("Database")]
+	public class ForumModuleTests : IDisposable
+	{
+		private readonly string connection;
+
+		public ForumModuleTests(SqlServerFixture db)
+		{
+			DeploymentContext deployment = new DeploymentContext();
+			deployment.DBConnection = connection = db.NewDatabase();
+			new DBDeployment().Execute(deployment);
+			Settings.Current.SetDBConnection(connection);
+			// the guest row the installer makes, for requests nobody is signed in to
+			User guest = User.NewUser();
+			guest.Username = "guest";
+			guest.Password = "secret1";
+			guest.Email = "guest@example.com";
+			guest.Save();
+			using (SqlConnection cn = new SqlConnection(connection))
+			{
+				cn.Open();
+				SqlCommand cm = new SqlCommand(string.Format("update {0} set isGuest = 1", Settings.Current.FormatTableName(User.tableName)), cn);
+				cm.ExecuteNonQuery();
+			}
+		}
+
+		public void Dispose()
+		{
+			Settings.Current.Installing = false;
+			Settings.Current.ClearDBConnection();
+		}
+
+		private PageHost Start()
+		{
+			string dir = AppDomain.CurrentDomain.BaseDirectory;
+			while (!Directory.Exists(Path.Combine(dir, "002_RalbeToForums")))
+				dir = Path.GetDirectoryName(dir);
+			string web = Path.Combine(Path.Combine(dir, "002_RalbeToForums"), "src");
+			string config = File.ReadAllText(Path.Combine(Path.Combine(web, "Deployment"), "EmbedWeb.config"))
+				.Replace("[--VirtualDirectory--]", "test")
+				.Replace("<appSettings>", "<appSettings><add key=\"DB:RalbeTo.Forums\" value=\"" + SecurityElement.Escape(connection) + "\" />");
+			return PageHost.Start(web, root => File.WriteAllText(Path.Combine(root, "web.config"), config));
+		}
+
+		[Fact]
+		public void TheTemplatesHandlersServeTheirUrlsAndABannedAddressIsSentToTheBannedPage()
+		{
+			using (PageHost host = Start())
+			{
+				PageHost.Response css = host.Get("/css/main.aspx");
+				Assert.Equal("text/css", css.Headers["Content-Type"].Split(';')[0]);
+				Assert.Contains("color: #222222;", css.Body);
+				Assert.Equal("image/jpeg", host.Get("/pollbar.aspx?width=200&height=12&innerwidth=50&ud=%23eeeeee&sd=%232c5d8f").Headers["Content-Type"]);
+				Assert.Equal("image/jpeg", host.Get("/image.aspx?id=1").Headers["Content-Type"]);	// no such image: the error picture
+			}
+
+			Settings.Current.Installing = true;
+			BannedIP.NewBannedIP(new Wildcard("127.0.0.*")).Save();
+			Settings.Current.Installing = false;
+			using (PageHost host = Start())
+			{
+				PageHost.Response banned = host.Get("/css/main.aspx");
+				Assert.Equal(302, banned.Status);
+				Assert.EndsWith("/banned.aspx", banned.Headers["Location"]);
+			}
+		}
+	}
+}
