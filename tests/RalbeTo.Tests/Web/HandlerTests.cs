@@ -2,6 +2,7 @@ using System;
 using System.Data.SqlClient;
 using System.IO;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Web;
 using System.Xml;
 using RalbeTo.Components;
@@ -62,6 +63,7 @@ namespace RalbeTo.Tests.Web
 			general.Name = "General";
 			general.Save();
 
+			Emails.Sync();
 			Directory.CreateDirectory(themeDirectory);
 			Settings.Current.SetValue(SettingsProvider.ThemeDirectoryKey, themeDirectory);
 			theme = ForumTheme.NewForumTheme();
@@ -213,13 +215,28 @@ namespace RalbeTo.Tests.Web
 		}
 
 		[Fact]
-		public void TheUnwatchLinkRemovesTheWatch()
+		public void TheUnwatchLinkOfTheNotificationRemovesTheWatch()
 		{
 			Message post = PostAs(alice, "Watched");
 			Topic.ToggleWatchedStatus(post.TopicID, alice.ID, true);
+			FakeRequest.Run("post.aspx", "", admin.ID, delegate
+			{
+				Message reply = Message.NewReply(post.TopicID);
+				reply.Subject = "Re: Watched";
+				reply.Body = "A reply";
+				reply.Save();
+			});
+			string mail;
+			using (SqlConnection cn = new SqlConnection(Settings.Current.DBConnection))
+			{
+				cn.Open();
+				SqlCommand cm = new SqlCommand(string.Format("select body from {0} where recipients = @to", Settings.Current.FormatTableName("Email")), cn);
+				cm.Parameters.AddWithValue("@to", alice.Email);
+				mail = (string)cm.ExecuteScalar();
+			}
+			string link = Regex.Match(mail, @"unwatch\.aspx\?\S+").Value;
 
-			FakeRequest unwatch = Get(string.Format("unwatch.aspx?t={0}&u={1}&uw=True&vh={2}", post.TopicID, alice.ID,
-				HttpUtility.UrlEncode(UnwatchTopicHandler.GetValidationHash(alice, post.TopicID))), null, new UnwatchTopicHandler());
+			FakeRequest unwatch = Get(link, null, new UnwatchTopicHandler());
 			Assert.False(Topic.IsWatched(post.TopicID, alice.ID));
 			Assert.EndsWith("/posts.aspx?t=" + post.TopicID, unwatch.Headers["Location"]);
 		}
