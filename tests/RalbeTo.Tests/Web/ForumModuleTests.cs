@@ -1,9 +1,7 @@
 using System;
-using System.Data.SqlClient;
 using System.IO;
 using System.Security;
-using RalbeTo.Components.Deployment;
-using RalbeTo.Components.PersistanceLayer;
+using RalbeTo.Forums.Deployment;
 using RalbeTo.Security;
 using Xunit;
 
@@ -20,27 +18,22 @@ namespace RalbeTo.Tests.Web
 
 		public ForumModuleTests(SqlServerFixture db)
 		{
-			DeploymentContext deployment = new DeploymentContext();
+			ForumsDeploymentContext deployment = new ForumsDeploymentContext();
 			deployment.DBConnection = connection = db.NewDatabase();
-			new DBDeployment().Execute(deployment);
+			deployment.DBTableFormat = "{0}";
+			deployment.LicenseKey = String.Empty;
+			deployment.RootUsername = "admin";
+			deployment.RootPassword = "secret1";
+			deployment.RootEmail = "admin@example.com";
+			deployment.GuestUsername = "Guest";
+			new ForumsDeployment().Execute(deployment);
 			Settings.Current.SetDBConnection(connection);
-			// the guest row the installer makes, for requests nobody is signed in to
-			User guest = User.NewUser();
-			guest.Username = "guest";
-			guest.Password = "secret1";
-			guest.Email = "guest@example.com";
-			guest.Save();
-			using (SqlConnection cn = new SqlConnection(connection))
-			{
-				cn.Open();
-				SqlCommand cm = new SqlCommand(string.Format("update {0} set isGuest = 1", Settings.Current.FormatTableName(User.tableName)), cn);
-				cm.ExecuteNonQuery();
-			}
 		}
 
 		public void Dispose()
 		{
 			Settings.Current.Installing = false;
+			Settings.Current.ClearTableNameFormat();
 			Settings.Current.ClearDBConnection();
 		}
 
@@ -52,7 +45,7 @@ namespace RalbeTo.Tests.Web
 			string web = Path.Combine(Path.Combine(dir, "002_RalbeToForums"), "src");
 			string config = File.ReadAllText(Path.Combine(Path.Combine(web, "Deployment"), "EmbedWeb.config"))
 				.Replace("[--VirtualDirectory--]", "test")
-				.Replace("<appSettings>", "<appSettings><add key=\"DB:RalbeTo.Forums\" value=\"" + SecurityElement.Escape(connection) + "\" />");
+				.Replace("<appSettings>", "<appSettings><add key=\"DB:RalbeTo.Forums\" value=\"" + SecurityElement.Escape(connection) + "\" /><add key=\"DBTableNameFormat:RalbeTo.Forums\" value=\"{0}\" />");
 			return PageHost.Start(web, root => File.WriteAllText(Path.Combine(root, "web.config"), config));
 		}
 
