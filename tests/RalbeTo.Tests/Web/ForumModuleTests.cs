@@ -1,6 +1,10 @@
 using System;
 using System.IO;
 using System.Security;
+using System.Threading;
+using System.Web;
+using RalbeTo.Components;
+using RalbeTo.Forums;
 using RalbeTo.Forums.Deployment;
 using RalbeTo.Security;
 using Xunit;
@@ -69,6 +73,29 @@ namespace RalbeTo.Tests.Web
 				PageHost.Response banned = host.Get("/css/main.aspx");
 				Assert.Equal(302, banned.Status);
 				Assert.EndsWith("/banned.aspx", banned.Headers["Location"]);
+			}
+		}
+	
+		[Fact]
+		public void AnErrorInQueuedWorkIsRecorded()
+		{
+			ForumModule module = new ForumModule();
+			module.Init(new HttpApplication());
+			try
+			{
+				InternalThreadPool.QueueUserWorkItem(delegate { throw new InvalidOperationException("queued work failed"); }, null);
+				int recorded = 0;
+				ExceptionTracker.ReadOnlyExceptionCollection list = null;
+				for (int i = 0; i < 100 && recorded == 0; i++)
+				{
+					Thread.Sleep(100);
+					list = ExceptionTracker.GetPagedList(0, 10, out recorded);
+				}
+				Assert.Equal(typeof(InvalidOperationException).FullName, list[0].ExceptionType);
+			}
+			finally
+			{
+				module.Dispose();
 			}
 		}
 	}
