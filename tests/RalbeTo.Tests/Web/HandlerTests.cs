@@ -39,7 +39,7 @@ namespace RalbeTo.Tests.Web
 			Settings.Current.SetDBConnection(deployment.DBConnection);
 			Settings.Current.Installing = true;
 			Role members = NewRole("Members");
-			Role admins = NewRole("Admins", BannedWord.ManagePermission, "c78cd181-acab-4938-82ac-a8bd2134b7fa", BannedExtension.ManagePermission,
+			Role admins = NewRole("Admins", BannedWord.ManagePermission, User.ManagePermission, BannedExtension.ManagePermission,
 				ForumPermission.ManagePermission, Role.ManagePermission, ForumTheme.ManagePermission);
 			alice = NewUser("alice", members);
 			bob = NewUser("bob");
