@@ -658,6 +658,10 @@ namespace RalbeTo.Security
 			_dateFormat = Convert.ToString(reader["dateFormat"]);
 			_timeFormat = Convert.ToString(reader["timeFormat"]);
 			_timeZoneID = Convert.ToInt32(reader["timeZoneID"]);
+			// The constructor's empty values broke these rules; the stored values stand.
+			BrokenRules.Assert("Username", null, "Username", false);
+			BrokenRules.Assert("Password", null, "Password", false);
+			BrokenRules.Assert("Email", null, "Email", false);
 		}
 
 		protected override void Load(object criteria)

@@ -44,7 +44,7 @@ namespace RalbeTo.Forums.Admin.Pages
 
 				// The form must be complete before it goes into Template, and Template is added to
 				// the page last so the page layout wraps everything built above.
-				Template.AddParsedSubObject(pageForm); 
+				((IParserAccessor)Template).AddParsedSubObject(pageForm); 
 				this.AddParsedSubObject(Template);
 			}
 

@@ -31,7 +31,7 @@ namespace RalbeTo.Forums.Admin.Pages
 				settingsEditor = new SettingsEditor();
 				((IParserAccessor)pageForm).AddParsedSubObject(settingsEditor);
 
-				Template.AddParsedSubObject(pageForm); 
+				((IParserAccessor)Template).AddParsedSubObject(pageForm); 
 				this.AddParsedSubObject(Template);
 			}
 

@@ -20,7 +20,7 @@ namespace RalbeTo.Forums.Admin.Pages
 				
 				((IParserAccessor)pageForm).AddParsedSubObject(new LiteralControl("<div class=\"Message\">An error has occurred.</div>"));
 
-				Template.AddParsedSubObject(pageForm); 
+				((IParserAccessor)Template).AddParsedSubObject(pageForm); 
 				this.AddParsedSubObject(Template);
 			}
 

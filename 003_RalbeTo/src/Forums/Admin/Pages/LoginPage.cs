@@ -33,7 +33,7 @@ namespace RalbeTo.Forums.Admin.Pages
 				loginCtrl = new Login();
 				((IParserAccessor)pageForm).AddParsedSubObject(loginCtrl);
 
-				Template.AddParsedSubObject(pageForm); 
+				((IParserAccessor)Template).AddParsedSubObject(pageForm); 
 				this.AddParsedSubObject(Template);
 				
 				// Logout runs only on the first GET with action=logout, so a postback of the login

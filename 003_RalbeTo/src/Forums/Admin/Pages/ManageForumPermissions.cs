@@ -146,7 +146,7 @@ namespace RalbeTo.Forums.Admin.Pages
 		private void __BuildControlTree(Control __ctrl) {
 			IParserAccessor __parser = __ctrl;
 			__BuildControlForm1();
-			Template.AddParsedSubObject(Form1);
+			((IParserAccessor)Template).AddParsedSubObject(Form1);
 			__parser.AddParsedSubObject(Template);
 		}
 		
