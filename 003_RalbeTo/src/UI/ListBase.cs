@@ -56,9 +56,13 @@ namespace RalbeTo.UI
 		/// <summary>
 		///		Serializes an object id into a state suitable for passing through posts/url
 		///	</summary>
+		/// <remarks>
+		///		MAC'd with the machine key alone: Mono's LosFormatter stores a key modifier as the
+		///		application's validation key, which would void every view state signed before.
+		/// </remarks>
 		protected string SerializeID( object ID )
 		{
-			LosFormatter los = new LosFormatter ( true , this.GetType ( ).FullName ) ;
+			LosFormatter los = new LosFormatter ( true , ( string ) null ) ;
 			System.IO.StringWriter writer = new System.IO.StringWriter ( ) ;
 			los.Serialize ( writer , ID ) ;
 			return writer.ToString ( ) ;
@@ -68,7 +72,7 @@ namespace RalbeTo.UI
 		/// </summary>
 		protected object DeserializeID( string ID )
 		{
-			LosFormatter los = new LosFormatter ( true , this.GetType ( ).FullName ) ;
+			LosFormatter los = new LosFormatter ( true , ( string ) null ) ;
 			return los.Deserialize ( ID ) ;
 		}
 	}

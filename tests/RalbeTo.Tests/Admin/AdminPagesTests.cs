@@ -43,6 +43,16 @@ namespace RalbeTo.Tests.Admin
 		private class Roles : ManageRoles { protected override void Render(HtmlTextWriter w) { Body(this, w); } }
 		private class Users : ManageUsers { protected override void Render(HtmlTextWriter w) { Body(this, w); } }
 		private class Home : ControlPanelHome { protected override void Render(HtmlTextWriter w) { Body(this, w); } }
+		private class Forums : ManageForums { protected override void Render(HtmlTextWriter w) { Body(this, w); } }
+		private class Permissions : ManageForumPermissions { protected override void Render(HtmlTextWriter w) { Body(this, w); } }
+		private class EmailTemplates : ManageForumEmails { protected override void Render(HtmlTextWriter w) { Body(this, w); } }
+		private class Exceptions : ExceptionReports { protected override void Render(HtmlTextWriter w) { Body(this, w); } }
+		private class Emails : BannedEmails { protected override void Render(HtmlTextWriter w) { Body(this, w); } }
+		private class IPs : BannedIPs { protected override void Render(HtmlTextWriter w) { Body(this, w); } }
+		private class Usernames : BannedUsernames { protected override void Render(HtmlTextWriter w) { Body(this, w); } }
+		private class Words : BannedWords { protected override void Render(HtmlTextWriter w) { Body(this, w); } }
+		private class Extensions : BannedExtensions { protected override void Render(HtmlTextWriter w) { Body(this, w); } }
+		private class Contact : ContactMessagePage { protected override void Render(HtmlTextWriter w) { Body(this, w); } }
 
 		private AdminRequest Get(IHttpHandler page, string path, string query)
 		{
@@ -52,6 +62,13 @@ namespace RalbeTo.Tests.Admin
 		private AdminRequest Post(IHttpHandler page, string path, string query, NameValueCollection form)
 		{
 			return AdminRequest.Run(page, path, query, admin, form);
+		}
+
+		/// <summary>Posts the form of <paramref name="previous"/> with a postback link of <paramref name="prefix"/> clicked.</summary>
+		private AdminRequest Click(AdminRequest previous, IHttpHandler page, string path, string query, string prefix)
+		{
+			string[] link = previous.PostBackLink(prefix);
+			return Post(page, path, query, previous.Form("__EVENTTARGET", link[0], "__EVENTARGUMENT", link[1]));
 		}
 
 		private static object Scalar(string sql, params object[] values)
@@ -167,6 +184,122 @@ namespace RalbeTo.Tests.Admin
 			form = Get(new Users(), "admin/ManageUsers.aspx", "action=delete&id=" + id);
 			Post(new Users(), "admin/ManageUsers.aspx", "action=delete&id=" + id, form.Form(form.Button("Yes"), "Yes"));
 			Assert.Equal(0, Convert.ToInt32(Scalar("select count(*) from sdUser where id = @p0", id)));
+		}
+
+		[Fact]
+		public void CategoriesAndForumsAreCreatedEditedReorderedAndDeleted()
+		{
+			string path = "admin/ManageForums.aspx";
+			foreach (string name in new string[] { "Talk", "News" })
+			{
+				AdminRequest form = Get(new Forums(), path, "action=createCategory");
+				Post(new Forums(), path, "action=createCategory", form.Form(form.Field("Name"), name, form.Button("Create"), "Create"));
+			}
+			int talk = Convert.ToInt32(Scalar("select id from Category where name = 'Talk'"));
+			int news = Convert.ToInt32(Scalar("select id from Category where name = 'News'"));
+
+			AdminRequest forum = Get(new Forums(), path, "action=createForum");
+			Post(new Forums(), path, "action=createForum", forum.Form(forum.Field("Name"), "General", forum.Field("Category"), news.ToString(), forum.Button("Create"), "Create"));
+			int general = Convert.ToInt32(Scalar("select id from Forum where name = 'General'"));
+			Assert.Equal(news, RalbeTo.Forums.Components.Forum.LoadForum(general).CategoryID);
+
+			AdminRequest list = Get(new Forums(), path, "");
+			list = Click(list, new Forums(), path, "", "moveCategoryUp:" + news);
+			Assert.Equal(news, RalbeTo.Forums.Components.Category.ReadOnlyCategories[0].ID);
+
+			AdminRequest edit = Click(list, new Forums(), path, "", "categoryEdit:" + talk);
+			Post(new Forums(), path, "", edit.Form(edit.Field("Name"), "Chat", edit.Button("Save"), "Save"));
+			Assert.Equal("Chat", RalbeTo.Forums.Components.Category.LoadCategory(talk).Name);
+
+			AdminRequest confirm = Click(list, new Forums(), path, "", "forumDelete:" + general);
+			Post(new Forums(), path, "", confirm.Form(confirm.Button("Yes"), "Yes"));
+			Assert.Equal(0, Convert.ToInt32(Scalar("select count(*) from Forum")));
+			confirm = Click(list, new Forums(), path, "", "categoryDelete:" + talk);
+			Post(new Forums(), path, "", confirm.Form(confirm.Button("Yes"), "Yes"));
+			Assert.Equal(1, Convert.ToInt32(Scalar("select count(*) from Category")));
+		}
+
+		[Fact]
+		public void ForumPermissionsAreEditedPerRole()
+		{
+			int moderators = Convert.ToInt32(Scalar("select id from sdRole where name = 'Moderators'"));
+			string path = "admin/fp.aspx";
+			AdminRequest list = Get(new Permissions(), path, "");
+			AdminRequest edit = Click(list, new Permissions(), path, "", Settings.Current.NullIntID + ":" + moderators);
+			Post(new Permissions(), path, "", edit.Form(edit.Named("canModerateBox"), "True", edit.Named("canViewBox"), "True", edit.Button("Save"), "Save"));
+			RalbeTo.Forums.Components.ForumPermission permission = RalbeTo.Forums.Components.ForumPermission.Load(moderators, Settings.Current.NullIntID);
+			Assert.True(permission.CanModerate);
+			Assert.True(permission.CanView);
+			Assert.False(permission.CanPost);
+		}
+
+		[Fact]
+		public void EmailTemplatesAreEdited()
+		{
+			string path = "admin/emailtemplates.aspx";
+			AdminRequest list = Get(new EmailTemplates(), path, "");
+			AdminRequest edit = Click(list, new EmailTemplates(), path, "", "edit:");
+			AdminRequest empty = Post(new EmailTemplates(), path, "", edit.Form(edit.Field("Subject"), "", edit.Button("Save"), "Save"));
+			Assert.Contains("Subject is a required field.", empty.Body);
+			Post(new EmailTemplates(), path, "", edit.Form(edit.Field("Subject"), "Welcome aboard", edit.Button("Save"), "Save"));
+			Assert.Equal(1, Convert.ToInt32(Scalar("select count(*) from EmailTemplate where subject = 'Welcome aboard'")));
+		}
+
+		[Fact]
+		public void ExceptionReportsAreListedViewedAndDeleted()
+		{
+			try
+			{
+				throw new InvalidOperationException("recorded for the test");
+			}
+			catch (InvalidOperationException e)
+			{
+				AdminRequest.Run(new Home(), "admin/index.aspx", "", admin, null);
+				RalbeTo.Components.ExceptionTracker.RecordException(e);
+			}
+			string path = "admin/Exceptions.aspx";
+			AdminRequest list = Get(new Exceptions(), path, "");
+			Assert.Contains("System.InvalidOperationException", list.Body);
+			Assert.Contains("recorded for the test", Click(list, new Exceptions(), path, "", "edit:").Body);
+
+			AdminRequest confirm = Click(list, new Exceptions(), path, "", "delete:");
+			Post(new Exceptions(), path, "", confirm.Form(confirm.Button("Yes"), "Yes"));
+			Assert.Equal(0, Convert.ToInt32(Scalar("select count(*) from Exception")));
+		}
+
+		/// <summary>Inserts <paramref name="values"/> in the inline list's new row (the last text boxes), and returns the page.</summary>
+		private AdminRequest Insert(IHttpHandler get, IHttpHandler post, string path, params string[] values)
+		{
+			AdminRequest page = Get(get, path, "");
+			string[] boxes = page.TextBoxes();
+			NameValueCollection form = page.Form();
+			for (int i = 0; i < values.Length; i++)
+				form[boxes[boxes.Length - values.Length + i]] = values[i];
+			form[page.Insert() + ".x"] = "1";
+			form[page.Insert() + ".y"] = "1";
+			return Post(post, path, "", form);
+		}
+
+		[Fact]
+		public void BannedEntriesAreAddedOnlyOnce()
+		{
+			Insert(new Emails(), new Emails(), "admin/BannedEmails.aspx", "*@spam.example");
+			Assert.Contains("Email already exists.", Insert(new Emails(), new Emails(), "admin/BannedEmails.aspx", "*@spam.example").Body);
+			Insert(new IPs(), new IPs(), "admin/BannedIPs.aspx", "10.0.*");
+			Assert.Contains("IP already exists.", Insert(new IPs(), new IPs(), "admin/BannedIPs.aspx", "10.0.*").Body);
+			Insert(new Usernames(), new Usernames(), "admin/BannedUsernames.aspx", "spammer");
+			Assert.Contains("Username already exists.", Insert(new Usernames(), new Usernames(), "admin/BannedUsernames.aspx", "spammer").Body);
+			Insert(new Extensions(), new Extensions(), "admin/BannedExtensions.aspx", "exe");
+			Assert.Contains("Extension already exists.", Insert(new Extensions(), new Extensions(), "admin/BannedExtensions.aspx", "exe").Body);
+			Insert(new Words(), new Words(), "admin/BannedWords.aspx", "darn", "d**n");
+			Assert.Contains("Word already exists.", Insert(new Words(), new Words(), "admin/BannedWords.aspx", "darn", "x").Body);
+			Assert.Contains("Word is a required field.", Insert(new Words(), new Words(), "admin/BannedWords.aspx", "", "x").Body);
+
+			Assert.Equal(1, Convert.ToInt32(Scalar("select count(*) from BannedEmails")));
+			Assert.Equal(1, Convert.ToInt32(Scalar("select count(*) from BannedIPs")));
+			Assert.Equal(1, Convert.ToInt32(Scalar("select count(*) from BannedUsernames")));
+			Assert.Equal(1, Convert.ToInt32(Scalar("select count(*) from BannedExtensions where extension = '.exe'")));
+			Assert.Equal("d**n", Scalar("select replacement from BannedWords where word = 'darn'"));
 		}
 	}
 }

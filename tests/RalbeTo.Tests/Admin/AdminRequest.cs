@@ -141,6 +141,25 @@ namespace RalbeTo.Tests.Admin
 			throw new InvalidOperationException("no button " + text);
 		}
 
+		/// <summary>The names of the text boxes, in page order.</summary>
+		public string[] TextBoxes()
+		{
+			MatchCollection matches = Regex.Matches(Body, @"<input type=""text"" name=""([^""]*)""");
+			string[] names = new string[matches.Count];
+			for (int i = 0; i < names.Length; i++)
+				names[i] = matches[i].Groups[1].Value;
+			return names;
+		}
+
+		/// <summary>The name of the insert image button of an inline edited list.</summary>
+		public string Insert()
+		{
+			Match m = Regex.Match(Body, @"<input type=""image"" name=""([^""]*)""[^>]*alt=""Insert""");
+			if (!m.Success)
+				throw new InvalidOperationException("no insert button");
+			return m.Groups[1].Value;
+		}
+
 		/// <summary>The control and argument of the first postback link whose argument starts with <paramref name="prefix"/>.</summary>
 		public string[] PostBackLink(string prefix)
 		{
