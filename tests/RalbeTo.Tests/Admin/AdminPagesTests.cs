@@ -4,6 +4,7 @@ using System.Data.SqlClient;
 using System.Web;
 using System.Web.UI;
 using RalbeTo.Forums.Admin.Pages;
+using RalbeTo.Forums.Components.Theme;
 using RalbeTo.Security;
 using RalbeTo.Tests.Core;
 using Xunit;
@@ -52,6 +53,7 @@ namespace RalbeTo.Tests.Admin
 		private class Usernames : BannedUsernames { protected override void Render(HtmlTextWriter w) { Body(this, w); } }
 		private class Words : BannedWords { protected override void Render(HtmlTextWriter w) { Body(this, w); } }
 		private class Extensions : BannedExtensions { protected override void Render(HtmlTextWriter w) { Body(this, w); } }
+		private class Themes : ManageTheme { protected override void Render(HtmlTextWriter w) { Body(this, w); } }
 		private class Contact : ContactMessagePage { protected override void Render(HtmlTextWriter w) { Body(this, w); } }
 
 		private AdminRequest Get(IHttpHandler page, string path, string query)
@@ -300,6 +302,96 @@ namespace RalbeTo.Tests.Admin
 			Assert.Equal(1, Convert.ToInt32(Scalar("select count(*) from BannedUsernames")));
 			Assert.Equal(1, Convert.ToInt32(Scalar("select count(*) from BannedExtensions where extension = '.exe'")));
 			Assert.Equal("d**n", Scalar("select replacement from BannedWords where word = 'darn'"));
+		}
+
+		[Fact]
+		public void BannedWordsAreImportedFromAnExport()
+		{
+			Settings.Current.Installing = true;
+			RalbeTo.Forums.Components.BannedWord.NewBannedWord("heck", "h**k").Save();
+			Settings.Current.Installing = false;
+			System.IO.MemoryStream export = new System.IO.MemoryStream();
+			RalbeTo.Forums.Components.BannedWord.ExportAll(export);
+			Scalar("delete from BannedWords");
+
+			AdminRequest page = Get(new Words(), "admin/BannedWords.aspx", "action=import");
+			AdminRequest bad = AdminRequest.Run(new Words(), "admin/BannedWords.aspx", "action=import", admin, page.Form(page.Button("Import"), "Import"), page.File(), new byte[] { 1, 2 });
+			Assert.Contains("The file is not a banned words file.", bad.Body);
+			AdminRequest imported = AdminRequest.Run(new Words(), "admin/BannedWords.aspx", "action=import", admin, page.Form(page.Button("Import"), "Import"), page.File(), export.ToArray());
+			Assert.EndsWith("/admin/BannedWords.aspx", imported.Location);
+			Assert.Equal("h**k", Scalar("select replacement from BannedWords where word = 'heck'"));
+		}
+
+		[Fact]
+		public void ThemesAreCreatedCopiedEditedImportedExportedAndDeleted()
+		{
+			string directory = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "themes-" + Guid.NewGuid().ToString("N"));
+			System.IO.Directory.CreateDirectory(directory);
+			Settings.Current.SetValue(RalbeTo.Forums.Components.SettingsProvider.ThemeDirectoryKey, directory);
+			string path = "admin/ManageTheme.aspx";
+
+			AdminRequest form = Get(new Themes(), path, "action=create");
+			AdminRequest created = Post(new Themes(), path, "action=create", form.Form(form.Field("Name"), "Blue", form.Button("Create"), "Create"));
+			Assert.Contains("Blue is already used", Post(new Themes(), path, "action=create", form.Form(form.Field("Name"), "blue", form.Button("Create"), "Create")).Body);
+			int id = ForumTheme.GetThemes()[0].ID;
+			Assert.EndsWith("th=" + id, created.Location);
+			Assert.Contains("Blue", Get(new Themes(), path, "").Body);
+
+			string q = "th=" + id;
+			AdminRequest info = Get(new Themes(), path, q);
+			AdminRequest labels = Click(info, new Themes(), path, q, "textlabels");
+			labels = Post(new Themes(), path, q, labels.Form("__EVENTTARGET", labels.LinkTarget("addLabelBtn")));
+			string[] boxes = labels.TextBoxes();
+			Post(new Themes(), path, q, labels.Form(boxes[boxes.Length - 2], "Greeting", boxes[boxes.Length - 1], "Hello", labels.Button("Save"), "Save"));
+			Assert.Equal("Hello", ForumTheme.Load(id).ResolveLabel("Label.Greeting", null));
+
+			AdminRequest parameters = Click(info, new Themes(), path, q, "cssparameters");
+			parameters = Post(new Themes(), path, q, parameters.Form("__EVENTTARGET", parameters.LinkTarget("addParameterBtn")));
+			boxes = parameters.TextBoxes();
+			Post(new Themes(), path, q, parameters.Form(boxes[boxes.Length - 2], "testColor", boxes[boxes.Length - 1], "#123456", parameters.Button("Save"), "Save"));
+			Assert.Equal("#123456", ForumTheme.Load(id).ResolveCssParameter("testColor"));
+
+			AdminRequest bbcodes = Click(info, new Themes(), path, q, "bbcodes");
+			boxes = bbcodes.TextBoxes();
+			string bbcode = bbcodes.Form()[boxes[0]];
+			Post(new Themes(), path, q, bbcodes.Form(boxes[3], "<strong>", bbcodes.Button("Save"), "Save"));
+			foreach (RalbeTo.Forums.Components.Theme.BBCodeDefinition definition in ForumTheme.Load(id).BBCodes)
+				if (definition.Name == bbcode)
+					Assert.Equal("<strong>", definition.OpenTag);
+
+			string layout = info.PostBackLink("layout:")[1].Substring(7);
+			AdminRequest layouts = Click(info, new Themes(), path, q, "layout:");
+			Post(new Themes(), path, q, layouts.Form(layouts.Named("contentBox"), "<p>[Content]</p>", layouts.Button("Save"), "Save"));
+			foreach (RalbeTo.Components.Theme.Layout l in ForumTheme.Load(id).Layouts)
+				if (l.UniqueID.GetHashCode().ToString() == layout)
+					Assert.Equal("<p>[Content]</p>", l.Sections[0].Content);
+
+			AdminRequest sheet = Click(info, new Themes(), path, q, "csssheet:");
+			Post(new Themes(), path, q, sheet.Form(sheet.Field("Content"), "body { color: red; }", sheet.Button("Save"), "Save"));
+			Assert.Equal("body { color: red; }", ForumTheme.Load(id).CssSheets[0].Content);
+
+			AdminRequest linked = Click(info, new Themes(), path, q, "linkedimages");
+			boxes = linked.TextBoxes();
+			NameValueCollection insert = linked.Form(boxes[boxes.Length - 2], "logo", boxes[boxes.Length - 1], "http://127.0.0.1/logo.png");
+			insert[linked.Insert() + ".x"] = insert[linked.Insert() + ".y"] = "1";
+			Post(new Themes(), path, q, insert);
+			Assert.Equal("http://127.0.0.1/logo.png", ForumTheme.Load(id).Images.GetLinked()[0].Uri);
+
+			Assert.Contains("export=theme&id=" + id, Click(info, new Themes(), path, q, "export").Location);
+			string copy = Click(info, new Themes(), path, q, "copy").Location;
+			Assert.Equal(2, ForumTheme.GetThemes().Count);
+
+			System.IO.MemoryStream export = new System.IO.MemoryStream();
+			ForumTheme.Load(id).Export(export);
+			AdminRequest import = Get(new Themes(), path, "action=import");
+			AdminRequest imported = AdminRequest.Run(new Themes(), path, "action=import", admin, import.Form(import.Button("Import"), "Import"), import.File(), export.ToArray());
+			Assert.Contains("th=", imported.Location);
+			Assert.Equal(3, ForumTheme.GetThemes().Count);
+
+			AdminRequest confirm = Click(info, new Themes(), path, q, "delete");
+			Post(new Themes(), path, q, confirm.Form(confirm.Button("Yes"), "Yes"));
+			Assert.Null(ForumTheme.Load(id));
+			Assert.Equal(2, ForumTheme.GetThemes().Count);
 		}
 	}
 }

@@ -22,6 +22,7 @@ namespace RalbeTo.Tests.Admin
 		public readonly NameValueCollection Headers = new NameValueCollection();
 		private readonly string page, method;
 		private readonly byte[] body;
+		private string contentType = "application/x-www-form-urlencoded";
 
 		private AdminRequest(string page, string query, string method, byte[] body) : base(page, query, TextWriter.Null)
 		{
@@ -41,7 +42,7 @@ namespace RalbeTo.Tests.Admin
 		public override string GetKnownRequestHeader(int index)
 		{
 			if (body != null && index == HeaderContentType)
-				return "application/x-www-form-urlencoded";
+				return contentType;
 			if (body != null && index == HeaderContentLength)
 				return body.Length.ToString();
 			return base.GetKnownRequestHeader(index);
@@ -63,10 +64,23 @@ namespace RalbeTo.Tests.Admin
 		/// </summary>
 		public static AdminRequest Run(IHttpHandler handler, string page, string query, int? userID, NameValueCollection form)
 		{
+			return Run(handler, page, query, userID, form, null, null);
+		}
+
+		/// <summary>
+		/// As <see cref="Run(IHttpHandler, string, string, int?, NameValueCollection)"/>, posting the form as
+		/// multipart/form-data with <paramref name="file"/> uploaded in the file field <paramref name="fileField"/>.
+		/// </summary>
+		public static AdminRequest Run(IHttpHandler handler, string page, string query, int? userID, NameValueCollection form, string fileField, byte[] file)
+		{
 			if (AppDomain.CurrentDomain.GetData(".appVPath") == null)
 			{
 				AppDomain.CurrentDomain.SetData(".appVPath", "/");
 				AppDomain.CurrentDomain.SetData(".appPath", Path.GetTempPath());
+				// as the web.config template sets it (requestValidationMode 2.0, validateRequest false): theme
+				// layouts, style sheets and BB codes are posted as HTML
+				((System.Web.Configuration.PagesSection)System.Web.Configuration.WebConfigurationManager.GetWebApplicationSection("system.web/pages")).ValidateRequest = false;
+				typeof(HttpRequest).GetField("validateRequestNewMode", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic).SetValue(null, false);
 			}
 			byte[] body = null;
 			if (form != null)
@@ -76,7 +90,20 @@ namespace RalbeTo.Tests.Admin
 					sb.Append(sb.Length == 0 ? "" : "&").Append(HttpUtility.UrlEncode(name)).Append('=').Append(HttpUtility.UrlEncode(form[name]));
 				body = Encoding.UTF8.GetBytes(sb.ToString());
 			}
+			string boundary = "----admin" + Guid.NewGuid().ToString("N");
+			if (fileField != null)
+			{
+				MemoryStream multipart = new MemoryStream();
+				foreach (string name in form.AllKeys)
+					Write(multipart, "--" + boundary + "\r\nContent-Disposition: form-data; name=\"" + name + "\"\r\n\r\n" + form[name] + "\r\n");
+				Write(multipart, "--" + boundary + "\r\nContent-Disposition: form-data; name=\"" + fileField + "\"; filename=\"upload.xml\"\r\nContent-Type: text/xml\r\n\r\n");
+				multipart.Write(file, 0, file.Length);
+				Write(multipart, "\r\n--" + boundary + "--\r\n");
+				body = multipart.ToArray();
+			}
 			AdminRequest request = new AdminRequest(page, query, form == null ? "GET" : "POST", body);
+			if (fileField != null)
+				request.contentType = "multipart/form-data; boundary=" + boundary;
 			HttpContext context = new HttpContext(request);
 			if (userID.HasValue)
 				context.User = new GenericPrincipal(new FormsIdentity(new FormsAuthenticationTicket(userID.Value.ToString(), false, 30)), new string[0]);
@@ -92,6 +119,12 @@ namespace RalbeTo.Tests.Admin
 				HttpContext.Current = null;
 			}
 			return request;
+		}
+
+		private static void Write(Stream stream, string text)
+		{
+			byte[] bytes = Encoding.UTF8.GetBytes(text);
+			stream.Write(bytes, 0, bytes.Length);
 		}
 
 		/// <summary>
@@ -149,6 +182,21 @@ namespace RalbeTo.Tests.Admin
 			for (int i = 0; i < names.Length; i++)
 				names[i] = matches[i].Groups[1].Value;
 			return names;
+		}
+
+		/// <summary>The name of the file field, the first one if <paramref name="index"/> is not given.</summary>
+		public string File(int index = 0)
+		{
+			return Attribute(Regex.Matches(Body, @"<input[^>]*type=""file""[^>]*>")[index].Value, "name");
+		}
+
+		/// <summary>The control of the first postback link (LinkButton) whose control name ends with <paramref name="suffix"/>.</summary>
+		public string LinkTarget(string suffix)
+		{
+			Match m = Regex.Match(HttpUtility.HtmlDecode(Body), @"__doPostBack\('([^']*" + Regex.Escape(suffix) + @")',''\)");
+			if (!m.Success)
+				throw new InvalidOperationException("no link " + suffix);
+			return m.Groups[1].Value;
 		}
 
 		/// <summary>The name of the insert image button of an inline edited list.</summary>
