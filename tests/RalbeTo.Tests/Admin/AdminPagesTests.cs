@@ -328,70 +328,82 @@ namespace RalbeTo.Tests.Admin
 			string directory = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "themes-" + Guid.NewGuid().ToString("N"));
 			System.IO.Directory.CreateDirectory(directory);
 			Settings.Current.SetValue(RalbeTo.Forums.Components.SettingsProvider.ThemeDirectoryKey, directory);
-			string path = "admin/ManageTheme.aspx";
+			RalbeTo.Cache.Remove("__SD__FORUM__THEMES_COLLECTION");
+			try
+			{
+				string path = "admin/ManageTheme.aspx";
 
-			AdminRequest form = Get(new Themes(), path, "action=create");
-			AdminRequest created = Post(new Themes(), path, "action=create", form.Form(form.Field("Name"), "Blue", form.Button("Create"), "Create"));
-			Assert.Contains("Blue is already used", Post(new Themes(), path, "action=create", form.Form(form.Field("Name"), "blue", form.Button("Create"), "Create")).Body);
-			int id = ForumTheme.GetThemes()[0].ID;
-			Assert.EndsWith("th=" + id, created.Location);
-			Assert.Contains("Blue", Get(new Themes(), path, "").Body);
+				AdminRequest form = Get(new Themes(), path, "action=create");
+				AdminRequest created = Post(new Themes(), path, "action=create", form.Form(form.Field("Name"), "Blue", form.Button("Create"), "Create"));
+				// the theme list is cached until the directory's watcher sees the new file
+				for (int i = 0; i < 50 && ForumTheme.GetThemes().Count == 0; i++)
+					System.Threading.Thread.Sleep(100);
+				Assert.Contains("Blue is already used", Post(new Themes(), path, "action=create", form.Form(form.Field("Name"), "blue", form.Button("Create"), "Create")).Body);
+				int id = ForumTheme.GetThemes()[0].ID;
+				Assert.EndsWith("th=" + id, created.Location);
+				Assert.Contains("Blue", Get(new Themes(), path, "").Body);
 
-			string q = "th=" + id;
-			AdminRequest info = Get(new Themes(), path, q);
-			AdminRequest labels = Click(info, new Themes(), path, q, "textlabels");
-			labels = Post(new Themes(), path, q, labels.Form("__EVENTTARGET", labels.LinkTarget("addLabelBtn")));
-			string[] boxes = labels.TextBoxes();
-			Post(new Themes(), path, q, labels.Form(boxes[boxes.Length - 2], "Greeting", boxes[boxes.Length - 1], "Hello", labels.Button("Save"), "Save"));
-			Assert.Equal("Hello", ForumTheme.Load(id).ResolveLabel("Label.Greeting", null));
+				string q = "th=" + id;
+				AdminRequest info = Get(new Themes(), path, q);
+				AdminRequest labels = Click(info, new Themes(), path, q, "textlabels");
+				labels = Post(new Themes(), path, q, labels.Form("__EVENTTARGET", labels.LinkTarget("addLabelBtn")));
+				string[] boxes = labels.TextBoxes();
+				Post(new Themes(), path, q, labels.Form(boxes[boxes.Length - 2], "Greeting", boxes[boxes.Length - 1], "Hello", labels.Button("Save"), "Save"));
+				Assert.Equal("Hello", ForumTheme.Load(id).ResolveLabel("Label.Greeting", null));
 
-			AdminRequest parameters = Click(info, new Themes(), path, q, "cssparameters");
-			parameters = Post(new Themes(), path, q, parameters.Form("__EVENTTARGET", parameters.LinkTarget("addParameterBtn")));
-			boxes = parameters.TextBoxes();
-			Post(new Themes(), path, q, parameters.Form(boxes[boxes.Length - 2], "testColor", boxes[boxes.Length - 1], "#123456", parameters.Button("Save"), "Save"));
-			Assert.Equal("#123456", ForumTheme.Load(id).ResolveCssParameter("testColor"));
+				AdminRequest parameters = Click(info, new Themes(), path, q, "cssparameters");
+				parameters = Post(new Themes(), path, q, parameters.Form("__EVENTTARGET", parameters.LinkTarget("addParameterBtn")));
+				boxes = parameters.TextBoxes();
+				Post(new Themes(), path, q, parameters.Form(boxes[boxes.Length - 2], "testColor", boxes[boxes.Length - 1], "#123456", parameters.Button("Save"), "Save"));
+				Assert.Equal("#123456", ForumTheme.Load(id).ResolveCssParameter("testColor"));
 
-			AdminRequest bbcodes = Click(info, new Themes(), path, q, "bbcodes");
-			boxes = bbcodes.TextBoxes();
-			string bbcode = bbcodes.Form()[boxes[0]];
-			Post(new Themes(), path, q, bbcodes.Form(boxes[3], "<strong>", bbcodes.Button("Save"), "Save"));
-			foreach (RalbeTo.Forums.Components.Theme.BBCodeDefinition definition in ForumTheme.Load(id).BBCodes)
-				if (definition.Name == bbcode)
-					Assert.Equal("<strong>", definition.OpenTag);
+				AdminRequest bbcodes = Click(info, new Themes(), path, q, "bbcodes");
+				boxes = bbcodes.TextBoxes();
+				string bbcode = bbcodes.Form()[boxes[0]];
+				Post(new Themes(), path, q, bbcodes.Form(boxes[3], "<strong>", bbcodes.Button("Save"), "Save"));
+				foreach (RalbeTo.Forums.Components.Theme.BBCodeDefinition definition in ForumTheme.Load(id).BBCodes)
+					if (definition.Name == bbcode)
+						Assert.Equal("<strong>", definition.OpenTag);
 
-			string layout = info.PostBackLink("layout:")[1].Substring(7);
-			AdminRequest layouts = Click(info, new Themes(), path, q, "layout:");
-			Post(new Themes(), path, q, layouts.Form(layouts.Named("contentBox"), "<p>[Content]</p>", layouts.Button("Save"), "Save"));
-			foreach (RalbeTo.Components.Theme.Layout l in ForumTheme.Load(id).Layouts)
-				if (l.UniqueID.GetHashCode().ToString() == layout)
-					Assert.Equal("<p>[Content]</p>", l.Sections[0].Content);
+				string layout = info.PostBackLink("layout:")[1].Substring(7);
+				AdminRequest layouts = Click(info, new Themes(), path, q, "layout:");
+				Post(new Themes(), path, q, layouts.Form(layouts.Named("contentBox"), "<p>[Content]</p>", layouts.Button("Save"), "Save"));
+				foreach (RalbeTo.Components.Theme.Layout l in ForumTheme.Load(id).Layouts)
+					if (l.UniqueID.GetHashCode().ToString() == layout)
+						Assert.Equal("<p>[Content]</p>", l.Sections[0].Content);
 
-			AdminRequest sheet = Click(info, new Themes(), path, q, "csssheet:");
-			Post(new Themes(), path, q, sheet.Form(sheet.Field("Content"), "body { color: red; }", sheet.Button("Save"), "Save"));
-			Assert.Equal("body { color: red; }", ForumTheme.Load(id).CssSheets[0].Content);
+				AdminRequest sheet = Click(info, new Themes(), path, q, "csssheet:");
+				Post(new Themes(), path, q, sheet.Form(sheet.Field("Content"), "body { color: red; }", sheet.Button("Save"), "Save"));
+				Assert.Equal("body { color: red; }", ForumTheme.Load(id).CssSheets[0].Content);
 
-			AdminRequest linked = Click(info, new Themes(), path, q, "linkedimages");
-			boxes = linked.TextBoxes();
-			NameValueCollection insert = linked.Form(boxes[boxes.Length - 2], "logo", boxes[boxes.Length - 1], "http://127.0.0.1/logo.png");
-			insert[linked.Insert() + ".x"] = insert[linked.Insert() + ".y"] = "1";
-			Post(new Themes(), path, q, insert);
-			Assert.Equal("http://127.0.0.1/logo.png", ForumTheme.Load(id).Images.GetLinked()[0].Uri);
+				AdminRequest linked = Click(info, new Themes(), path, q, "linkedimages");
+				boxes = linked.TextBoxes();
+				NameValueCollection insert = linked.Form(boxes[boxes.Length - 2], "logo", boxes[boxes.Length - 1], "http://127.0.0.1/logo.png");
+				insert[linked.Insert() + ".x"] = insert[linked.Insert() + ".y"] = "1";
+				Post(new Themes(), path, q, insert);
+				Assert.Equal("http://127.0.0.1/logo.png", ForumTheme.Load(id).Images.GetLinked()[0].Uri);
 
-			Assert.Contains("export=theme&id=" + id, Click(info, new Themes(), path, q, "export").Location);
-			string copy = Click(info, new Themes(), path, q, "copy").Location;
-			Assert.Equal(2, ForumTheme.GetThemes().Count);
+				Assert.Contains("export=theme&id=" + id, Click(info, new Themes(), path, q, "export").Location);
+				Assert.Contains("th=", Click(info, new Themes(), path, q, "copy").Location);
+				Assert.Equal(2, System.IO.Directory.GetFiles(directory, "*.xml").Length);
 
-			System.IO.MemoryStream export = new System.IO.MemoryStream();
-			ForumTheme.Load(id).Export(export);
-			AdminRequest import = Get(new Themes(), path, "action=import");
-			AdminRequest imported = AdminRequest.Run(new Themes(), path, "action=import", admin, import.Form(import.Button("Import"), "Import"), import.File(), export.ToArray());
-			Assert.Contains("th=", imported.Location);
-			Assert.Equal(3, ForumTheme.GetThemes().Count);
+				System.IO.MemoryStream export = new System.IO.MemoryStream();
+				ForumTheme.Load(id).Export(export);
+				AdminRequest import = Get(new Themes(), path, "action=import");
+				AdminRequest imported = AdminRequest.Run(new Themes(), path, "action=import", admin, import.Form(import.Button("Import"), "Import"), import.File(), export.ToArray());
+				Assert.Contains("th=", imported.Location);
+				Assert.Equal(3, System.IO.Directory.GetFiles(directory, "*.xml").Length);
 
-			AdminRequest confirm = Click(info, new Themes(), path, q, "delete");
-			Post(new Themes(), path, q, confirm.Form(confirm.Button("Yes"), "Yes"));
-			Assert.Null(ForumTheme.Load(id));
-			Assert.Equal(2, ForumTheme.GetThemes().Count);
+				AdminRequest confirm = Click(info, new Themes(), path, q, "delete");
+				Post(new Themes(), path, q, confirm.Form(confirm.Button("Yes"), "Yes"));
+				Assert.Equal(2, System.IO.Directory.GetFiles(directory, "*.xml").Length);
+			}
+			finally
+			{
+				// the theme list and built themes are cached for the whole process
+				RalbeTo.Cache.Remove("__SD__FORUM__THEMES_COLLECTION");
+				RalbeTo.Cache.Clear("__sd_theme_id_");
+			}
 		}
 	}
 }

@@ -77,10 +77,6 @@ namespace RalbeTo.Tests.Admin
 			{
 				AppDomain.CurrentDomain.SetData(".appVPath", "/");
 				AppDomain.CurrentDomain.SetData(".appPath", Path.GetTempPath());
-				// as the web.config template sets it (requestValidationMode 2.0, validateRequest false): theme
-				// layouts, style sheets and BB codes are posted as HTML
-				((System.Web.Configuration.PagesSection)System.Web.Configuration.WebConfigurationManager.GetWebApplicationSection("system.web/pages")).ValidateRequest = false;
-				typeof(HttpRequest).GetField("validateRequestNewMode", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic).SetValue(null, false);
 			}
 			byte[] body = null;
 			if (form != null)
@@ -90,6 +86,10 @@ namespace RalbeTo.Tests.Admin
 					sb.Append(sb.Length == 0 ? "" : "&").Append(HttpUtility.UrlEncode(name)).Append('=').Append(HttpUtility.UrlEncode(form[name]));
 				body = Encoding.UTF8.GetBytes(sb.ToString());
 			}
+			// as the web.config template sets it (requestValidationMode 2.0, validateRequest false): theme
+			// layouts, style sheets and BB codes are posted as HTML
+			((System.Web.Configuration.PagesSection)System.Web.Configuration.WebConfigurationManager.GetWebApplicationSection("system.web/pages")).ValidateRequest = false;
+			typeof(HttpRequest).GetField("validateRequestNewMode", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic).SetValue(null, false);
 			string boundary = "----admin" + Guid.NewGuid().ToString("N");
 			if (fileField != null)
 			{
