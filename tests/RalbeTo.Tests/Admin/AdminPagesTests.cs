@@ -56,6 +56,17 @@ namespace RalbeTo.Tests.Admin
 		private class Themes : ManageTheme { protected override void Render(HtmlTextWriter w) { Body(this, w); } }
 		private class Contact : ContactMessagePage { protected override void Render(HtmlTextWriter w) { Body(this, w); } }
 
+		/// <summary>Hands the appSettings a request sees to <see cref="found"/>.</summary>
+		private class AppSettings : IHttpHandler
+		{
+			private readonly Action<NameValueCollection> found;
+			public AppSettings(Action<NameValueCollection> found) { this.found = found; }
+			public bool IsReusable { get { return false; } }
+#pragma warning disable 618
+			public void ProcessRequest(HttpContext context) { found(System.Configuration.ConfigurationSettings.AppSettings); }
+#pragma warning restore 618
+		}
+
 		private AdminRequest Get(IHttpHandler page, string path, string query)
 		{
 			return AdminRequest.Run(page, path, query, admin, null);
@@ -403,6 +414,53 @@ namespace RalbeTo.Tests.Admin
 				// the theme list and built themes are cached for the whole process
 				RalbeTo.Cache.Remove("__SD__FORUM__THEMES_COLLECTION");
 				RalbeTo.Cache.Clear("__sd_theme_id_");
+			}
+		}
+
+		[Fact]
+		public void ContactMessagesAreSentToTheMessageService()
+		{
+			// the message service's stand-in: answers SendMessage with a new id and keeps the request
+			int port;
+			System.Net.Sockets.TcpListener free = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+			free.Start();
+			port = ((System.Net.IPEndPoint)free.LocalEndpoint).Port;
+			free.Stop();
+			System.Net.HttpListener service = new System.Net.HttpListener();
+			service.Prefixes.Add("http://127.0.0.1:" + port + "/");
+			service.Start();
+			string received = null;
+			System.Threading.Tasks.Task answer = System.Threading.Tasks.Task.Run(() =>
+			{
+				System.Net.HttpListenerContext call = service.GetContext();
+				received = new System.IO.StreamReader(call.Request.InputStream).ReadToEnd();
+				byte[] reply = System.Text.Encoding.UTF8.GetBytes("<?xml version=\"1.0\" encoding=\"utf-8\"?><soap:Envelope xmlns:soap=\"http://schemas.xmlsoap.org/soap/envelope/\"><soap:Body><SendMessageResponse xmlns=\"http://www.vendor.example/webservices/\"><SendMessageResult>"
+					+ Guid.NewGuid() + "</SendMessageResult></SendMessageResponse></soap:Body></soap:Envelope>");
+				call.Response.ContentType = "text/xml; charset=utf-8";
+				call.Response.OutputStream.Write(reply, 0, reply.Length);
+				call.Response.Close();
+			});
+			// the page's appSettings, as the web.config template sets the key
+			NameValueCollection appSettings = null;
+			AdminRequest.Run(new AppSettings(s => appSettings = s), "admin/contact.aspx", "", admin, null);
+			typeof(System.Collections.Specialized.NameObjectCollectionBase).GetProperty("IsReadOnly", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).SetValue(appSettings, false);
+			appSettings["RalbeTo.Messaging.MessageService.Url"] = "http://127.0.0.1:" + port + "/MessageService.asmx";
+			try
+			{
+				string path = "admin/contact.aspx";
+				AdminRequest form = Get(new Contact(), path, "");
+				Assert.Contains("Subject is a required field.", Post(new Contact(), path, "", form.Form(form.Field("Message"), "Hello", form.Button("Send"), "Send")).Body);
+				Assert.Null(received);
+				AdminRequest sent = Post(new Contact(), path, "", form.Form(form.Field("Subject"), "A question", form.Field("Message"), "Hello", form.Button("Send"), "Send"));
+				Assert.Contains("Your message has been sent.", sent.Body);
+				Assert.True(answer.Wait(10000));
+				Assert.Contains("<Subject>A question</Subject>", received);
+				Assert.Contains("<returnEmail>admin@example.com</returnEmail>", received);
+			}
+			finally
+			{
+				appSettings.Remove("RalbeTo.Messaging.MessageService.Url");
+				service.Close();
 			}
 		}
 	}
