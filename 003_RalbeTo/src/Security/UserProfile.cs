@@ -230,7 +230,7 @@ namespace RalbeTo.Security
 						command.CommandText = string.Format("INSERT INTO {0} (userID, avatarID, forumPosts, avatarApproved, enableAvatar, displayInMembersList, gender, sortOrder) VALUES (@userID, NULL, 0, 0, 0, 1, @gender, @sortOrder)",
 							Settings.Current.FormatTableName(tableName));
 						command.Parameters.Add("@userID", _userID);
-						command.Parameters.Add("@gender", (int)Gender.Unset);
+						command.Parameters.Add("@gender", _gender);
 						command.Parameters.Add("@sortOrder", _sortOrder);
 						command.ExecuteNonQuery();
 					}

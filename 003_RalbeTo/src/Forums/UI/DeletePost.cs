@@ -59,7 +59,9 @@ namespace RalbeTo.Forums.UI
 			Controls.Add(this.reasonBox);
 			Controls.Add(this.notifyBox);
 			Controls.Add(this.deleteButton);
+			this.deleteButton.ID = "deleteButton";
 			Controls.Add(this.cancelButton);
+			this.cancelButton.ID = "cancelButton";
 
 			this.reasonBox.ID = "reasonBox";
 			this.reasonBox.TextMode = TextBoxMode.MultiLine;

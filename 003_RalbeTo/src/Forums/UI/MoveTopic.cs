@@ -72,7 +72,9 @@ namespace RalbeTo.Forums.UI
 			Controls.Add(this.forumBox);
 			Controls.Add(this.validForumValidator);
 			Controls.Add(this.moveButton);
+			this.moveButton.ID = "moveButton";
 			Controls.Add(this.cancelButton);
+			this.cancelButton.ID = "cancelButton";
 
 			this.forumBox.ID = "forumBox";
 			this.moveButton.Click += new EventHandler(moveButton_Click);

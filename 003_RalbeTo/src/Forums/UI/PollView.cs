@@ -54,7 +54,9 @@ namespace RalbeTo.Forums.UI
 			this.deleteButton = new Button();
 			Controls.Add(this.optionBox);
 			Controls.Add(this.voteButton);
+			this.voteButton.ID = "voteButton";
 			Controls.Add(this.deleteButton);
+			this.deleteButton.ID = "deleteButton";
 
 			this.optionBox.ID = "optionBox";
 			this.voteButton.Text = "Vote";

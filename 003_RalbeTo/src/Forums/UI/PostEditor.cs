@@ -83,9 +83,13 @@ namespace RalbeTo.Forums.UI
 			Controls.Add(this.bodyBox);
 			Controls.Add(this.topicTypeBox);
 			Controls.Add(this.pollEditor);
+			this.pollEditor.ID = "pollEditor";
 			Controls.Add(this.attachmentBox);
+			this.attachmentBox.ID = "attachmentBox";
 			Controls.Add(this.postButton);
+			this.postButton.ID = "postButton";
 			Controls.Add(this.cancelButton);
+			this.cancelButton.ID = "cancelButton";
 
 			this.subjectBox.ID = "subjectBox";
 			this.bodyBox.ID = "bodyBox";

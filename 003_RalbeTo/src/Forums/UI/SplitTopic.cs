@@ -65,7 +65,9 @@ namespace RalbeTo.Forums.UI
 			Controls.Add(this.forumBox);
 			Controls.Add(this.validForumValidator);
 			Controls.Add(this.splitButton);
+			this.splitButton.ID = "splitButton";
 			Controls.Add(this.cancelButton);
+			this.cancelButton.ID = "cancelButton";
 
 			this.subjectBox.ID = "subjectBox";
 			this.forumBox.ID = "forumBox";

@@ -80,6 +80,7 @@ namespace RalbeTo.Forums.UI
 			Controls.Add(this.agreeBox);
 			Controls.Add(this.agreeValidator);
 			Controls.Add(this.signUpButton);
+			this.signUpButton.ID = "signUpButton";
 
 			this.usernameBox.ID = "usernameBox";
 			this.emailBox.ID = "emailBox";
