@@ -17,7 +17,6 @@ namespace RalbeTo.Forums.UI
 	/// </summary>
 	internal class PollView : ControlBase, INamingContainer
 	{
-		protected RadioButtonList optionBox;
 		protected Button voteButton;
 		protected Button deleteButton;
 		private Poll _poll;
@@ -41,6 +40,13 @@ namespace RalbeTo.Forums.UI
 			}
 		}
 
+		/// <summary>
+		/// The form field of the option boxes, one radio button per option.
+		/// </summary>
+		private string OptionFieldName {
+			get { return this.UniqueID + this.IdSeparator + "option"; }
+		}
+
 		private bool CanVote {
 			get {
 				return !User.CurrentUser.IsGuest && ForumContext.Current.Permissions.CanVote && !CurrentPoll.HasVoted(User.CurrentUser.ID);
@@ -49,25 +55,17 @@ namespace RalbeTo.Forums.UI
 
 		protected override void CreateChildControls()
 		{
-			this.optionBox = new RadioButtonList();
 			this.voteButton = new Button();
 			this.deleteButton = new Button();
-			Controls.Add(this.optionBox);
 			Controls.Add(this.voteButton);
 			this.voteButton.ID = "voteButton";
 			Controls.Add(this.deleteButton);
 			this.deleteButton.ID = "deleteButton";
 
-			this.optionBox.ID = "optionBox";
 			this.voteButton.Text = "Vote";
 			this.deleteButton.Text = "Delete Poll";
 			this.voteButton.Click += new EventHandler(voteButton_Click);
 			this.deleteButton.Click += new EventHandler(deleteButton_Click);
-
-			if (CurrentPoll != null && this.optionBox.Items.Count == 0) {
-				foreach (Poll.PollOption o in CurrentPoll.Options)
-					this.optionBox.Items.Add(new ListItem(HttpUtility.HtmlEncode(o.Text), o.ID.ToString()));
-			}
 		}
 
 		protected override void OnLoad( EventArgs e )
@@ -101,7 +99,7 @@ namespace RalbeTo.Forums.UI
 				optionSet["Percent"] = percent;
 				optionSet["BarLink"] = HttpUtility.HtmlEncode(Globals.UriHelper(String.Format("~\\pollbar.aspx?width=200&height=12&innerwidth={0}&ud=%23eeeeee&sd=%232c5d8f", percent * 2)));
 				if (canVote)
-					optionSet["VoteBox"] = String.Format("<input type=\"radio\" name=\"{0}\" value=\"{1}\" />", this.optionBox.UniqueID, o.ID);
+					optionSet["VoteBox"] = String.Format("<input type=\"radio\" name=\"{0}\" value=\"{1}\" />", OptionFieldName, o.ID);
 				options.Add(optionSet);
 			}
 			set["Options"] = options;
@@ -121,8 +119,9 @@ namespace RalbeTo.Forums.UI
 			if (CurrentPoll == null || !CanVote || !ForumContext.Current.Permissions.CanView || !ForumContext.Current.Permissions.CanRead)
 				throw new SecurityViolationException();
 
-			if (this.optionBox.SelectedValue != String.Empty)
-				CurrentPoll.Vote(Convert.ToInt32(this.optionBox.SelectedValue), User.CurrentUser.ID);
+			string option = Context.Request.Form[OptionFieldName];
+			if (option != null)
+				CurrentPoll.Vote(Convert.ToInt32(option), User.CurrentUser.ID);
 		}
 
 		private void deleteButton_Click( object sender, EventArgs e )

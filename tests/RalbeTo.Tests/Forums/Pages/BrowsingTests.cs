@@ -1,0 +1,66 @@
+using System;
+using RalbeTo.Forums.Components;
+using Xunit;
+
+namespace RalbeTo.Tests.Forums.Pages
+{
+	/// <summary>A forum's topics page by page, a topic's posts with its poll, watching a topic.</summary>
+	[Collection("Database")]
+	public class BrowsingTests
+	{
+		private readonly ForumSite site;
+
+		public BrowsingTests(SqlServerFixture sql)
+		{
+			site = new ForumSite(sql);
+			site.Use();
+			Settings.Current.SetValue(SettingsProvider.TopicsPerPageKey, "2");
+			site.Done();
+		}
+
+		[Fact]
+		public void Topics_page_by_page_and_a_topic_with_its_poll_and_watch_toggle()
+		{
+			using (PageHost host = site.Start())
+			{
+				PageHost.Response page = host.Get("/topics.aspx?f=" + site.ForumID);
+				Assert.Contains("There are no topics.", page.Body);
+				Assert.DoesNotContain("New topic", page.Body);
+
+				ForumSite.SignIn(host, "alice");
+				site.NewTopic(host, "Topic A", "a");
+				site.NewTopic(host, "Topic B", "b");
+				site.NewTopic(host, "Topic C", "c");
+				page = host.Get("/topics.aspx?f=" + site.ForumID);
+				Assert.Contains("post.aspx?f=" + site.ForumID + "\">New topic", page.Body);
+				Assert.Contains("Topic C", page.Body);
+				Assert.DoesNotContain("Topic A", page.Body);
+				Assert.Contains("topics.aspx?f=" + site.ForumID + "&pg=1\">Next", page.Body);
+				page = host.Get("/topics.aspx?f=" + site.ForumID + "&pg=1");
+				Assert.Contains("Topic A", page.Body);
+
+				int topic = Convert.ToInt32(site.Scalar("select id from Topic where subject = 'Topic A'"));
+				site.Use();
+				Poll poll = Poll.NewPoll(topic);
+				poll.Question = "Which one?";
+				poll.SetOptions(new string[] { "Red", "Blue" });
+				poll.Save();
+				site.Done();
+
+				page = host.Get("/posts.aspx?t=" + topic);
+				Assert.Contains("<h3>Which one?</h3>", page.Body);
+				string blue = System.Text.RegularExpressions.Regex.Match(page.Body, "value=\"(\\d+)\" /> Blue").Groups[1].Value;
+				page = host.Post("/posts.aspx?t=" + topic, ForumSite.Field(page, "option"), blue, ForumSite.Field(page, "voteButton"), "Vote");
+				Assert.Equal(1, Convert.ToInt32(site.Scalar("select count(*) from PollVote v inner join PollOption o on v.optionID = o.id where o.optionText = 'Blue'")));
+				Assert.Contains("Votes: 1", page.Body);
+
+				page = ForumSite.Click(host, "/posts.aspx?t=" + topic, page, "Watch this topic");
+				Assert.Contains("Stop watching this topic", page.Body);
+				Assert.Equal(1, Convert.ToInt32(site.Scalar("select count(*) from TopicWatched where topicID = @p0", topic)));
+				page = host.Get("/topics.aspx?wa=true");
+				Assert.Contains("Topic A", page.Body);
+				Assert.DoesNotContain("Topic B", page.Body);
+			}
+		}
+	}
+}
