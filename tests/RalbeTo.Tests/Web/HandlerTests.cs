@@ -9,6 +9,7 @@ using RalbeTo.Components;
 using RalbeTo.Components.Deployment;
 using RalbeTo.Components.PersistanceLayer;
 using RalbeTo.Forums;
+using RalbeTo.Forums.Admin.Pages.Images;
 using RalbeTo.Forums.Components;
 using RalbeTo.Forums.Components.Theme;
 using RalbeTo.Forums.Components.Web;
@@ -137,7 +138,7 @@ namespace RalbeTo.Tests.Web
 		}
 
 		[Fact]
-		public void ThemeResourcesAndStoredImagesAreServedWithTheirContentTypes()
+		public void ThemeResourcesAdminIconsAndStoredImagesAreServedWithTheirContentTypes()
 		{
 			FakeRequest css = Get("css/main.aspx", null, new CssHandler());
 			Assert.Equal("text/css", css.Headers["Content-Type"].Split(';')[0]);
@@ -150,6 +151,10 @@ namespace RalbeTo.Tests.Web
 			FakeRequest emoticon = Get("emoticons/" + theme.Emoticons[0].GetHashCode() + ".aspx", null, new EmoticonHandler());
 			Assert.Equal("image/gif", emoticon.Headers["Content-Type"]);
 			Assert.Equal(new byte[] { 4, 5 }, emoticon.Body.ToArray());
+
+			FakeRequest icon = Get("admin/images/editIcon.gif.aspx", null, new ResourceImagesHandler());
+			Assert.Equal("image/gif", icon.Headers["Content-Type"]);
+			Assert.Equal("GIF8", Encoding.ASCII.GetString(icon.Body.ToArray(), 0, 4));
 
 			Avatar avatar = null;
 			FakeRequest.Run("settings.aspx", "", alice.ID, delegate
