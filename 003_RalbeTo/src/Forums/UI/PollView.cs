@@ -97,7 +97,7 @@ namespace RalbeTo.Forums.UI
 				optionSet["Text"] = HttpUtility.HtmlEncode(o.Text);
 				optionSet["Votes"] = o.Votes;
 				optionSet["Percent"] = percent;
-				optionSet["BarLink"] = HttpUtility.HtmlEncode(Globals.UriHelper(String.Format("~\\pollbar.aspx?width=200&height=12&innerwidth={0}&ud=%23eeeeee&sd=%232c5d8f", percent * 2)));
+				optionSet["BarLink"] = HttpUtility.HtmlEncode(String.Format("{0}?width=200&height=12&innerwidth={1}&ud=%23eeeeee&sd=%232c5d8f", Globals.UriHelper("~\\pollbar.aspx"), percent * 2));
 				if (canVote)
 					optionSet["VoteBox"] = String.Format("<input type=\"radio\" name=\"{0}\" value=\"{1}\" />", this.optionBox.UniqueID, o.ID);
 				options.Add(optionSet);
