@@ -26,7 +26,7 @@ namespace RalbeTo.Forums.UI
 			bool hasAvatar = profile.ShowAvatar && profile.AvatarID != Settings.Current.NullIntID;
 			set["HasAvatar"] = hasAvatar;
 			if (hasAvatar)
-				set["AvatarLink"] = HttpUtility.HtmlEncode(Globals.UriHelper(String.Format("~\\image.aspx?avatarID={0}", profile.AvatarID)));
+				set["AvatarLink"] = HttpUtility.HtmlEncode(String.Format("{0}?avatarID={1}", Globals.UriHelper("~\\image.aspx"), profile.AvatarID));
 			set["Alias"] = HttpUtility.HtmlEncode(profile.Alias);
 			set["PublicEmail"] = HttpUtility.HtmlEncode(profile.Email);
 			set["Location"] = HttpUtility.HtmlEncode(profile.Location);

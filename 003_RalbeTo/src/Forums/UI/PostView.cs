@@ -123,7 +123,7 @@ namespace RalbeTo.Forums.UI
 					ReadOnlyForumUserProfile profile = ReadOnlyForumUserProfile.LoadProfile(m.UserID);
 					hasAvatar = profile.ShowAvatar && profile.AvatarID != Settings.Current.NullIntID;
 					if (hasAvatar)
-						postSet["AvatarLink"] = HttpUtility.HtmlEncode(Globals.UriHelper(String.Format("~\\image.aspx?avatarID={0}", profile.AvatarID)));
+						postSet["AvatarLink"] = HttpUtility.HtmlEncode(String.Format("{0}?avatarID={1}", Globals.UriHelper("~\\image.aspx"), profile.AvatarID));
 				}
 				postSet["HasAvatar"] = hasAvatar;
 
