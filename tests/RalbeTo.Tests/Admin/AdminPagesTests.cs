@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Specialized;
 using System.Data.SqlClient;
+using System.Linq;
 using System.Web;
 using System.Web.UI;
 using RalbeTo.Forums.Admin.Pages;
@@ -56,15 +57,13 @@ namespace RalbeTo.Tests.Admin
 		private class Themes : ManageTheme { protected override void Render(HtmlTextWriter w) { Body(this, w); } }
 		private class Contact : ContactMessagePage { protected override void Render(HtmlTextWriter w) { Body(this, w); } }
 
-		/// <summary>Hands the appSettings a request sees to <see cref="found"/>.</summary>
-		private class AppSettings : IHttpHandler
+		/// <summary>Runs an action in a request.</summary>
+		private class Handler : IHttpHandler
 		{
-			private readonly Action<NameValueCollection> found;
-			public AppSettings(Action<NameValueCollection> found) { this.found = found; }
+			private readonly Action<HttpContext> action;
+			public Handler(Action<HttpContext> action) { this.action = action; }
 			public bool IsReusable { get { return false; } }
-#pragma warning disable 618
-			public void ProcessRequest(HttpContext context) { found(System.Configuration.ConfigurationSettings.AppSettings); }
-#pragma warning restore 618
+			public void ProcessRequest(HttpContext context) { action(context); }
 		}
 
 		private AdminRequest Get(IHttpHandler page, string path, string query)
@@ -120,6 +119,9 @@ namespace RalbeTo.Tests.Admin
 		[Fact]
 		public void PagesShowTheLicenceNoticeAndNoBodyExceptSettings()
 		{
+			IHttpHandler served = null;
+			AdminRequest.Run(new Handler(c => served = new RalbeTo.Web.AdminPageFactory().GetHandler(c, "GET", "/admin/ManageRoles.aspx", null)), "admin/ManageRoles.aspx", "", admin, null);
+			Assert.IsType<ManageRoles>(served);
 			AdminRequest roles = Get(new ManageRoles(), "admin/ManageRoles.aspx", "");
 			Assert.Contains("Your license is not valid", roles.Body);
 			Assert.DoesNotContain("redlCtrl", roles.Body);
@@ -394,6 +396,21 @@ namespace RalbeTo.Tests.Admin
 				Post(new Themes(), path, q, insert);
 				Assert.Equal("http://127.0.0.1/logo.png", ForumTheme.Load(id).Images.GetLinked()[0].Uri);
 
+				byte[] gif = Convert.FromBase64String("R0lGODlhAQABAIAAAAAAAP///yH5BAEAAAAALAAAAAABAAEAAAIBRAA7");
+				AdminRequest emoticons = Click(info, new Themes(), path, q, "emoticons");
+				boxes = emoticons.TextBoxes();
+				insert = emoticons.Form(boxes[boxes.Length - 2], ":dot:", boxes[boxes.Length - 1], "A dot");
+				insert[emoticons.Insert() + ".x"] = insert[emoticons.Insert() + ".y"] = "1";
+				AdminRequest.Run(new Themes(), path, q, admin, insert, emoticons.File(), gif);
+				Assert.Contains(ForumTheme.Load(id).Emoticons.Cast<RalbeTo.Forums.Components.Theme.ThemeEmoticon>(), e => e.Text == ":dot:" && e.Content.Length == gif.Length);
+
+				AdminRequest images = Click(info, new Themes(), path, q, "embeddedimages");
+				boxes = images.TextBoxes();
+				insert = images.Form(boxes[boxes.Length - 1], "dot");
+				insert[images.Insert() + ".x"] = insert[images.Insert() + ".y"] = "1";
+				AdminRequest.Run(new Themes(), path, q, admin, insert, images.File(), gif);
+				Assert.Contains(ForumTheme.Load(id).Images.GetEmbedded().Cast<RalbeTo.Forums.Components.Theme.ThemeImage>(), i => i.Name == "dot" && i.Content.Length == gif.Length);
+
 				Assert.Contains("export=theme&id=" + id, Click(info, new Themes(), path, q, "export").Location);
 				Assert.Contains("th=", Click(info, new Themes(), path, q, "copy").Location);
 				Assert.Equal(2, System.IO.Directory.GetFiles(directory, "*.xml").Length);
@@ -442,7 +459,9 @@ namespace RalbeTo.Tests.Admin
 			});
 			// the page's appSettings, as the web.config template sets the key
 			NameValueCollection appSettings = null;
-			AdminRequest.Run(new AppSettings(s => appSettings = s), "admin/contact.aspx", "", admin, null);
+#pragma warning disable 618
+			AdminRequest.Run(new Handler(c => appSettings = System.Configuration.ConfigurationSettings.AppSettings), "admin/contact.aspx", "", admin, null);
+#pragma warning restore 618
 			typeof(System.Collections.Specialized.NameObjectCollectionBase).GetProperty("IsReadOnly", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).SetValue(appSettings, false);
 			appSettings["RalbeTo.Messaging.MessageService.Url"] = "http://127.0.0.1:" + port + "/MessageService.asmx";
 			try

@@ -184,10 +184,11 @@ namespace RalbeTo.Tests.Admin
 			return names;
 		}
 
-		/// <summary>The name of the file field, the first one if <paramref name="index"/> is not given.</summary>
-		public string File(int index = 0)
+		/// <summary>The name of the last file field (an inline list's new row has the last one).</summary>
+		public string File()
 		{
-			return Attribute(Regex.Matches(Body, @"<input[^>]*type=""file""[^>]*>")[index].Value, "name");
+			MatchCollection files = Regex.Matches(Body, @"<input[^>]*type=""file""[^>]*>");
+			return Attribute(files[files.Count - 1].Value, "name");
 		}
 
 		/// <summary>The control of the first postback link (LinkButton) whose control name ends with <paramref name="suffix"/>.</summary>
