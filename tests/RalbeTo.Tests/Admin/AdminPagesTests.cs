@@ -136,9 +136,10 @@ namespace RalbeTo.Tests.Admin
 		[Fact]
 		public void HomeShowsMetricsAndOnlineUsers()
 		{
+			AdminRequest.Run(new Handler(c => RalbeTo.Components.SDSession.GetSessionID(60)), "index.aspx", "", plain, null);
 			AdminRequest home = Get(new Home(), "admin/index.aspx", "");
 			Assert.Contains("Forum Statistics", home.Body);
-			Assert.Contains("Online Users", home.Body);
+			Assert.Contains("plain<br />1 users and 0 guests are online.", home.Body);
 		}
 
 		[Fact]
