@@ -658,6 +658,10 @@ namespace RalbeTo.Security
 			_dateFormat = Convert.ToString(reader["dateFormat"]);
 			_timeFormat = Convert.ToString(reader["timeFormat"]);
 			_timeZoneID = Convert.ToInt32(reader["timeZoneID"]);
+			// The constructor's empty values broke these rules; the stored values stand.
+			BrokenRules.Assert("Username", null, "Username", false);
+			BrokenRules.Assert("Password", null, "Password", false);
+			BrokenRules.Assert("Email", null, "Email", false);
 		}
 
 		protected override void Load(object criteria)
@@ -1000,8 +1004,8 @@ namespace RalbeTo.Security
 				user.Username = proxy.Username;
 				if(proxy.PasswordHash != null && proxy.PasswordHash.Length > 0)
 				{
-					user.Password = string.Empty;
 					user._passwordHash = proxy.PasswordHash;
+					user.BrokenRules.Assert("Password", null, "Password", false);
 				}
 				else
 				{
