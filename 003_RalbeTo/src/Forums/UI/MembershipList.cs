@@ -36,6 +36,12 @@ namespace RalbeTo.Forums.UI
 			set { this.ViewState["SortOrder"] = value; }
 		}
 
+		protected override void OnLoad( EventArgs e )
+		{
+			EnsureChildControls();
+			base.OnLoad(e);
+		}
+
 		protected override void CreateChildControls()
 		{
 			this.paging = new Paging();
@@ -76,6 +82,7 @@ namespace RalbeTo.Forums.UI
 
 		void IPostBackEventHandler.RaisePostBackEvent( string eventArgument )
 		{
+			EnsureChildControls();
 			ReadOnlyForumUser.SortKey key = (ReadOnlyForumUser.SortKey)Enum.Parse(typeof(ReadOnlyForumUser.SortKey), eventArgument);
 			if (key == this.SortKey)
 				this.SortOrder = this.SortOrder == ReadOnlyForumUser.SortOrder.Ascending ? ReadOnlyForumUser.SortOrder.Descending : ReadOnlyForumUser.SortOrder.Ascending;
