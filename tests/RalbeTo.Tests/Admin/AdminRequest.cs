@@ -22,6 +22,7 @@ namespace RalbeTo.Tests.Admin
 		public readonly NameValueCollection Headers = new NameValueCollection();
 		private readonly string page, method;
 		private readonly byte[] body;
+		private string contentType = "application/x-www-form-urlencoded";
 
 		private AdminRequest(string page, string query, string method, byte[] body) : base(page, query, TextWriter.Null)
 		{
@@ -41,7 +42,7 @@ namespace RalbeTo.Tests.Admin
 		public override string GetKnownRequestHeader(int index)
 		{
 			if (body != null && index == HeaderContentType)
-				return "application/x-www-form-urlencoded";
+				return contentType;
 			if (body != null && index == HeaderContentLength)
 				return body.Length.ToString();
 			return base.GetKnownRequestHeader(index);
@@ -63,6 +64,15 @@ namespace RalbeTo.Tests.Admin
 		/// </summary>
 		public static AdminRequest Run(IHttpHandler handler, string page, string query, int? userID, NameValueCollection form)
 		{
+			return Run(handler, page, query, userID, form, null, null);
+		}
+
+		/// <summary>
+		/// As <see cref="Run(IHttpHandler, string, string, int?, NameValueCollection)"/>, posting the form as
+		/// multipart/form-data with <paramref name="file"/> uploaded in the file field <paramref name="fileField"/>.
+		/// </summary>
+		public static AdminRequest Run(IHttpHandler handler, string page, string query, int? userID, NameValueCollection form, string fileField, byte[] file)
+		{
 			if (AppDomain.CurrentDomain.GetData(".appVPath") == null)
 			{
 				AppDomain.CurrentDomain.SetData(".appVPath", "/");
@@ -76,7 +86,24 @@ namespace RalbeTo.Tests.Admin
 					sb.Append(sb.Length == 0 ? "" : "&").Append(HttpUtility.UrlEncode(name)).Append('=').Append(HttpUtility.UrlEncode(form[name]));
 				body = Encoding.UTF8.GetBytes(sb.ToString());
 			}
+			// as the web.config template sets it (requestValidationMode 2.0, validateRequest false): theme
+			// layouts, style sheets and BB codes are posted as HTML
+			((System.Web.Configuration.PagesSection)System.Web.Configuration.WebConfigurationManager.GetWebApplicationSection("system.web/pages")).ValidateRequest = false;
+			typeof(HttpRequest).GetField("validateRequestNewMode", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic).SetValue(null, false);
+			string boundary = "----admin" + Guid.NewGuid().ToString("N");
+			if (fileField != null)
+			{
+				MemoryStream multipart = new MemoryStream();
+				foreach (string name in form.AllKeys)
+					Write(multipart, "--" + boundary + "\r\nContent-Disposition: form-data; name=\"" + name + "\"\r\n\r\n" + form[name] + "\r\n");
+				Write(multipart, "--" + boundary + "\r\nContent-Disposition: form-data; name=\"" + fileField + "\"; filename=\"upload.xml\"\r\nContent-Type: text/xml\r\n\r\n");
+				multipart.Write(file, 0, file.Length);
+				Write(multipart, "\r\n--" + boundary + "--\r\n");
+				body = multipart.ToArray();
+			}
 			AdminRequest request = new AdminRequest(page, query, form == null ? "GET" : "POST", body);
+			if (fileField != null)
+				request.contentType = "multipart/form-data; boundary=" + boundary;
 			HttpContext context = new HttpContext(request);
 			if (userID.HasValue)
 				context.User = new GenericPrincipal(new FormsIdentity(new FormsAuthenticationTicket(userID.Value.ToString(), false, 30)), new string[0]);
@@ -92,6 +119,12 @@ namespace RalbeTo.Tests.Admin
 				HttpContext.Current = null;
 			}
 			return request;
+		}
+
+		private static void Write(Stream stream, string text)
+		{
+			byte[] bytes = Encoding.UTF8.GetBytes(text);
+			stream.Write(bytes, 0, bytes.Length);
 		}
 
 		/// <summary>
@@ -139,6 +172,41 @@ namespace RalbeTo.Tests.Admin
 				if (Attribute(input.Value, "type") == "submit" && Attribute(input.Value, "value") == text)
 					return Attribute(input.Value, "name");
 			throw new InvalidOperationException("no button " + text);
+		}
+
+		/// <summary>The names of the text boxes, in page order.</summary>
+		public string[] TextBoxes()
+		{
+			MatchCollection matches = Regex.Matches(Body, @"<input type=""text"" name=""([^""]*)""");
+			string[] names = new string[matches.Count];
+			for (int i = 0; i < names.Length; i++)
+				names[i] = matches[i].Groups[1].Value;
+			return names;
+		}
+
+		/// <summary>The name of the last file field (an inline list's new row has the last one).</summary>
+		public string File()
+		{
+			MatchCollection files = Regex.Matches(Body, @"<input[^>]*type=""file""[^>]*>");
+			return Attribute(files[files.Count - 1].Value, "name");
+		}
+
+		/// <summary>The control of the first postback link (LinkButton) whose control name ends with <paramref name="suffix"/>.</summary>
+		public string LinkTarget(string suffix)
+		{
+			Match m = Regex.Match(HttpUtility.HtmlDecode(Body), @"__doPostBack\('([^']*" + Regex.Escape(suffix) + @")',''\)");
+			if (!m.Success)
+				throw new InvalidOperationException("no link " + suffix);
+			return m.Groups[1].Value;
+		}
+
+		/// <summary>The name of the insert image button of an inline edited list.</summary>
+		public string Insert()
+		{
+			Match m = Regex.Match(Body, @"<input type=""image"" name=""([^""]*)""[^>]*alt=""Insert""");
+			if (!m.Success)
+				throw new InvalidOperationException("no insert button");
+			return m.Groups[1].Value;
 		}
 
 		/// <summary>The control and argument of the first postback link whose argument starts with <paramref name="prefix"/>.</summary>
