@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Reflection;
 using System.Security;
 using System.Threading;
 using System.Web;
@@ -96,6 +97,11 @@ namespace RalbeTo.Tests.Web
 			finally
 			{
 				module.Dispose();
+				// the module's hook would outlive the test and record other tests' errors
+				Delegate hooks = (Delegate)typeof(InternalThreadPool).GetField("UnhandledException", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+				foreach (Delegate hook in hooks.GetInvocationList())
+					if (hook.Target == module)
+						InternalThreadPool.UnhandledException -= (UnhandledExceptionEventHandler)hook;
 			}
 		}
 	}
