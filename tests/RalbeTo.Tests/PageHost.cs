@@ -152,15 +152,24 @@ namespace RalbeTo.Tests
 			return m.Success ? HttpUtility.HtmlDecode(m.Groups["v"].Value) : null;
 		}
 
+		/// <summary>
+		/// Deletes the copy after the call has returned: deleting bin/ makes ASP.NET unload this application domain,
+		/// which would otherwise break the caller's remoting call at random.
+		/// </summary>
 		public void Dispose()
 		{
-			try
+			string dir = root;
+			ThreadPool.QueueUserWorkItem(delegate
 			{
-				Directory.Delete(root, true);
-			}
-			catch (IOException)
-			{
-			}
+				Thread.Sleep(100);
+				try
+				{
+					Directory.Delete(dir, true);
+				}
+				catch (IOException)
+				{
+				}
+			});
 		}
 
 		/// <summary>A request with a method, a body and cookies, and a response kept whole.</summary>
