@@ -47,7 +47,7 @@ namespace RalbeTo.Forums.UI
 				AddItem(items, "Awaiting Moderation", String.Format("{0}?{1}=true", app.Pages["8a394417-f0e9-49eb-8589-a30f0ad6472f"], ForumContext.AwaitingModerationQueryStringKey), ForumContext.Current.AwaitingModeration);
 
 			if (User.CurrentUser.HasPermission(SiteAdministratorPermission))
-				AddItem(items, "Control Panel", Globals.UriHelper("~\\admin\\index.aspx"), false);
+				AddItem(items, "Control Panel", PageBase.GetPageUri(typeof(RalbeTo.Forums.Admin.Pages.ControlPanelHome)), false);
 
 			for (int i = 0; i < items.Count; i++)
 				((IDictionary)items[i])["HasSeparator"] = i < items.Count - 1;
