@@ -51,6 +51,14 @@ namespace RalbeTo.Tests.Forums.Pages
 				Assert.Contains("Hello there", page.Body);
 				page = host.Get("/pm.aspx");
 				Assert.DoesNotContain("<tr class=\"unread\">", page.Body);
+
+				string id = link.Substring(link.IndexOf('=') + 1);
+				page = host.Post("/pm.aspx", ForumSite.Field(page, "select"), id, ForumSite.Field(page, "flagButton"), "Flag");
+				Assert.Contains("Greetings", host.Get("/pm.aspx?v=f").Body);
+				page = host.Get("/pm.aspx");
+				page = host.Post("/pm.aspx", ForumSite.Field(page, "select"), id, ForumSite.Field(page, "archiveButton"), "Archive");
+				Assert.DoesNotContain("Greetings", page.Body);
+				Assert.Contains("Greetings", host.Get("/pm.aspx?v=a").Body);
 			}
 		}
 	}
