@@ -39,13 +39,15 @@ namespace RalbeTo.Tests.Forums.Pages
 				page = host.Get("/topics.aspx?f=" + site.ForumID + "&pg=1");
 				Assert.Contains("Topic A", page.Body);
 
-				int topic = Convert.ToInt32(site.Scalar("select id from Topic where subject = 'Topic A'"));
-				site.Use();
-				Poll poll = Poll.NewPoll(topic);
-				poll.Question = "Which one?";
-				poll.SetOptions(new string[] { "Red", "Blue" });
-				poll.Save();
-				site.Done();
+				// a topic with a poll: one option inserted, the second typed in
+				page = host.Get("/post.aspx?f=" + site.ForumID);
+				page = host.Post("/post.aspx?f=" + site.ForumID, ForumSite.Field(page, "questionBox"), "Which one?", ForumSite.Field(page, "newOptionBox"), "Red",
+					"__EVENTTARGET", ForumSite.Field(page, "questionBox").Replace("questionBox", "insert"));
+				page = host.Post("/post.aspx?f=" + site.ForumID, ForumSite.Field(page, "newOptionBox"), "Blue", ForumSite.Field(page, "subjectBox"), "Topic D",
+					ForumSite.Field(page, "bodyBox"), "d", "__EVENTTARGET", "", ForumSite.Field(page, "postButton"), "Post");
+				Assert.Equal(302, page.Status);
+				int topic = Convert.ToInt32(site.Scalar("select id from Topic where subject = 'Topic D'"));
+				Assert.Equal(2, Convert.ToInt32(site.Scalar("select count(*) from PollOption o inner join Poll p on o.pollID = p.id where p.topicID = @p0", topic)));
 
 				page = host.Get("/posts.aspx?t=" + topic);
 				Assert.Contains("<h3>Which one?</h3>", page.Body);
@@ -58,7 +60,7 @@ namespace RalbeTo.Tests.Forums.Pages
 				Assert.Contains("Stop watching this topic", page.Body);
 				Assert.Equal(1, Convert.ToInt32(site.Scalar("select count(*) from TopicWatched where topicID = @p0", topic)));
 				page = host.Get("/topics.aspx?wa=true");
-				Assert.Contains("Topic A", page.Body);
+				Assert.Contains("Topic D", page.Body);
 				Assert.DoesNotContain("Topic B", page.Body);
 			}
 		}
