@@ -81,9 +81,10 @@ namespace RalbeTo.UI
 		protected override bool Update(object id, System.Collections.IDictionary values)
 		{
 			// Edits a clone so the loaded list is left unchanged if validation fails.
-			BannedEmail em = BannedEmail.LoadAll().FindByID((int)id).Clone() as BannedEmail;
+			BannedEmail em = BannedEmail.LoadAll().FindByID((int)id);
 			// An entry already gone is treated as a successful update.
 			if(em == null) return true;
+			em = em.Clone() as BannedEmail;
 
 			em.Email = new Wildcard(values[EmailColumn] as string);
 

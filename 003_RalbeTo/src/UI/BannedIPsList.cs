@@ -81,9 +81,10 @@ namespace RalbeTo.UI
 		protected override bool Update(object id, System.Collections.IDictionary values)
 		{
 			// Edits a clone so the stored list is left unchanged if validation fails.
-			BannedIP ip = BannedIP.GetAll().FindByID((int)id).Clone() as BannedIP;
+			BannedIP ip = BannedIP.GetAll().FindByID((int)id);
 			// An entry deleted in the meantime counts as a successful update.
 			if(ip == null) return true;
+			ip = ip.Clone() as BannedIP;
 
 			ip.IP = new Wildcard(values[IPColumn] as string);
 

@@ -81,9 +81,10 @@ namespace RalbeTo.UI
 		protected override bool Update(object id, System.Collections.IDictionary values)
 		{
 			// Edits a clone so the stored list is left unchanged if validation fails.
-			BannedUsername name = BannedUsername.GetAll().FindByID((int)id).Clone() as BannedUsername;
+			BannedUsername name = BannedUsername.GetAll().FindByID((int)id);
 			// An entry already removed is treated as a successful update rather than an error.
 			if(name == null) return true;
+			name = name.Clone() as BannedUsername;
 
 			name.Name = new Wildcard(values[UsernameColumn] as string);
 

@@ -78,9 +78,10 @@ namespace RalbeTo.Forums.Admin.UI
 
 		protected override bool Update(object id, IDictionary values)
 		{
-			BannedExtension be = RalbeTo.Forums.Components.BannedExtension.LoadAll().FindByID( ( int ) id ).Clone() as RalbeTo.Forums.Components.BannedExtension;
+			BannedExtension be = RalbeTo.Forums.Components.BannedExtension.LoadAll().FindByID( ( int ) id );
 			if( be != null )
 			{
+				be = be.Clone() as RalbeTo.Forums.Components.BannedExtension;
 				be.Extension = values[ BannedExtensionsList.ExtensionColumn ] as string;
 				if( be.IsValid )
 				{

@@ -82,9 +82,10 @@ namespace RalbeTo.Forums.Admin.UI
 
 		protected override bool Update(object id, IDictionary values)
 		{
-			BannedWord bw = BannedWord.GetEditList().FindByID ( ( int ) id ).Clone() as BannedWord;
+			BannedWord bw = BannedWord.GetEditList().FindByID ( ( int ) id );
 			if( bw != null )
 			{
+				bw = bw.Clone() as BannedWord;
 				bw.Word = values[ WordColumn ] as string;
 				bw.ReplacementWord = values [ ReplacementColumn ] as string;
 				if( bw.IsValid )
