@@ -52,7 +52,7 @@ namespace RalbeTo.Forums.Components.Web.Pages {
 			// When a category is selected the title starts with its name, for example "News -
 			// Site". Otherwise the title is just the site name.
 			if (ForumContext.Current.CategoryID != Settings.Current.NullIntID) {
-				Parameters["Title"] = string.Format("{0} - {1}", ForumContext.Current.CurrentCategory.Name, ForumApplication.SiteName);
+				Parameters["Title"] = string.Format("{0} - {1}", System.Web.HttpUtility.HtmlEncode(ForumContext.Current.CurrentCategory.Name), ForumApplication.SiteName);
 			} else {
 				Parameters["Title"] = ForumApplication.SiteName;
 			}

@@ -55,7 +55,7 @@ namespace RalbeTo.Forums.Components.Web.Pages {
 		{
 
 			IDictionary Parameters = base.GetLayoutProvider().GetParameterSet();
-			Parameters["Title"] = string.Format("IP Information ({0})  - {1}", ForumContext.Current.IP,ForumApplication.SiteName);
+			Parameters["Title"] = string.Format("IP Information ({0})  - {1}", System.Web.HttpUtility.HtmlEncode(ForumContext.Current.IP),ForumApplication.SiteName);
 			if (Settings.Current.License.KeyType == RalbeTo.Licensing.LicenseKeyType.Demo) {
 				Parameters["Title"] = string.Format("{0} -- RalbeTo Forums Trial Version ({1} Days Left)", Parameters["Title"], Settings.Current.License.DaysLeft);
 			}

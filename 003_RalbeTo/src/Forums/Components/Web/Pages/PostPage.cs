@@ -58,7 +58,7 @@ namespace RalbeTo.Forums.Components.Web.Pages {
 				// Only readers with both view and read permission see the topic subject in the
 				// title. Everyone else sees a generic title.
 				if (ForumContext.Current.Permissions.CanView && ForumContext.Current.Permissions.CanRead) {
-					Parameters["Title"] = string.Format("{0} - {1}", ForumContext.Current.CurrentTopic.Subject, ForumApplication.SiteName);
+					Parameters["Title"] = string.Format("{0} - {1}", System.Web.HttpUtility.HtmlEncode(ForumContext.Current.CurrentTopic.Subject), ForumApplication.SiteName);
 				} else {
 					// The format uses only {1}, so the subject passed as {0} is left out of the
 					// title on purpose and is never shown.
@@ -68,9 +68,9 @@ namespace RalbeTo.Forums.Components.Web.Pages {
 				// The user is loaded only to get a name for the title, so the title always matches
 				// the UserID in the forum context.
 				RalbeTo.Security.User.ReadOnlyUser u = new RalbeTo.Security.User.ReadOnlyUser(ForumContext.Current.UserID);
-				Parameters["Title"] = string.Format("Posts by {0} - {1}",u.Username,ForumApplication.SiteName);
+				Parameters["Title"] = string.Format("Posts by {0} - {1}",System.Web.HttpUtility.HtmlEncode(u.Username),ForumApplication.SiteName);
 			} else if (ForumContext.Current.IP != null) {
-				Parameters["Title"] = string.Format("Posts from IP ({0}) - {1}",ForumContext.Current.IP,ForumApplication.SiteName);
+				Parameters["Title"] = string.Format("Posts from IP ({0}) - {1}",System.Web.HttpUtility.HtmlEncode(ForumContext.Current.IP),ForumApplication.SiteName);
 			} else if (ForumContext.Current.AwaitingModeration) {
 				Parameters["Title"] = string.Format("Posts Awaiting Moderation - {0}", ForumApplication.SiteName);
 			} else {

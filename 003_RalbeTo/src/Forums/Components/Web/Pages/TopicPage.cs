@@ -59,7 +59,7 @@ namespace RalbeTo.Forums.Components.Web.Pages
 				// title, so the name does not leak.
 				if (ForumContext.Current.Permissions.CanView)
 				{
-					parameterSet["Title"] = string.Format("{0} - {1}", ForumContext.Current.CurrentForum.Name, ForumApplication.SiteName);
+					parameterSet["Title"] = string.Format("{0} - {1}", System.Web.HttpUtility.HtmlEncode(ForumContext.Current.CurrentForum.Name), ForumApplication.SiteName);
 				}
 				else
 				{
