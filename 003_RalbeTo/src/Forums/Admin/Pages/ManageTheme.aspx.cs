@@ -150,6 +150,7 @@ namespace RalbeTo.Forums.Admin.Pages
 			createEditForumThemeCtrl.Inserted += new DataObjectEventHandler(this.createEditForumThemeCtrl_Inserted);
 			createEditCssSheetCtrl.Cancel += new EventHandler(this.createEditCssSheet_Cancel);
 			createEditCssSheetCtrl.Updated += new DataObjectEventHandler(this.createEditCssSheet_Updated);
+			createEditCssSheetCtrl.Inserted += new DataObjectEventHandler(this.createEditCssSheet_Inserted);
 			cssParametersEditorCtrl.Cancel += new EventHandler(this.cssParametersEditorCtrl_Cancel);
 			cssParametersEditorCtrl.Updated += new DataObjectEventHandler(this.cssParametersEditorCtrl_Updated);
 			textLabelsEditorCtrl.Updated += new DataObjectEventHandler(this.textLabelsEditorCtrl_Updated);
@@ -528,8 +529,8 @@ namespace RalbeTo.Forums.Admin.Pages
 		/// </summary>
 		private void confirmDeleteThemeCtrl_Yes(object sender, System.EventArgs e)
 		{
-			// Deletes the theme, then redirects to the list page with no theme ID.
-			ForumTheme.Delete(this.DeleteThemeID);
+			// Deletes the theme (none if no Delete stored an ID), then redirects to the list page with no theme ID.
+			if (this.ViewState["DeleteThemeID"] != null) ForumTheme.Delete(this.DeleteThemeID);
 			this.Response.Redirect(String.Format("{0}", GetPageUri(typeof(ManageTheme))), true);		
 		}
 
