@@ -228,7 +228,7 @@ namespace RalbeTo.UI
 					}
 					else
 					{
-						Controls.Add(new LiteralControl(String.Format("<tr><td colspan=\"2\" class\"{0}\">", SingleControlCellClass)));
+						Controls.Add(new LiteralControl(String.Format("<tr><td colspan=\"2\" class=\"{0}\">", SingleControlCellClass)));
 					}
 					foreach (string input in row.Input)
 					{

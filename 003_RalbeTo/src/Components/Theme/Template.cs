@@ -139,7 +139,7 @@ namespace RalbeTo.Components.Theme
 					
 					// An opening with a condition after the colon counts only when its bracket
 					// closes before the next opening bracket.
-					int closing = c.IndexOf(_tagEndCharacter);
+					int closing = c.IndexOf(_tagEndCharacter, index);
 					int found = c.IndexOf(_tagStartCharacter, index + 1);
 					
 					if (closing < found || found == -1) {

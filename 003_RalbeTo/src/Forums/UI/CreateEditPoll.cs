@@ -104,14 +104,19 @@ namespace RalbeTo.Forums.UI
 			}
 		}
 		/// <summary>
-		/// Removes the box at the posted index from the lists and decrements the count.
+		/// Removes the option at the posted index: the later texts move up one box and the last box
+		/// goes, so the IDs stay those CreateChildControls rebuilds.
 		/// </summary>
 		private void remove_Command(object sender, CommandEventArgs e)
 		{
 			int index = Convert.ToInt32(e.CommandArgument);
 			optionCount--;
-			optionBoxes.RemoveAt(index);
-			removeButtons.RemoveAt(index);
+			for (int i = index; i < optionCount; i++)
+				((TextBox)optionBoxes[i]).Text = ((TextBox)optionBoxes[i + 1]).Text;
+			Controls.Remove((Control)optionBoxes[optionCount]);
+			Controls.Remove((Control)removeButtons[optionCount]);
+			optionBoxes.RemoveAt(optionCount);
+			removeButtons.RemoveAt(optionCount);
 		}
 
 		protected override void Render(HtmlTextWriter writer)

@@ -105,9 +105,8 @@ namespace RalbeTo.Forums.UI {
 		}
 
 		void IPostBackEventHandler.RaisePostBackEvent( string eventArgument ) {
-			// Splitting on ':' cuts an IPv6 address into pieces, so args[1] holds only the part
-			// before its first colon. Unknown prefixes are ignored.
-			string[] args = eventArgument.Split(':');
+			// Only the first ':' separates, so an IPv6 address stays whole. Unknown prefixes are ignored.
+			string[] args = eventArgument.Split(new char[] { ':' }, 2);
 
 			switch (args[0]) {
 			case "p":

@@ -59,7 +59,7 @@ namespace RalbeTo.Forums.Admin.Pages
 
 			private void loginCtrl_LoginSucceeded(object sender, EventArgs e)
 			{
-				Response.Redirect(GetPageUri(typeof(ControlPanelHome)),true);
+				Response.Redirect(Request["redirect"] != null ? Request["redirect"] : GetPageUri(typeof(ControlPanelHome)),true);
 			}
 			
 			/// <summary>

@@ -19,6 +19,7 @@ namespace RalbeTo.Forums.Components.Web
 		/// </summary>
 		public void ProcessRequest(HttpContext context)
 		{
+			Context.Init();
 			string text;
 			if ((text = context.Request["export"]) != null)
 			{
