@@ -108,6 +108,8 @@ namespace RalbeTo.Tests.Admin
 				page.Form(page.Named("usernameBox"), "admin", page.Named("passwordBox"), "secret", page.Button("Login"), "Login"));
 			Assert.EndsWith("/admin/index.aspx", signedIn.Location);
 			Assert.Contains(".ASPXAUTH=", signedIn.Headers["Set-Cookie"]);
+			Assert.EndsWith("/admin/ManageUsers.aspx", AdminRequest.Run(new LoginPage(), "admin/login.aspx", "redirect=%2Fadmin%2FManageUsers.aspx", null,
+				page.Form(page.Named("usernameBox"), "admin", page.Named("passwordBox"), "secret", page.Button("Login"), "Login")).Location);
 
 			AdminRequest signedOut = AdminRequest.Run(new LoginPage(), "admin/login.aspx", "action=logout", admin, null);
 			Assert.Contains(".ASPXAUTH=;", signedOut.Headers["Set-Cookie"]);
@@ -254,6 +256,7 @@ namespace RalbeTo.Tests.Admin
 		{
 			string path = "admin/emailtemplates.aspx";
 			AdminRequest list = Get(new EmailTemplates(), path, "");
+			Assert.Contains(">Pending Approval<", list.Body);
 			AdminRequest edit = Click(list, new EmailTemplates(), path, "", "edit:");
 			AdminRequest empty = Post(new EmailTemplates(), path, "", edit.Form(edit.Field("Subject"), "", edit.Button("Save"), "Save"));
 			Assert.Contains("Subject is a required field.", empty.Body);

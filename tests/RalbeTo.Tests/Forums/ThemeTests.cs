@@ -114,6 +114,16 @@ namespace RalbeTo.Tests.Forums
 		}
 
 		[Fact]
+		public void A_conditioned_opener_nests_only_when_its_bracket_closes_before_the_next_one()
+		{
+			Hashtable p = new Hashtable();
+			p["a"] = false;
+			p["b"] = "B";
+			Assert.Equal("3", new Template("[%a]1[%a: [b]2[/a]3").Apply(p));
+			Assert.Equal("3", new Template("[%a]1[%a:x]2[/a][/a]3").Apply(p));
+		}
+
+		[Fact]
 		public void Layout_clone_is_deep()
 		{
 			ForumTheme theme = ForumTheme.NewForumTheme();

@@ -39,15 +39,18 @@ namespace RalbeTo.Tests.Forums.Pages
 				page = host.Get("/topics.aspx?f=" + site.ForumID + "&pg=1");
 				Assert.Contains("Topic A", page.Body);
 
-				// a topic with a poll: one option inserted, the second typed in
+				// a topic with a poll: two options inserted and the first removed again, the second typed in
 				page = host.Get("/post.aspx?f=" + site.ForumID);
-				page = host.Post("/post.aspx?f=" + site.ForumID, ForumSite.Field(page, "questionBox"), "Which one?", ForumSite.Field(page, "newOptionBox"), "Red",
-					"__EVENTTARGET", ForumSite.Field(page, "questionBox").Replace("questionBox", "insert"));
+				string poll = ForumSite.Field(page, "questionBox").Replace("questionBox", "");
+				page = host.Post("/post.aspx?f=" + site.ForumID, poll + "questionBox", "Which one?", poll + "newOptionBox", "Red", "__EVENTTARGET", poll + "insert");
+				page = host.Post("/post.aspx?f=" + site.ForumID, poll + "newOptionBox", "Green", "__EVENTTARGET", poll + "insert");
+				page = host.Post("/post.aspx?f=" + site.ForumID, "__EVENTTARGET", poll + "remove_0");
 				page = host.Post("/post.aspx?f=" + site.ForumID, ForumSite.Field(page, "newOptionBox"), "Blue", ForumSite.Field(page, "subjectBox"), "Topic D",
 					ForumSite.Field(page, "bodyBox"), "d", "__EVENTTARGET", "", ForumSite.Field(page, "postButton"), "Post");
 				Assert.Equal(302, page.Status);
 				int topic = Convert.ToInt32(site.Scalar("select id from Topic where subject = 'Topic D'"));
 				Assert.Equal(2, Convert.ToInt32(site.Scalar("select count(*) from PollOption o inner join Poll p on o.pollID = p.id where p.topicID = @p0", topic)));
+				Assert.Equal("Green", site.Scalar("select optionText from PollOption o inner join Poll p on o.pollID = p.id where p.topicID = @p0 and optionText <> 'Blue'", topic));
 
 				page = host.Get("/posts.aspx?t=" + topic);
 				Assert.Contains("<h3>Which one?</h3>", page.Body);

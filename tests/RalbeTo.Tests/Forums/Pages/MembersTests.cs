@@ -64,6 +64,8 @@ namespace RalbeTo.Tests.Forums.Pages
 				ForumSite.SignIn(host, "mod");
 				page = host.Get("/ipinfo.aspx?ip=127.0.0.1");
 				Assert.Contains(">alice<", page.Body);
+				Assert.Contains("<title>IP Information (1&lt;b&gt;)", host.Get("/ipinfo.aspx?ip=1%3Cb%3E").Body);
+				Assert.Contains("<title>Posts from IP (1&lt;b&gt;)", host.Get("/posts.aspx?ip=1%3Cb%3E").Body);
 
 				page = host.Get("/error.aspx");
 				Assert.Equal(200, page.Status);
