@@ -1,3 +1,6 @@
+// The library keeps its database, application paths and current user in process-wide state, so no two tests run at once.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
 namespace RalbeTo.Tests
 {
 	using System;
