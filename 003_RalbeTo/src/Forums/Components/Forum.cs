@@ -301,7 +301,7 @@ namespace RalbeTo.Forums.Components {
 
 		#region Statistics
 		/// <summary>
-		/// The number of messages in a forum's topics.
+		/// The number of approved messages in a forum's topics.
 		/// </summary>
 		public static int CountPosts(int forumID) {
 			using (SqlConnection cn = new SqlConnection(Settings.Current.DBConnection)) {
@@ -311,7 +311,7 @@ namespace RalbeTo.Forums.Components {
 					int count;
 					using (SqlCommand cm = cn.CreateCommand()) {
 						cm.Transaction = trans;
-						cm.CommandText = string.Format("select count(*) from {0} where forumID = @id and isPrivate = 0", Settings.Current.FormatTableName(Message.tableName));
+						cm.CommandText = string.Format("select count(*) from {0} where forumID = @id and isPrivate = 0 and isApproved = 1", Settings.Current.FormatTableName(Message.tableName));
 						cm.Parameters.Add("@id", forumID);
 						count = Convert.ToInt32(cm.ExecuteScalar());
 					}

@@ -23,6 +23,10 @@ namespace RalbeTo.Forums.Components {
 		/// Raised after a message is updated and committed; sender is a copy of the message.
 		/// </summary>
 		public const string AsyncUpdatedEvent = "69d56d15-d36f-4b2b-8376-4c965ca81608";
+		/// <summary>
+		/// Raised after a message is approved and committed; sender is a copy of the message.
+		/// </summary>
+		public const string AsyncApprovedEvent = "56481a3c-61ab-4635-bdfa-628a73c2388a";
 
 		#region member data
 		private int _id = Settings.Current.NullIntID;
@@ -34,6 +38,7 @@ namespace RalbeTo.Forums.Components {
 		private string _body = string.Empty;
 		private DateTime _created = Settings.Current.NullDateTime;
 		private DateTime _updated = Settings.Current.NullDateTime;
+		private string _ip = null;
 		private bool _isApproved = true;
 		private bool _isPrivate = false;
 		private bool _isTopic = false;
@@ -54,6 +59,7 @@ namespace RalbeTo.Forums.Components {
 			m._forumID = forumID;
 			m._isTopic = true;
 			m._topicType = topicType;
+			m._isApproved = !IsModerated(forumID);
 			return m;
 		}
 
@@ -66,7 +72,18 @@ namespace RalbeTo.Forums.Components {
 			m._topicID = t.ID;
 			m._forumID = t.ForumID;
 			m._categoryID = t.CategoryID;
+			m._isApproved = !IsModerated(t.ForumID);
 			return m;
+		}
+
+		/// <summary>
+		/// Whether the current user's posts in a forum wait for a moderator: the settings moderate
+		/// new users, and the user may not moderate the forum and has no approved post yet.
+		/// </summary>
+		private static bool IsModerated(int forumID) {
+			return ForumApplication.NewUsersModerated && !User.CurrentUser.IsRoot &&
+				!ForumPermission.GetForUser(User.CurrentUser.ID, forumID).CanModerate &&
+				(User.CurrentUser.IsGuest || ReadOnlyForumUserProfile.LoadProfile(User.CurrentUser.ID).Posts == 0);
 		}
 
 		/// <summary>
@@ -153,6 +170,13 @@ namespace RalbeTo.Forums.Components {
 
 		public bool IsApproved {
 			get { return _isApproved; }
+		}
+
+		/// <summary>
+		/// The IP address the message was posted from.
+		/// </summary>
+		public string IP {
+			get { return _ip; }
 		}
 
 		public bool IsPrivate {
@@ -314,8 +338,8 @@ namespace RalbeTo.Forums.Components {
 				try {
 					using (SqlCommand cm = cn.CreateCommand()) {
 						cm.Transaction = trans;
-						cm.CommandText = string.Format("select id, topicID, forumID, (select categoryID from {1} where {1}.id = {0}.forumID) as categoryID, userID, subject, body, created, updated, isApproved, isPrivate, isTopic from {0} where id = @id",
-							Settings.Current.FormatTableName(tableName), Settings.Current.FormatTableName(Forum.tableName));
+						cm.CommandText = string.Format("select id, topicID, forumID, (select categoryID from {1} where {1}.id = {0}.forumID) as categoryID, userID, subject, body, created, updated, isApproved, isPrivate, isTopic, (select ip from {2} where {2}.id = {0}.ipID) as ip from {0} where id = @id",
+							Settings.Current.FormatTableName(tableName), Settings.Current.FormatTableName(Forum.tableName), Settings.Current.FormatTableName(RalbeTo.Components.IP.tableName));
 						cm.Parameters.Add("@id", c.ID);
 						using (SqlDataReader reader = cm.ExecuteReader()) {
 							if (!reader.Read())
@@ -332,6 +356,7 @@ namespace RalbeTo.Forums.Components {
 							_isApproved = Convert.ToBoolean(reader["isApproved"]);
 							_isPrivate = Convert.ToBoolean(reader["isPrivate"]);
 							_isTopic = Convert.ToBoolean(reader["isTopic"]);
+							_ip = Convert.ToString(reader["ip"]);
 						}
 					}
 					trans.Commit();
@@ -368,7 +393,7 @@ namespace RalbeTo.Forums.Components {
 			MarkOld();
 			// After the commit, so the indexer reads the stored topic.
 			ComponentCoordinator.Coordinator.TriggerAsyncEvent(AsyncInsertedEvent, Clone(), EventArgs.Empty);
-			if (!_isPrivate && !_isTopic)
+			if (!_isPrivate && !_isTopic && _isApproved)
 				NotifyWatchers();
 		}
 
@@ -407,8 +432,10 @@ namespace RalbeTo.Forums.Components {
 				cm.Parameters.Add("@isTopic", _isTopic);
 				_id = Convert.ToInt32(cm.ExecuteScalar());
 			}
-			if (!_isPrivate) {
+			if (!_isPrivate)
 				Topic.Recount(_topicID, trans);
+			// A post awaiting moderation counts for its author once approved.
+			if (!_isPrivate && _isApproved) {
 				using (SqlCommand cm = trans.Connection.CreateCommand()) {
 					cm.Transaction = trans;
 					cm.CommandText = string.Format("update {0} set forumPosts = forumPosts + 1 where userID = @userID", Settings.Current.FormatTableName("sdUserProfile"));
@@ -465,6 +492,37 @@ namespace RalbeTo.Forums.Components {
 				cm.Parameters.Add("@updated", _updated);
 				cm.ExecuteNonQuery();
 			}
+		}
+
+		/// <summary>
+		/// Approves a post awaiting moderation: it counts in its topic and for its author, who is
+		/// mailed, as are the topic's watchers for a reply.
+		/// </summary>
+		public void Approve() {
+			using (SqlConnection cn = new SqlConnection(Settings.Current.DBConnection)) {
+				cn.Open();
+				SqlTransaction trans = cn.BeginTransaction(IsolationLevel.Serializable);
+				try {
+					using (SqlCommand cm = cn.CreateCommand()) {
+						cm.Transaction = trans;
+						cm.CommandText = string.Format("update {0} set isApproved = 1 where id = @id;update {1} set forumPosts = forumPosts + 1 where userID = @userID",
+							Settings.Current.FormatTableName(tableName), Settings.Current.FormatTableName("sdUserProfile"));
+						cm.Parameters.Add("@id", _id);
+						cm.Parameters.Add("@userID", _userID);
+						cm.ExecuteNonQuery();
+					}
+					Topic.Recount(_topicID, trans);
+					trans.Commit();
+				} catch {
+					trans.Rollback();
+					throw;
+				}
+			}
+			_isApproved = true;
+			ComponentCoordinator.Coordinator.TriggerAsyncEvent(AsyncApprovedEvent, Clone(), EventArgs.Empty);
+			Emails.CreatePostApprovedNotificationEmail(User.LoadUser(_userID), this);
+			if (!_isTopic)
+				NotifyWatchers();
 		}
 
 		/// <summary>

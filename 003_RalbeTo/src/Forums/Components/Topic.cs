@@ -217,13 +217,14 @@ namespace RalbeTo.Forums.Components {
 		}
 
 		/// <summary>
-		/// Sets the reply count and the last post of a topic from its messages.
+		/// Sets the reply count and the last post of a topic from its messages. Replies awaiting
+		/// moderation are left out.
 		/// </summary>
 		internal static void Recount(int topicID, SqlTransaction trans) {
 			using (SqlCommand cm = trans.Connection.CreateCommand()) {
 				cm.Transaction = trans;
-				cm.CommandText = string.Format("update {0} set replies = (select count(*) from {1} where topicID = @id) - 1, " +
-					"lastPosted = (select max(created) from {1} where topicID = @id), lastMessageID = (select max(id) from {1} where topicID = @id) where id = @id",
+				cm.CommandText = string.Format("update {0} set replies = (select count(*) from {1} where topicID = @id and (isApproved = 1 or isTopic = 1)) - 1, " +
+					"lastPosted = (select max(created) from {1} where topicID = @id and (isApproved = 1 or isTopic = 1)), lastMessageID = (select max(id) from {1} where topicID = @id and (isApproved = 1 or isTopic = 1)) where id = @id",
 					Settings.Current.FormatTableName(tableName), Settings.Current.FormatTableName(Message.tableName));
 				cm.Parameters.Add("@id", topicID);
 				cm.ExecuteNonQuery();
@@ -337,6 +338,28 @@ namespace RalbeTo.Forums.Components {
 		}
 
 		/// <summary>
+		/// Counts one more view of a topic.
+		/// </summary>
+		public static void CountView(int topicID) {
+			using (SqlConnection cn = new SqlConnection(Settings.Current.DBConnection)) {
+				cn.Open();
+				SqlTransaction trans = cn.BeginTransaction(IsolationLevel.Serializable);
+				try {
+					using (SqlCommand cm = cn.CreateCommand()) {
+						cm.Transaction = trans;
+						cm.CommandText = string.Format("update {0} set views = views + 1 where id = @id", Settings.Current.FormatTableName(tableName));
+						cm.Parameters.Add("@id", topicID);
+						cm.ExecuteNonQuery();
+					}
+					trans.Commit();
+				} catch {
+					trans.Rollback();
+					throw;
+				}
+			}
+		}
+
+		/// <summary>
 		/// True when the topic has a post the user has not read yet.
 		/// </summary>
 		public static bool HasUnread(int topicID, int userID) {
@@ -379,7 +402,15 @@ namespace RalbeTo.Forums.Components {
 		/// most recently posted; total counts every topic of the forum.
 		/// </summary>
 		public static ReadOnlyTopicCollection LoadTopicPage(int forumID, int currentPage, int pageSize, out int total) {
-			return LoadPage(string.Format("select id from {0} where forumID = @id order by topicType, lastPosted desc", Settings.Current.FormatTableName(tableName)), forumID, currentPage, pageSize, out total);
+			return LoadTopicPage(forumID, true, currentPage, pageSize, out total);
+		}
+
+		/// <summary>
+		/// The same, leaving out topics whose first post awaits moderation unless withUnapproved.
+		/// </summary>
+		public static ReadOnlyTopicCollection LoadTopicPage(int forumID, bool withUnapproved, int currentPage, int pageSize, out int total) {
+			return LoadPage(string.Format("select id from {0} where forumID = @id{1} order by topicType, lastPosted desc", Settings.Current.FormatTableName(tableName),
+				withUnapproved ? string.Empty : string.Format(" and id in (select topicID from {0} where isTopic = 1 and isApproved = 1)", Settings.Current.FormatTableName(Message.tableName))), forumID, currentPage, pageSize, out total);
 		}
 
 		/// <summary>

@@ -31,12 +31,13 @@ namespace RalbeTo.Forums.UI
 
 				ArrayList forums = new ArrayList();
 				foreach (Forum.ReadOnlyForum f in cat.Forums) {
-					if (!User.CurrentUser.IsRoot && !ForumPermission.GetForUser(User.CurrentUser.ID, f.ID).CanView)
+					ForumPermission fp = User.CurrentUser.IsRoot ? new ForumPermission(true) : ForumPermission.GetForUser(User.CurrentUser.ID, f.ID);
+					if (!fp.CanView)
 						continue;
 
 					IDictionary forumSet = provider.GetParameterSet();
 					int topics;
-					Topic.ReadOnlyTopicCollection latest = Topic.LoadTopicPage(f.ID, 0, 1, out topics);
+					Topic.ReadOnlyTopicCollection latest = Topic.LoadTopicPage(f.ID, fp.CanModerate, 0, 1, out topics);
 					forumSet["Name"] = HttpUtility.HtmlEncode(f.Name);
 					forumSet["Link"] = HttpUtility.HtmlEncode(ForumContext.Current.BuildUrl(String.Format("{0}?{1}={2}", ForumApplication.Current.Pages["11fbd9fa-0223-4c8c-b5ca-b15c8755d4d6"], ForumContext.ForumIDQueryStringKey, f.ID)));
 					forumSet["Description"] = HttpUtility.HtmlEncode(Forum.LoadForum(f.ID).Description);

@@ -12,9 +12,10 @@ namespace RalbeTo.Forums.UI
 	/// <summary>
 	/// Shows posts, one page at a time: of the current topic, of a user, from an IP address
 	/// (moderators), awaiting moderation (moderators) or all posts, each with the commands the
-	/// user may use on it.
+	/// user may use on it. Posts awaiting moderation are shown to moderators only, who approve
+	/// them by postback.
 	/// </summary>
-	internal class PostView : ControlBase, INamingContainer
+	internal class PostView : ControlBase, INamingContainer, IPostBackEventHandler
 	{
 		protected RalbeTo.UI.Paging paging;
 		protected PostFilter postFilter;
@@ -43,6 +44,18 @@ namespace RalbeTo.Forums.UI
 				_permissions[forumID] = fp;
 			}
 			return fp;
+		}
+
+		/// <summary>
+		/// Approves the post whose ID is the argument; needs the moderate right in its forum.
+		/// </summary>
+		void IPostBackEventHandler.RaisePostBackEvent( string eventArgument )
+		{
+			Message m = Message.LoadMessage(Convert.ToInt32(eventArgument));
+			if (m.IsPrivate || !GetPermissions(m.ForumID).CanModerate)
+				throw new SecurityViolationException();
+			if (!m.IsApproved)
+				m.Approve();
 		}
 
 		protected override void CreateChildControls()
@@ -106,6 +119,8 @@ namespace RalbeTo.Forums.UI
 				// Posts from an IP and unapproved posts are shown to moderators only.
 				if ((fc.IP != null || fc.AwaitingModeration) && fc.TopicID == Settings.Current.NullIntID && fc.UserID == Settings.Current.NullIntID && !fp.CanModerate)
 					continue;
+				if (!m.IsApproved && !fp.CanModerate)
+					continue;
 				if (fc.Unread && fc.TopicID == Settings.Current.NullIntID && !user.IsGuest && !Topic.HasUnread(m.TopicID, user.ID))
 					continue;
 
@@ -148,6 +163,10 @@ namespace RalbeTo.Forums.UI
 					AddCommand(commands, "Edit", PageLink("8f69d5f3-0993-4391-b9e9-cde01b3fcc62", String.Format("{0}={1}&{2}=true", ForumContext.MessageIDQueryStringKey, m.ID, ForumContext.EditingQueryStringKey)));
 				if ((own && fp.CanDelete) || fp.CanModerate)
 					AddCommand(commands, "Delete", PageLink("fffafc46-af3c-43c7-a5f6-79699805c91d", String.Format("{0}={1}", ForumContext.MessageIDQueryStringKey, m.ID)));
+				if (fp.CanModerate && !m.IsApproved)
+					AddCommand(commands, "Approve", Page.GetPostBackClientHyperlink(this, m.ID.ToString()));
+				if (fp.CanModerate)
+					AddCommand(commands, HttpUtility.HtmlEncode(m.IP), PageLink("51bc038d-6fef-4904-b6ff-791ca3cebd03", String.Format("{0}={1}", ForumContext.IPQueryStringKey, m.IP)));
 				if (fp.CanModerate && !m.IsTopic)
 					AddCommand(commands, "Split", PageLink("4d2d0b3a-4de9-4c6e-a692-e62d27f94a39", String.Format("{0}={1}", ForumContext.MessageIDQueryStringKey, m.ID)));
 				SetSeparators(commands);
@@ -159,6 +178,7 @@ namespace RalbeTo.Forums.UI
 			// Topic tools work on the first message of the topic.
 			ArrayList topicCommands = new ArrayList();
 			if (fc.TopicID != Settings.Current.NullIntID) {
+				Topic.CountView(fc.TopicID);
 				if (!user.IsGuest)
 					Topic.MarkRead(fc.TopicID, user.ID);
 				if (fc.Permissions.CanModerate) {

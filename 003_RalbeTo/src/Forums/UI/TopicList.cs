@@ -69,7 +69,7 @@ namespace RalbeTo.Forums.UI
 			if (ForumContext.Current.Watched)
 				topics = Topic.LoadWatchedTopicPage(User.CurrentUser.ID, this.paging.CurrentPage, this.paging.PageSize, out total);
 			else
-				topics = Topic.LoadTopicPage(ForumContext.Current.ForumID, this.paging.CurrentPage, this.paging.PageSize, out total);
+				topics = Topic.LoadTopicPage(ForumContext.Current.ForumID, ForumContext.Current.Permissions.CanModerate, this.paging.CurrentPage, this.paging.PageSize, out total);
 
 			ArrayList topicSets = new ArrayList();
 			foreach (Topic.ReadOnlyTopic t in topics) {

@@ -51,6 +51,7 @@ namespace RalbeTo.Tests.Forums.Pages
 
 				page = host.Get("/posts.aspx?t=" + topic);
 				Assert.Contains("<h3>Which one?</h3>", page.Body);
+				Assert.Equal(1, Convert.ToInt32(site.Scalar("select views from Topic where id = @p0", topic)));
 				string blue = System.Text.RegularExpressions.Regex.Match(page.Body, "value=\"(\\d+)\" /> Blue").Groups[1].Value;
 				page = host.Post("/posts.aspx?t=" + topic, ForumSite.Field(page, "option"), blue, ForumSite.Field(page, "voteButton"), "Vote");
 				Assert.Equal(1, Convert.ToInt32(site.Scalar("select count(*) from PollVote v inner join PollOption o on v.optionID = o.id where o.optionText = 'Blue'")));

@@ -60,8 +60,10 @@ namespace RalbeTo.Tests.Forums.Pages
 				Assert.Contains("No posts were found.", page.Body);
 
 				ForumSite.Refused(host.Get("/ipinfo.aspx?ip=127.0.0.1"));
+				Assert.DoesNotContain("ipinfo.aspx", host.Get("/posts.aspx?u=" + site.AliceID).Body);
 				host.Get("/login.aspx?so=y");
 				ForumSite.SignIn(host, "mod");
+				Assert.Contains("ipinfo.aspx?ip=127.0.0.1\">127.0.0.1</a>", host.Get("/posts.aspx?u=" + site.AliceID).Body);
 				page = host.Get("/ipinfo.aspx?ip=127.0.0.1");
 				Assert.Contains(">alice<", page.Body);
 

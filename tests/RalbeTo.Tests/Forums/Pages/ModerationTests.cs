@@ -1,9 +1,10 @@
 using System;
+using RalbeTo.Forums.Components;
 using Xunit;
 
 namespace RalbeTo.Tests.Forums.Pages
 {
-	/// <summary>A moderator moves, splits and joins topics; a member may not.</summary>
+	/// <summary>A moderator moves, splits and joins topics, which a member may not, and approves the posts of new users.</summary>
 	[Collection("Database")]
 	public class ModerationTests
 	{
@@ -53,6 +54,44 @@ namespace RalbeTo.Tests.Forums.Pages
 				Assert.Equal(302, page.Status);
 				Assert.Equal(topic, Convert.ToInt32(site.Scalar("select topicID from Message where id = @p0", second)));
 				Assert.Equal(1, Convert.ToInt32(site.Scalar("select count(*) from Topic")));
+			}
+		}
+
+		[Fact]
+		public void A_new_users_post_waits_hidden_until_a_moderator_approves_it()
+		{
+			site.Use();
+			Settings.Current.SetValue(SettingsProvider.NewUsersModeratedKey, bool.TrueString);
+			site.Done();
+			using (PageHost host = site.Start())
+			{
+				ForumSite.SignIn(host, "alice");
+				site.NewTopic(host, "Held back", "Marmalade needs bitter oranges");
+				Assert.DoesNotContain("Held back", host.Get("/topics.aspx?f=" + site.ForumID).Body);
+				Assert.DoesNotContain("Held back", host.Get("/posts.aspx").Body);
+				host.Get("/login.aspx?so=y");
+				ForumSite.SignIn(host, "mod");
+
+				PageHost.Response page = host.Get("/posts.aspx?am=true");
+				Assert.Contains("Held back", page.Body);
+				page = ForumSite.Click(host, "/posts.aspx?am=true", page, "Approve");
+				Assert.Contains("There are no posts.", page.Body);
+				host.Get("/login.aspx?so=y");
+				Assert.Contains("Held back", host.Get("/topics.aspx?f=" + site.ForumID).Body);
+				Assert.Equal(1, Convert.ToInt32(site.Scalar("select count(*) from Email where recipients like '%alice@example.org%' and subject like '%approved%'")));
+
+				// the index is built on a thread of its own
+				for (int i = 0; i < 50 && !page.Body.Contains("Held back</a>"); i++)
+				{
+					System.Threading.Thread.Sleep(200);
+					page = host.Get("/search.aspx?q=marmalade");
+				}
+				Assert.Contains("Held back</a>", page.Body);
+
+				// with an approved post she is no longer new
+				ForumSite.SignIn(host, "alice");
+				site.NewTopic(host, "Free now", "x");
+				Assert.True(Convert.ToBoolean(site.Scalar("select isApproved from Message where subject = 'Free now'")));
 			}
 		}
 	}
