@@ -18,31 +18,31 @@ namespace RalbeTo.Forums
 		#region Page table
 
 		/// <summary>
-		/// GUID, path under the web root, and the class (in this assembly) that handles the page.
+		/// GUID, path under the web root, and the class that handles the page.
 		/// </summary>
-		private static readonly string[,] _pageTable = new string[,]
+		private static readonly object[,] _pageTable = new object[,]
 		{
-			{ "8a7aa93e-4dc6-4d0a-855f-07210cca9cb6", "~\\index.aspx", "RalbeTo.Forums.Components.Web.Pages.HomePage" },
-			{ "11fbd9fa-0223-4c8c-b5ca-b15c8755d4d6", "~\\topics.aspx", "RalbeTo.Forums.Components.Web.Pages.TopicPage" },
-			{ "8a394417-f0e9-49eb-8589-a30f0ad6472f", "~\\posts.aspx", "RalbeTo.Forums.Components.Web.Pages.PostPage" },
-			{ "8f69d5f3-0993-4391-b9e9-cde01b3fcc62", "~\\post.aspx", "RalbeTo.Forums.Components.Web.Pages.PostingPage" },
-			{ "fffafc46-af3c-43c7-a5f6-79699805c91d", "~\\deletepost.aspx", "RalbeTo.Forums.Components.Web.Pages.PostDeletePage" },
-			{ "032e0bbe-bf9b-4382-bc08-ea1664befa44", "~\\members.aspx", "RalbeTo.Forums.Components.Web.Pages.MembershipListPage" },
-			{ "51bc038d-6fef-4904-b6ff-791ca3cebd03", "~\\ipinfo.aspx", "RalbeTo.Forums.Components.Web.Pages.IPInfoPage" },
-			{ "6e64974a-fb8b-4eb7-9e8c-16693a691f66", "~\\error.aspx", "RalbeTo.Forums.Components.Web.Pages.ErrorPage" },
-			{ "c018cb0c-25ab-44b0-aa9e-1aeea1292ef1", "~\\pm.aspx", "RalbeTo.Forums.Components.Web.Pages.PrivateMessagePage" },
-			{ "aac0b8f6-4749-45f4-964f-75e4f3ca0022", "~\\pmedit.aspx", "RalbeTo.Forums.Components.Web.Pages.PrivateMessageEditPage" },
-			{ "78c76ce0-29b6-4a0c-9123-a1282f36601f", "~\\pmview.aspx", "RalbeTo.Forums.Components.Web.Pages.PrivateMessageViewPage" },
-			{ "457d0cac-f1c2-4062-965d-1dd4db9f80be", "~\\profile.aspx", "RalbeTo.Forums.Components.Web.Pages.ProfilePage" },
-			{ "d259fd50-7c2e-4112-816b-fa6da965dc75", "~\\register.aspx", "RalbeTo.Forums.Components.Web.Pages.RegistrationPage" },
-			{ "5c1f3482-53d8-4431-bea5-6d6e21140de7", "~\\search.aspx", "RalbeTo.Forums.Components.Web.Pages.SearchPage" },
-			{ "7a711a9d-4083-429c-836d-0dc4b3f9331d", "~\\login.aspx", "RalbeTo.Forums.Components.Web.Pages.SignInPage" },
-			{ "7507db61-c4aa-40d7-b6e3-8801bfa3ad2b", "~\\jointopic.aspx", "RalbeTo.Forums.Components.Web.Pages.TopicJoinPage" },
-			{ "0668ee12-e2f8-4439-88c4-601477fc49af", "~\\movetopic.aspx", "RalbeTo.Forums.Components.Web.Pages.TopicMovePage" },
-			{ "4d2d0b3a-4de9-4c6e-a692-e62d27f94a39", "~\\splittopic.aspx", "RalbeTo.Forums.Components.Web.Pages.TopicSplitPage" },
-			{ "5df53f1e-d73c-4a07-b8c1-80ee61e6a44c", "~\\settings.aspx", "RalbeTo.Forums.Components.Web.Pages.UserEditSettingsPage" },
-			{ "77029158-4d31-4613-b8ea-79a339706624", "~\\banned.aspx", "RalbeTo.Forums.Components.Web.BannedHandler" },
-			{ "8d2075fe-db8d-4df6-8d75-f37f57627bf5", "~\\unwatch.aspx", "RalbeTo.Forums.Components.Web.UnwatchTopicHandler" }
+			{ "8a7aa93e-4dc6-4d0a-855f-07210cca9cb6", "~\\index.aspx", typeof(RalbeTo.Forums.Components.Web.Pages.HomePage) },
+			{ "11fbd9fa-0223-4c8c-b5ca-b15c8755d4d6", "~\\topics.aspx", typeof(RalbeTo.Forums.Components.Web.Pages.TopicPage) },
+			{ "8a394417-f0e9-49eb-8589-a30f0ad6472f", "~\\posts.aspx", typeof(RalbeTo.Forums.Components.Web.Pages.PostPage) },
+			{ "8f69d5f3-0993-4391-b9e9-cde01b3fcc62", "~\\post.aspx", typeof(RalbeTo.Forums.Components.Web.Pages.PostingPage) },
+			{ "fffafc46-af3c-43c7-a5f6-79699805c91d", "~\\deletepost.aspx", typeof(RalbeTo.Forums.Components.Web.Pages.PostDeletePage) },
+			{ "032e0bbe-bf9b-4382-bc08-ea1664befa44", "~\\members.aspx", typeof(RalbeTo.Forums.Components.Web.Pages.MembershipListPage) },
+			{ "51bc038d-6fef-4904-b6ff-791ca3cebd03", "~\\ipinfo.aspx", typeof(RalbeTo.Forums.Components.Web.Pages.IPInfoPage) },
+			{ "6e64974a-fb8b-4eb7-9e8c-16693a691f66", "~\\error.aspx", typeof(RalbeTo.Forums.Components.Web.Pages.ErrorPage) },
+			{ "c018cb0c-25ab-44b0-aa9e-1aeea1292ef1", "~\\pm.aspx", typeof(RalbeTo.Forums.Components.Web.Pages.PrivateMessagePage) },
+			{ "aac0b8f6-4749-45f4-964f-75e4f3ca0022", "~\\pmedit.aspx", typeof(RalbeTo.Forums.Components.Web.Pages.PrivateMessageEditPage) },
+			{ "78c76ce0-29b6-4a0c-9123-a1282f36601f", "~\\pmview.aspx", typeof(RalbeTo.Forums.Components.Web.Pages.PrivateMessageViewPage) },
+			{ "457d0cac-f1c2-4062-965d-1dd4db9f80be", "~\\profile.aspx", typeof(RalbeTo.Forums.Components.Web.Pages.ProfilePage) },
+			{ "d259fd50-7c2e-4112-816b-fa6da965dc75", "~\\register.aspx", typeof(RalbeTo.Forums.Components.Web.Pages.RegistrationPage) },
+			{ "5c1f3482-53d8-4431-bea5-6d6e21140de7", "~\\search.aspx", typeof(RalbeTo.Forums.Components.Web.Pages.SearchPage) },
+			{ "7a711a9d-4083-429c-836d-0dc4b3f9331d", "~\\login.aspx", typeof(RalbeTo.Forums.Components.Web.Pages.SignInPage) },
+			{ "7507db61-c4aa-40d7-b6e3-8801bfa3ad2b", "~\\jointopic.aspx", typeof(RalbeTo.Forums.Components.Web.Pages.TopicJoinPage) },
+			{ "0668ee12-e2f8-4439-88c4-601477fc49af", "~\\movetopic.aspx", typeof(RalbeTo.Forums.Components.Web.Pages.TopicMovePage) },
+			{ "4d2d0b3a-4de9-4c6e-a692-e62d27f94a39", "~\\splittopic.aspx", typeof(RalbeTo.Forums.Components.Web.Pages.TopicSplitPage) },
+			{ "5df53f1e-d73c-4a07-b8c1-80ee61e6a44c", "~\\settings.aspx", typeof(RalbeTo.Forums.Components.Web.Pages.UserEditSettingsPage) },
+			{ "77029158-4d31-4613-b8ea-79a339706624", "~\\banned.aspx", typeof(RalbeTo.Forums.Components.Web.BannedHandler) },
+			{ "8d2075fe-db8d-4df6-8d75-f37f57627bf5", "~\\unwatch.aspx", typeof(RalbeTo.Forums.Components.Web.UnwatchTopicHandler) }
 		};
 
 		#endregion
@@ -204,8 +204,7 @@ namespace RalbeTo.Forums
 			if(index == -1)
 				throw new HttpException(404, String.Format("The page {0} was not found.", context.Request.Path));
 
-			Type type = typeof(ForumApplication).Assembly.GetType(_pageTable[index, 2], true);
-			return (IHttpHandler)Activator.CreateInstance(type);
+			return (IHttpHandler)Activator.CreateInstance((Type)_pageTable[index, 2]);
 		}
 
 		/// <summary>
@@ -224,7 +223,7 @@ namespace RalbeTo.Forums
 		{
 			for(int i = 0; i < _pageTable.GetLength(0); i++)
 			{
-				if(String.Compare(_pageTable[i, 0], pageID, true, CultureInfo.InvariantCulture) == 0)
+				if(String.Compare((string)_pageTable[i, 0], pageID, true, CultureInfo.InvariantCulture) == 0)
 					return i;
 			}
 
@@ -264,7 +263,7 @@ namespace RalbeTo.Forums
 		/// </summary>
 		private static string GetPagePath(int index)
 		{
-			return GetPath(new Uri(Globals.UriHelper(_pageTable[index, 1])));
+			return GetPath(new Uri(Globals.UriHelper((string)_pageTable[index, 1])));
 		}
 
 		private static string GetPath(Uri url)
@@ -296,7 +295,7 @@ namespace RalbeTo.Forums
 					if(index == -1)
 						return null;
 
-					return Globals.UriHelper(_pageTable[index, 1]);
+					return Globals.UriHelper((string)_pageTable[index, 1]);
 				}
 			}
 		}
