@@ -94,7 +94,7 @@ namespace RalbeTo.Licensing {
             SHA1Managed sha1 = new SHA1Managed();
             // This format string must match the text that was signed character for character, or
             // no key will verify.
-            string text = string.Format(System.Globalization.CultureInfo.InvariantCulture, "KeyType:{0} Generated:{1:dd MM yyyy HH mm ss}", keyType, generated);
+            string text = string.Format("KeyType:{0} Generated:{1:dd MM yyyy HH mm ss}", keyType, generated);
             return sha1.ComputeHash(Encoding.UTF8.GetBytes(text));
         }
 
