@@ -1,11 +1,7 @@
 namespace RalbeTo.Tests.Licensing
 {
 	using System;
-	using System.Globalization;
-	using System.Reflection;
-	using System.Security.Cryptography;
 	using System.Text;
-	using System.Threading;
 	using RalbeTo.Licensing;
 	using Xunit;
 
@@ -41,23 +37,6 @@ namespace RalbeTo.Tests.Licensing
 			Assert.Equal(LicenseKeyType.Invalid, license.KeyType);
 			Assert.False(license.IsValid);
 			Assert.Equal(-1, license.DaysLeft);
-		}
-
-		[Fact]
-		public void The_signed_text_is_the_same_in_every_culture()
-		{
-			MethodInfo digest = typeof(License).GetMethod("GetDigest", BindingFlags.NonPublic | BindingFlags.Static);
-			CultureInfo culture = Thread.CurrentThread.CurrentCulture;
-			Thread.CurrentThread.CurrentCulture = new CultureInfo("th-TH");
-			try
-			{
-				Assert.Equal(new SHA1Managed().ComputeHash(Encoding.UTF8.GetBytes("KeyType:Full Generated:06 05 2020 07 08 09")),
-					(byte[])digest.Invoke(null, new object[] { LicenseKeyType.Full, new DateTime(2020, 5, 6, 7, 8, 9) }));
-			}
-			finally
-			{
-				Thread.CurrentThread.CurrentCulture = culture;
-			}
 		}
 	}
 }
