@@ -789,6 +789,8 @@ namespace RalbeTo.Security
 				}
 			}
 
+			// Every new user gets the default profile the forum reads its posts and the member list from.
+			UserProfile.LoadForUser(_id);
 			MarkOld();
 		}
 

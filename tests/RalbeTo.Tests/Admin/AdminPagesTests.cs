@@ -192,6 +192,7 @@ namespace RalbeTo.Tests.Admin
 				form.Field("Password"), "secret1", form.Field("Account Status"), ((int)UserAccountStatus.PendingApproval).ToString(), form.Button("Create"), "Create"));
 			int id = Convert.ToInt32(Scalar("select id from sdUser where username = 'newbie'"));
 			Assert.Equal(UserAccountStatus.PendingApproval, User.LoadUser(id).AccountStatus);
+			Assert.Equal(1, Convert.ToInt32(Scalar("select count(*) from sdUserProfile where userID = @p0", id)));
 
 			form = Get(new Users(), "admin/ManageUsers.aspx", "action=edit&id=" + id);
 			Post(new Users(), "admin/ManageUsers.aspx", "action=edit&id=" + id, form.Form(form.Field("Account Status"), ((int)UserAccountStatus.Approved).ToString(), form.Button("Save"), "Save"));

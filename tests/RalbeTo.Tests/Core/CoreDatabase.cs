@@ -48,8 +48,7 @@ namespace RalbeTo.Tests.Core
 			User.ImportDefaultUsers(new StringReader(users));
 
 			int total;
-			foreach (User.ReadOnlyUser user in User.GetPagedList(0, 10, out total))
-				UserProfile.LoadForUser(user.ID);
+			User.GetPagedList(0, 10, out total);
 			Xunit.Assert.Equal(4, total);
 		}
 	}

@@ -55,7 +55,13 @@ namespace RalbeTo.Tests.Forums.Pages
 				Assert.Contains("you may now sign in", page.Body);
 				Assert.Equal(1, Convert.ToInt32(Status("bob")));
 				Assert.Equal("Registered Users", site.Scalar("select r.name from sdRole r inner join sdUserRole ur on r.id = ur.roleID inner join sdUser u on u.id = ur.userID where u.username = 'bob'"));
+				// the new member's post shows on the topic page, is counted, and lists bob among the members
 				ForumSite.SignIn(host, "bob");
+				site.NewTopic(host, "From bob", "Hello from bob");
+				page = host.Get("/posts.aspx?p=" + site.Scalar("select id from Message where subject = 'From bob'"));
+				Assert.Contains("Hello from bob", page.Body);
+				Assert.Equal(1, Convert.ToInt32(site.Scalar("select p.forumPosts from sdUserProfile p inner join sdUser u on u.id = p.userID where u.username = 'bob'")));
+				Assert.Contains("bob", host.Get("/members.aspx").Body);
 				host.Get("/login.aspx?so=y");
 
 				Mode(UserSignUpMode.PasswordEmailed);
