@@ -344,7 +344,6 @@ namespace RalbeTo.Tests.Admin
 		public void ThemesAreCreatedCopiedEditedImportedExportedAndDeleted()
 		{
 			string directory = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "themes-" + Guid.NewGuid().ToString("N"));
-			System.IO.Directory.CreateDirectory(directory);
 			Settings.Current.SetValue(RalbeTo.Forums.Components.SettingsProvider.ThemeDirectoryKey, directory);
 			RalbeTo.Cache.Remove("__SD__FORUM__THEMES_COLLECTION");
 			try

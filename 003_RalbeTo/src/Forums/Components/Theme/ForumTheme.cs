@@ -269,6 +269,7 @@ namespace RalbeTo.Forums.Components.Theme
 		{
 			XmlSerializer ser = new XmlSerializer( typeof( ForumTheme ) );
 
+			Directory.CreateDirectory( Path.GetDirectoryName( file ) );
 			using( StreamWriter sw = File.CreateText( file ) )
 			{
 				ser.Serialize( sw.BaseStream, this );
