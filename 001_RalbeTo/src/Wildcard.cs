@@ -36,14 +36,13 @@ namespace RalbeTo {
         }
 
         public bool IsMatch(string str) {
-            // The anchors make the whole string match, not just part of it; other regex characters
-            // in the pattern pass through unescaped.
+            // The anchors make the whole string match, not just part of it.
             return (new Regex("^" + ConvertToRegEx(_pattern) + "$", RegexOptions.IgnoreCase).IsMatch(str));
         }
 
         public static string ConvertToRegEx(string pattern) {
-            // "a?c*" becomes "a\wc\w*".
-            return pattern.Replace("?", RegExSingleWildcard).Replace("*", RegExManyWildcard);
+            // "a?c*" becomes "a\wc\w*"; every other character stands for itself, so "*.exe" becomes "\w*\.exe".
+            return Regex.Escape(pattern).Replace(@"\?", RegExSingleWildcard).Replace(@"\*", RegExManyWildcard);
         }
     }
 }

@@ -221,7 +221,8 @@ namespace RalbeTo
 
 		private static void CRCInit()
 		{
-			CrcTable = new uint[128];
+			// Filled before it is published, so a concurrent first call never hashes with a half-built table.
+			uint[] table = new uint[128];
 
 			for(int i = 0; i < 128; i++)
 			{
@@ -234,8 +235,9 @@ namespace RalbeTo
 						CRC = CRC ^ (Poly >> j);
 				}
 
-				CrcTable[i] = (uint) CRC;
+				table[i] = (uint) CRC;
 			}
+			CrcTable = table;
 		}
 
 		private static uint GetAltHash(object obj)

@@ -36,7 +36,7 @@ namespace RalbeTo
 
 		public static string GetString(string key, params object[] args)
 		{
-			return string.Format(GetRM().GetString(key), args);
+			return string.Format(GetString(key), args);
 		}
 
 		public static string GetString(string key)

@@ -68,6 +68,9 @@ namespace RalbeTo
 		public void SetValue(Guid id, string value)
 		{
             SetSettingValue(id, value);
+			// The request's cached value is dropped, so a later read sees the saved one.
+			if(Context.Current != null)
+				Context.Current.Data.Remove(string.Format("{0}-{1}", settingCacheKey, id.ToString()));
 		}
 
 		private string GetSettingValue(Guid id)

@@ -152,6 +152,7 @@ namespace RalbeTo.Forums.Installation
 			catch (Exception ex)
 			{
 				SetDbOptionsError(HttpUtility.HtmlEncode(ex.Message));
+				return;
 			}
 
 			if (dbDatabaseCtrl.Items.Count == 0)

@@ -561,6 +561,7 @@ namespace RalbeTo.Components
 			// The body is always sent as UTF-8, whatever the format.
 			message.BodyEncoding = System.Text.Encoding.UTF8;
 
+			bool sent = false;
 			try
 			{
 				// SmtpMail.SmtpServer is static and shared by the whole process. It is set only
@@ -568,11 +569,16 @@ namespace RalbeTo.Components
 				if(Application.SmtpServer != null && Application.SmtpServer.Trim() != string.Empty)
 					SmtpMail.SmtpServer = Application.SmtpServer.Trim();
 				SmtpMail.Send(message);
+				sent = true;
 				// The queue row is removed only after SmtpMail.Send returns without throwing.
 				Delete(ID);
 			}
-			catch
+			catch(Exception e)
 			{
+				// A failure once the mail is sent is no failed send: PumpMessageQueue records it, and
+				// the mail is not counted or queued again.
+				if(sent) throw;
+				ExceptionTracker.RecordException(e);
 				// Each failed send counts one attempt. With MaxAttempts = 3, the first and second
 				// failures save the row back to the queue and the third deletes it.
 				_attemptsToSend++;

@@ -358,18 +358,22 @@ namespace RalbeTo.Components
 		{
 			try
 			{
-				System.Drawing.Image bmpSource = System.Drawing.Image.FromStream(str);
-				System.Drawing.Image smallIage = new Bitmap( width, height );
-				// The output is scaled to exactly width by height, with no regard for the source's
-				// aspect ratio. Any decode or encode failure returns null.
-				smallIage = bmpSource.GetThumbnailImage(width, height, new System.Drawing.Image.GetThumbnailImageAbort( DummyCB ),System.IntPtr.Zero);
-				MemoryStream memoryStream = new MemoryStream();
-				smallIage.Save(memoryStream,  JpegEncoder, JpegParams);
-				memoryStream.Position = 0;
-				memoryStream.Close();
-				// GetBuffer still works after Close, but it returns the whole internal buffer,
-				// which can be longer than the encoded image.
-				return memoryStream.GetBuffer();
+				using(System.Drawing.Image bmpSource = System.Drawing.Image.FromStream(str))
+				{
+					System.Drawing.Image smallIage = new Bitmap( width, height );
+					smallIage.Dispose();
+					// The output is scaled to exactly width by height, with no regard for the source's
+					// aspect ratio. Any decode or encode failure returns null.
+					using(smallIage = bmpSource.GetThumbnailImage(width, height, new System.Drawing.Image.GetThumbnailImageAbort( DummyCB ),System.IntPtr.Zero))
+					{
+						MemoryStream memoryStream = new MemoryStream();
+						smallIage.Save(memoryStream,  JpegEncoder, JpegParams);
+						memoryStream.Position = 0;
+						memoryStream.Close();
+						// ToArray still works after Close and holds just the encoded image.
+						return memoryStream.ToArray();
+					}
+				}
 			}
 			catch
 			{
@@ -379,10 +383,12 @@ namespace RalbeTo.Components
 
 		public static byte[] GetFromStream( Stream strm )
 		{
-			// This assumes a seekable stream positioned at its start, and reads it with a single
-			// Read call.
+			// This assumes a seekable stream positioned at its start, and reads until it is full or
+			// the stream ends.
 			byte[] file = new byte[strm.Length];
-			strm.Read(file, 0, file.Length);
+			int read = 0, n;
+			while(read < file.Length && (n = strm.Read(file, read, file.Length - read)) > 0)
+				read += n;
 			return file;
 		}
 		#endregion

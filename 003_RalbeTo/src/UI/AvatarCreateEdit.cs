@@ -186,18 +186,22 @@ namespace RalbeTo.UI
 		{
 			EnsureChildControls();
 
-			// The image ID is kept only for a real avatar; a null ID leaves any earlier imageID in
-			// view state.
+			// The image ID is kept only for a real avatar; a null ID clears it.
 			ViewState["avatarID"] = id;
 
 			if(id != Settings.Current.NullIntID)
 			{
 				ViewState["imageID"] = Avatar.GetImageID(id);
 			}
+			else
+			{
+				ViewState.Remove("imageID");
+			}
 		}		
 
 		protected override void OnPreRender(EventArgs e)
 		{
+			base.OnPreRender(e);
 			object val = ViewState["imageID"];
 			// With no image stored, the preview and delete box are hidden, since there is nothing
 			// to show or delete.

@@ -22,9 +22,11 @@ namespace RalbeTo.UI
 		private static ListColumnCollection columns = null;
 		private static void BuildColumnCollection()
 		{
-			columns = new ListColumnCollection();
+			ListColumnCollection built = new ListColumnCollection();
 
-			columns.Add(new ListColumn(IPColumn, "Banned IP Addresses", "", "96%", typeof(TextListColumnEditor)));
+			built.Add(new ListColumn(IPColumn, "Banned IP Addresses", "", "96%", typeof(TextListColumnEditor)));
+			// Published only once filled, so a concurrent first request never sees it half built.
+			columns = built;
 		}
 
 		protected override ListColumnCollection Columns

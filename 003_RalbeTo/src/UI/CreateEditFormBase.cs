@@ -216,7 +216,8 @@ namespace RalbeTo.UI
 				}
 				else 
 				{
-					if (row.Label != null)
+					// The single-input constructor leaves the label empty (null reads as empty).
+					if (row.Label.Length > 0)
 					{
 						// Append header and open column tag
 						Controls.Add(new LiteralControl(String.Format("<tr><td class=\"{0}\">{1}&nbsp;", LabelCellClass, row.Label)));
@@ -560,6 +561,7 @@ namespace RalbeTo.UI
 			// Reset child controls
 			Mode = mode;
 			ObjectID = objectID;
+			_com = null;
 			ClearChildViewState();
 			ChildControlsCreated = false;
 			Controls.Clear();
@@ -791,7 +793,8 @@ namespace RalbeTo.Forums.Admin.UI
 			// The form values go into a new CssSheet, not into EditedComponent, and that new sheet
 			// replaces the stored one.
 			Forums.Components.Theme.CssSheet css = (Forums.Components.Theme.CssSheet) ExtractComponent(new Forums.Components.Theme.CssSheet());
-			// Remove old sheet if present;
+			// Remove old sheet if present; the new one goes in its place, or last.
+			int at = theme.CssSheets.Count;
 			for (int i = 0; i < theme.CssSheets.Count; i++)
 			{
 				// A sheet has no numeric ID here; ObjectID holds the hash code of the sheet name.
@@ -800,10 +803,11 @@ namespace RalbeTo.Forums.Admin.UI
 				if (theme.CssSheets[i].Name.GetHashCode() == ObjectID)
 				{
 					theme.CssSheets.RemoveAt(i);
+					at = i;
 					break;
 				}
 			}
-			theme.CssSheets.Add(css);
+			((System.Collections.IList)theme.CssSheets).Insert(at, css);
 			theme.Save();
             if (Mode == CreateEditMode.Create)
             {
@@ -818,12 +822,15 @@ namespace RalbeTo.Forums.Admin.UI
 		}
 		protected override ComponentBase CreateComponent(int id)
 		{
+			if (id == Settings.Current.NullIntID)
+			{
+				return new Forums.Components.Theme.CssSheet();
+			}
 			int themeID = Convert.ToInt32(Context.Request[ForumContext.ForumThemeIDQueryStringKey]);
 			Forums.Components.Theme.ForumTheme theme = Forums.Components.Theme.ForumTheme.Load(themeID);
 			for (int i = 0; i < theme.CssSheets.Count; i++)
 			{
-				// Same name-hash match as in OnAction. Null is returned when no sheet matches, and
-				// in Create mode ObjectID is the null ID.
+				// Same name-hash match as in OnAction. Null is returned when no sheet matches.
 				if (theme.CssSheets[i].Name.GetHashCode() == ObjectID)
 				{
 					return theme.CssSheets[i];

@@ -289,7 +289,8 @@ namespace RalbeTo.UI {
 					row = irow;
 			}
 
-			if( this.Update( id , row.GetValues() ) )
+			// A row no longer listed (deleted meanwhile) has nothing to save, so edit mode just ends.
+			if( row == null || this.Update( id , row.GetValues() ) )
 			{
 				//turn off edit mode
 				this.EditID = null;

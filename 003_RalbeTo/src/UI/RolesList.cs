@@ -13,8 +13,10 @@ namespace RalbeTo.UI
 
 		static private void BuildColumnCollection()
 		{
-			columns = new ListColumnCollection();
-			columns.Add(new ListColumn(NameColumn, "Name", "", "96%"));
+			ListColumnCollection built = new ListColumnCollection();
+			built.Add(new ListColumn(NameColumn, "Name", "", "96%"));
+			// Published only once filled, so a concurrent first request never sees it half built.
+			columns = built;
 		}
 
 		protected override ListColumnCollection Columns

@@ -68,19 +68,20 @@ namespace RalbeTo.Web {
 		/// This is used to build the page mapping collection.
 		/// </summary>
 		private static void BuildPageMapping() {
-			// Init		
-			_pageMapping	= new Hashtable();
+			// Filled before it is published, so a concurrent request never sees it half built.
+			Hashtable mapping	= new Hashtable();
 			foreach(Assembly assembly in Globals.GetLinkedAssemblies()) {
 				Type[] types	= assembly.GetTypes();
 				foreach(Type myType in types) {
 					if(myType.IsSubclassOf(typeof(Page))) {
 						PageLinkAttribute attr	= Attribute.GetCustomAttribute(myType, typeof(PageLinkAttribute)) as PageLinkAttribute;
 						if(attr != null) {
-							_pageMapping[GetPath(PageBase.GetPageUri(myType))]	= myType;
+							mapping[GetPath(PageBase.GetPageUri(myType))]	= myType;
 						}
 					}
 				}
 			}
+			_pageMapping	= mapping;
 		}
 
 		/// <summary>

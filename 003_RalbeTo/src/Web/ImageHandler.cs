@@ -11,10 +11,10 @@ namespace RalbeTo.Web {
 		public ImageHandler() {
 		}
 		public void ProcessRequest(HttpContext context) {
-			if(context.Request["id"] != null || context.Request["avatarID"] != null) {
+			if(context.Request.QueryString["id"] != null || context.Request.QueryString["avatarID"] != null) {
 				try {
 					Components.Image image	= null;
-					if(context.Request["id"] != null) {
+					if(context.Request.QueryString["id"] != null) {
 						image	= Components.Image.LoadImage(Convert.ToInt32(context.Request.QueryString["id"]));
 					} else {
 						image	= Components.Image.LoadFromAvatarID(Convert.ToInt32(context.Request.QueryString["avatarID"]));

@@ -18,6 +18,8 @@ namespace RalbeTo.Web {
 		private const string UnsetColorKey	= "ud";
 		private const string SetColorKey	= "sd";
 
+		private const int MaxSize			= 1000;
+
 		private const double RedIntensity	= 0.3;
 		private const double GreenIntensity	= 0.59;
 		private const double BlueIntensity	= 0.11;
@@ -59,7 +61,18 @@ namespace RalbeTo.Web {
 			Color unsetColor	= ColorTranslator.FromHtml(context.Request[PollBarGenerator.UnsetColorKey]);
 			Color setColor		= ColorTranslator.FromHtml(context.Request[PollBarGenerator.SetColorKey]);
 
-			using(Image image = new Bitmap(Convert.ToInt32(context.Request[PollBarGenerator.WidthKey]), Convert.ToInt32(context.Request[PollBarGenerator.HeightKey]))) {
+			// The size comes from the request, so it is kept to what a poll bar can use before any
+			// memory is taken for it.
+			int width	= Convert.ToInt32(context.Request[PollBarGenerator.WidthKey]);
+			int height	= Convert.ToInt32(context.Request[PollBarGenerator.HeightKey]);
+			if(width < 1 || width > PollBarGenerator.MaxSize) {
+				throw new ArgumentOutOfRangeException(PollBarGenerator.WidthKey, width, "The width must be from 1 to 1000.");
+			}
+			if(height < 1 || height > PollBarGenerator.MaxSize) {
+				throw new ArgumentOutOfRangeException(PollBarGenerator.HeightKey, height, "The height must be from 1 to 1000.");
+			}
+
+			using(Image image = new Bitmap(width, height)) {
 				// Draw it
 				using(Graphics graphics = Graphics.FromImage(image)) {
 					using(LinearGradientBrush brush = new LinearGradientBrush(new PointF(image.Width / 2f, -image.Height * 0.1f), new PointF(image.Width / 2f , image.Height * 1.1f), unsetColor, this.ScaleLum(unsetColor, 1.1))) {

@@ -191,9 +191,10 @@ namespace RalbeTo.Components.Theme
 				} else {
 					int end = c.IndexOf(_tagEndCharacter, start);
 
-					// A tag running to the end of the content has no body, so it is kept as text.
+					// A tag running to the end of the content, or never closed, has no body, so it and
+					// the rest are kept as text.
 					if (end == -1 || end == c.Length - 1) {
-						sb.Append(c.Substring(0, end + 1));
+						sb.Append(end == -1 ? c : c.Substring(0, end + 1));
 						break;
 					}
 

@@ -149,9 +149,10 @@ namespace RalbeTo.Forums.Components {
   public string Extension {
    get { return _extension; }
    set {
-    // A null value throws here. "exe" and ".exe" both normalise to ".exe". The dot is added before
-    // trimming, so " exe" becomes ". exe".
-    if (!value.StartsWith("."))
+    // A null value throws here. "exe", " exe" and ".exe" all normalise to ".exe"; an empty value
+    // stays empty.
+    value = value.Trim();
+    if (value.Length > 0 && !value.StartsWith("."))
      value = "." + value;
 
     if (_extension != value.Trim().ToLower()) {
@@ -181,9 +182,8 @@ namespace RalbeTo.Forums.Components {
     try {
      using (SqlCommand cm = cn.CreateCommand()) {
       cm.Transaction = trans;
-      // The argument is not used; the query reads _extension. LIKE treats "_" and "%" in the
-      // stored text as wildcards, so ".a_c" also matches ".abc".
-      cm.CommandText = string.Format("select id from {0} where extension like @extension", Settings.Current.FormatTableName(tableName));
+      // The argument is not used; the query reads _extension, compared as it is.
+      cm.CommandText = string.Format("select id from {0} where extension = @extension", Settings.Current.FormatTableName(tableName));
       cm.Parameters.Add("@extension", _extension);
       object o = cm.ExecuteScalar();
       if (o != null && !Convert.IsDBNull(o))

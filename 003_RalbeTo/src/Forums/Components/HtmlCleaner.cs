@@ -299,7 +299,7 @@ namespace RalbeTo.Forums.Components
                 tag = tag.Remove(0, 1).Trim();
 
             if (tag.EndsWith("/>"))
-                tag = tag.Remove(tag.Length - 2, 1).Trim();
+                tag = tag.Remove(tag.Length - 2, 2).Trim();
             else if (tag.EndsWith(">"))
                 tag = tag.Remove(tag.Length - 1, 1).Trim();
 
@@ -317,7 +317,7 @@ namespace RalbeTo.Forums.Components
                 tag = tag.Remove(0, 1).Trim();
 
             if (tag.EndsWith("/>"))
-                tag = tag.Remove(tag.Length - 2, 1).Trim();
+                tag = tag.Remove(tag.Length - 2, 2).Trim();
             else if (tag.EndsWith(">"))
                 tag = tag.Remove(tag.Length - 1, 1).Trim();
 

@@ -20,7 +20,7 @@ namespace RalbeTo.Forums.Components
 
         public static string GetString(string key, params object[] args)
         {
-            return string.Format(GetRM().GetString(key), args);
+            return string.Format(GetString(key), args);
         }
 
         public static string GetString(string key)

@@ -199,7 +199,8 @@ namespace RalbeTo.Forums.Components {
 							"FROM <User> " + 
 							"INNER JOIN <UserProfile> ON <User>.id = <UserProfile>.userID, " +
 							"#tempForumUserTable p where <User>.id = p.UserID " +
-							"AND p.IndexId >= @PageLowerBound AND p.IndexId <= @PageUpperBound");
+							"AND p.IndexId >= @PageLowerBound AND p.IndexId <= @PageUpperBound " +
+							"ORDER BY p.IndexId");
 						
 						// Placeholders are swapped for real table names only after the whole batch
 						// is built, which includes the SQL from GetSortSql.

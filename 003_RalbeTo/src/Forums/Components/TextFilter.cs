@@ -78,8 +78,9 @@ namespace RalbeTo.Forums.Components
         {
             foreach (ThemeEmoticon e in c)
             {
-                str = Regex.Replace(str, string.Format(@"{0}",Regex.Escape(HttpUtility.HtmlEncode(e.Text))), GetEmoticonHtml(e), RegexOptions.IgnoreCase | RegexOptions.Multiline | RegexOptions.Compiled);
-                str = Regex.Replace(str, string.Format(@"{0}", Regex.Escape(e.Text)), GetEmoticonHtml(e), RegexOptions.IgnoreCase | RegexOptions.Multiline | RegexOptions.Compiled);
+                // Text inside a tag, such as an emoticon image inserted before, is left alone.
+                str = Regex.Replace(str, string.Format(@"(?<!<[^>]*){0}",Regex.Escape(HttpUtility.HtmlEncode(e.Text))), GetEmoticonHtml(e), RegexOptions.IgnoreCase | RegexOptions.Multiline | RegexOptions.Compiled);
+                str = Regex.Replace(str, string.Format(@"(?<!<[^>]*){0}", Regex.Escape(e.Text)), GetEmoticonHtml(e), RegexOptions.IgnoreCase | RegexOptions.Multiline | RegexOptions.Compiled);
             }
 
             return str;

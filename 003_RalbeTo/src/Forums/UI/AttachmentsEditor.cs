@@ -175,12 +175,10 @@ namespace RalbeTo.Forums.UI
                 return;
             }
 
+            // With every attachment removed the list is null, but the removed ones must still be deleted.
             ArrayList a = Attachments;
             if (a == null)
-            {
-                Rollback();
-                return;
-            }
+                a = new ArrayList();
 
             foreach (Components.Attachment attachment in a)
             {

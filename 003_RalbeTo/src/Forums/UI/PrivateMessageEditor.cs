@@ -276,7 +276,7 @@ namespace RalbeTo.Forums.UI
 			}
 			
 			ForumPermission permission = ForumPermission.GetForUser( CurrentUser.ID, Settings.Current.NullIntID );
-			if( permission.CanAttach ) 
+			if( CurrentUser.IsRoot || permission.CanAttach ) 
 			{
 				// New uploads are attached before the message is saved, so a failed upload stops
 				// the save.

@@ -17,8 +17,10 @@ namespace RalbeTo.Forums.Admin.UI
 		#region Static Methods
 		static void BuildColumnCollection()
 		{
-			columns = new ListColumnCollection();
-			columns.Add( new ListColumn( BannedExtensionsList.ExtensionColumn , "Banned File Extension" , "" , "96%" , typeof( TextListColumnEditor ) )  );
+			ListColumnCollection built = new ListColumnCollection();
+			built.Add( new ListColumn( BannedExtensionsList.ExtensionColumn , "Banned File Extension" , "" , "96%" , typeof( TextListColumnEditor ) )  );
+			// Published only once filled, so a concurrent first request never sees it half built.
+			columns = built;
 		}
 		#endregion
 		#region Property Overrides

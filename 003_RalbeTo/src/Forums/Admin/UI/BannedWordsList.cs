@@ -20,9 +20,11 @@ namespace RalbeTo.Forums.Admin.UI
 		#region Static Methods
 		static void BuildColumnCollection()
 		{
-			columns = new ListColumnCollection();
-			columns.Add( new ListColumn( WordColumn , "Censored Word" , "" , "60%" , typeof( TextListColumnEditor ) )  );
-			columns.Add( new ListColumn( ReplacementColumn , "Replacement" , "" , "36%" , typeof( TextListColumnEditor ) )  );
+			ListColumnCollection built = new ListColumnCollection();
+			built.Add( new ListColumn( WordColumn , "Censored Word" , "" , "60%" , typeof( TextListColumnEditor ) )  );
+			built.Add( new ListColumn( ReplacementColumn , "Replacement" , "" , "36%" , typeof( TextListColumnEditor ) )  );
+			// Published only once filled, so a concurrent first request never sees it half built.
+			columns = built;
 		}
 		#endregion
 		#region Property Overrides

@@ -22,9 +22,11 @@ namespace RalbeTo.Forums.Admin.UI
 
         private static void BuildColumnCollection()
         {
-            columns = new ListColumnCollection();
-            columns.Add(new ListColumn(OccurredColumn, "Occurred", "", "30%"));
-            columns.Add(new ListColumn(ExceptionTypeColumn, "Exception", "", "66%"));
+            ListColumnCollection built = new ListColumnCollection();
+            built.Add(new ListColumn(OccurredColumn, "Occurred", "", "30%"));
+            built.Add(new ListColumn(ExceptionTypeColumn, "Exception", "", "66%"));
+            // Published only once filled, so a concurrent first request never sees it half built.
+            columns = built;
         }
 
         protected override ListColumnCollection Columns

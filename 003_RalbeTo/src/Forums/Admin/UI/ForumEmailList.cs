@@ -18,8 +18,10 @@ namespace RalbeTo.Forums.Admin.UI
 
         private static void BuildColumnCollection()
         {
-            columns = new ListColumnCollection();            
-            columns.Add(new ListColumn(NameColumn, "Email Template", "", "98%"));
+            ListColumnCollection built = new ListColumnCollection();            
+            built.Add(new ListColumn(NameColumn, "Email Template", "", "98%"));
+            // Published only once filled, so a concurrent first request never sees it half built.
+            columns = built;
         }
 
         protected override ListColumnCollection Columns

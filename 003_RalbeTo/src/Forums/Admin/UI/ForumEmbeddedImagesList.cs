@@ -21,9 +21,11 @@ namespace RalbeTo.Forums.Admin.UI
 
         private static void BuildColumnCollection()
         {
-            columns = new ListColumnCollection();
-            columns.Add(new ListColumn(NameColumn, "Name", "", "30%", typeof(TextListColumnEditor)));
-            columns.Add(new ListColumn(ImageColumn, "Image", "", "66%", typeof(ImageListColumnEditor)));
+            ListColumnCollection built = new ListColumnCollection();
+            built.Add(new ListColumn(NameColumn, "Name", "", "30%", typeof(TextListColumnEditor)));
+            built.Add(new ListColumn(ImageColumn, "Image", "", "66%", typeof(ImageListColumnEditor)));
+            // Published only once filled, so a concurrent first request never sees it half built.
+            columns = built;
         }
 
         protected override ListColumnCollection Columns

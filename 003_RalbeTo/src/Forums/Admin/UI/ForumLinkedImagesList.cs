@@ -24,9 +24,11 @@ namespace RalbeTo.Forums.Admin.UI
 
         private static void BuildColumnCollection()
         {
-            columns = new ListColumnCollection();
-            columns.Add(new ListColumn(NameColumn, "Name", "", "30%", typeof(TextListColumnEditor)));
-            columns.Add(new ListColumn(UriColumn, "Uri", "", "66%", typeof(TextListColumnEditor)));
+            ListColumnCollection built = new ListColumnCollection();
+            built.Add(new ListColumn(NameColumn, "Name", "", "30%", typeof(TextListColumnEditor)));
+            built.Add(new ListColumn(UriColumn, "Uri", "", "66%", typeof(TextListColumnEditor)));
+            // Published only once filled, so a concurrent first request never sees it half built.
+            columns = built;
         }
 
         protected override ListColumnCollection Columns

@@ -25,10 +25,12 @@ namespace RalbeTo.Forums.Admin.UI
 
         private static void BuildColumnCollection()
         {
-            columns = new ListColumnCollection();
-            columns.Add(new ListColumn(NameColumn, "Name", "", "30%"));
-            columns.Add(new ListColumn(DescriptionColumn, "Description", "", "46%"));
-            columns.Add(new ListColumn(AuthorColumn, "Author", "", "20%"));
+            ListColumnCollection built = new ListColumnCollection();
+            built.Add(new ListColumn(NameColumn, "Name", "", "30%"));
+            built.Add(new ListColumn(DescriptionColumn, "Description", "", "46%"));
+            built.Add(new ListColumn(AuthorColumn, "Author", "", "20%"));
+            // Published only once filled, so a concurrent first request never sees it half built.
+            columns = built;
         }
 
         protected override ListColumnCollection Columns

@@ -132,7 +132,8 @@ namespace RalbeTo.Forums.Components.Theme
 						themes.Add(	new ReadOnlyForumTheme( filename, tempTheme.Name, 
 													tempTheme.Description, tempTheme.Author, tempTheme.Copyright, true ) );
 					}
-					catch{ throw; }
+					// A theme file that cannot be read is left out; the others are still listed.
+					catch{ }
 				}
 				Cache.Insert( __tName, themes, new CacheDependency( Globals.PathHelper( ForumApplication.ThemeDirectory ) ) );
 			}
@@ -462,11 +463,13 @@ namespace RalbeTo.Forums.Components.Theme
 
 			if( __labels == null )
 			{
-				__labels = new StringDictionary();
+				// Filled before it is published, as requests share a cached theme.
+				StringDictionary labels = new StringDictionary();
 				foreach( TextLabel tl in this.TextLabels )
 				{
-					__labels.Add( tl.Name, tl.Value );
+					labels.Add( tl.Name, tl.Value );
 				}
+				__labels = labels;
 			}
 
 			// attempt to actually build the label from the input...
@@ -513,11 +516,12 @@ namespace RalbeTo.Forums.Components.Theme
 		{
 			if( __cssParameters == null )
 			{
-				__cssParameters = new StringDictionary();
+				StringDictionary cssParameters = new StringDictionary();
 				foreach( CssParameter cp in this.CssParameters )
 				{
-					__cssParameters.Add( cp.Name, cp.Value );
+					cssParameters.Add( cp.Name, cp.Value );
 				}
+				__cssParameters = cssParameters;
 			}
 			return __cssParameters[ param ];
 		}
@@ -552,11 +556,12 @@ namespace RalbeTo.Forums.Components.Theme
 		{
 			if( this.__themeEmoticons == null )
 			{
-				__themeEmoticons = new Hashtable( this.Emoticons.Count );
+				Hashtable themeEmoticons = new Hashtable( this.Emoticons.Count );
 				for( int i = 0; i < this.Emoticons.Count; i++ )
 				{
-					__themeEmoticons.Add( this.Emoticons[ i ].GetHashCode(), this.Emoticons[ i ] );
+					themeEmoticons.Add( this.Emoticons[ i ].GetHashCode(), this.Emoticons[ i ] );
 				}
+				__themeEmoticons = themeEmoticons;
 			}
 			return __themeEmoticons[ id ] as ThemeEmoticon;
 		}
@@ -564,20 +569,23 @@ namespace RalbeTo.Forums.Components.Theme
 		{
 			if( this.__themeImages == null )
 			{
-				__themeImages = new Hashtable( this.Images.Count );
+				Hashtable themeImages = new Hashtable( this.Images.Count );
 				for( int i = 0; i < this.Images.Count; i++ )
 				{
-					__themeImages.Add( this.Images[ i ].GetHashCode(), this.Images[ i ] );
+					themeImages.Add( this.Images[ i ].GetHashCode(), this.Images[ i ] );
 				}
+				__themeImages = themeImages;
 			}
 			return __themeImages[ id ] as ThemeImage;
 		}
 
 		static string BuildValidatedThemeIDLink( string link )
 		{
-			if( HttpContext.Current != null && HttpContext.Current.Request[ ForumContext.ForumThemeIDQueryStringKey ] != null )
+			int themeID;
+			// A theme ID that is not a number selects no theme (ResolveThemeFromContext), so the link stays plain.
+			if( HttpContext.Current != null && HttpContext.Current.Request[ ForumContext.ForumThemeIDQueryStringKey ] != null
+				&& Int32.TryParse( HttpContext.Current.Request[ ForumContext.ForumThemeIDQueryStringKey ], out themeID ) )
 			{
-				int themeID = Convert.ToInt32( HttpContext.Current.Request[ ForumContext.ForumThemeIDQueryStringKey ] );
 				link = String.Format( "{0}?{1}={2}&{3}={4}&{5}={6}",
 					link, ForumContext.ForumThemeIDQueryStringKey, themeID, ForumContext.ValidationHashQueryStringKey, HttpUtility.UrlEncode( ForumTheme.GetValidationHash( User.CurrentUser, themeID ) ),
 					ForumContext.UserIDQueryStringKey, User.CurrentUser.ID );
@@ -657,10 +665,16 @@ namespace RalbeTo.Forums.Components.Theme
 			#endregion
 
 			#region Misc (static) Methods...
+		/// <summary>
+		/// A MAC keyed with the user's stored password value, which never leaves the server, so a link
+		/// gives nothing to guess the password from. Changing the password invalidates earlier links.
+		/// </summary>
 		public static string GetValidationHash( User user, int themeID )
 		{
-			SHA1Managed hasher = new SHA1Managed();
-			return Convert.ToBase64String( hasher.ComputeHash( Encoding.UTF8.GetBytes( String.Format( "Theme Forum verification uzerid={2}  password={0} themeID {1}", user.Password, themeID, user.ID ) ) ) );
+			using( HMACSHA256 mac = new HMACSHA256( Encoding.UTF8.GetBytes( user.Password ?? String.Empty ) ) )
+			{
+				return Convert.ToBase64String( mac.ComputeHash( Encoding.UTF8.GetBytes( String.Format( "Theme Forum verification uzerid={1} themeID {0}", themeID, user.ID ) ) ) );
+			}
 		}
 
 		public static ForumTheme ResolveThemeFromContext( HttpContext context )

@@ -32,8 +32,8 @@ namespace RalbeTo.Forums.Components.Web
 			}
 			if (context.Request["mode"] == "thumb")
 			{
-				MemoryStream stream = new MemoryStream(themeImage.Content);
-				Bitmap bitmap = new Bitmap(stream);
+				using (MemoryStream stream = new MemoryStream(themeImage.Content))
+				using (Bitmap bitmap = new Bitmap(stream))
 				// Only images larger than 80 pixels on some side are shrunk in thumb mode. Smaller
 				// ones are sent unchanged in their own format.
 				if (bitmap.Height > 80 | bitmap.Width > 80)
@@ -41,9 +41,11 @@ namespace RalbeTo.Forums.Components.Web
 					// Scaling keeps the aspect ratio. For a 200x100 image, num = 0.4, giving
 					// 80x40, always re-encoded as JPEG.
 					float num = 80f / (float)Math.Max(bitmap.Width, bitmap.Height);
-					Bitmap bitmap2 = new Bitmap(bitmap, new Size((int)((float)bitmap.Width * num), (int)((float)bitmap.Height * num)));
-					context.Response.ContentType = "image/jpeg";
-					bitmap2.Save(context.Response.OutputStream, System.Drawing.Imaging.ImageFormat.Jpeg);
+					using (Bitmap bitmap2 = new Bitmap(bitmap, new Size((int)((float)bitmap.Width * num), (int)((float)bitmap.Height * num))))
+					{
+						context.Response.ContentType = "image/jpeg";
+						bitmap2.Save(context.Response.OutputStream, System.Drawing.Imaging.ImageFormat.Jpeg);
+					}
 					return;
 				}
 			}

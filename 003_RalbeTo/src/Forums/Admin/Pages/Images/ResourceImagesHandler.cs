@@ -15,9 +15,12 @@ namespace RalbeTo.Forums.Admin.Pages.Images {
             // extension other than jpg, jpeg, png or gif leaves ContentType null.
             context.Response.ContentType = GetContentType(Path.GetFileNameWithoutExtension(context.Request.Path));
 
-            // GetManifestResourceStream returns null when no resource matches, and reading Length
-            // then throws.
+            // GetManifestResourceStream returns null when no resource matches: that image is not found.
             using (Stream resStream = this.GetType().Assembly.GetManifestResourceStream(resourceName)) {
+                if (resStream == null) {
+                    context.Response.StatusCode = 404;
+                    return;
+                }
                 byte[] imageData = new byte[resStream.Length];
 
                 resStream.Read(imageData, 0, imageData.Length);
