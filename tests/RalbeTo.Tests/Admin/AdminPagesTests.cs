@@ -150,6 +150,12 @@ namespace RalbeTo.Tests.Admin
 			AdminRequest page = Get(new EditSettings(), "admin/settings.aspx", "");
 			Post(new EditSettings(), "admin/settings.aspx", "", page.Form(page.Field("SMTP Server"), "mail.example", page.Field("License Key"), "ABCD-EFGH-1234", page.Button("Save"), "Save"));
 			Assert.Equal("mail.example", Settings.Current.GetValue(RalbeTo.Core.Settings.CoreSettingsProvider.SmtpServerKey));
+			// a value saved in a request is read back in that request
+			string seen = null;
+			AdminRequest.Run(new Handler(c => { seen = RalbeTo.Application.SmtpServer;
+				Settings.Current.SetValue(RalbeTo.Core.Settings.CoreSettingsProvider.SmtpServerKey, "smtp.example"); seen = RalbeTo.Application.SmtpServer; }),
+				"admin/settings.aspx", "", admin, null);
+			Assert.Equal("smtp.example", seen);
 			Assert.Equal("ABCD-EFGH-1234", Settings.Current.License.Key);
 			Assert.False(Settings.Current.License.IsValid);
 		}

@@ -125,11 +125,12 @@ namespace RalbeTo.Tests.Forums
 		{
 			Settings.Current.Installing = true;
 			BannedWord.NewBannedWord("dar?", "****").Save();
+			BannedWord.NewBannedWord("b.d", "***").Save();
 			Settings.Current.Installing = false;
 
-			Message first = Post(Settings.Current.NullIntID, "Hello", "Hello darn world");
+			Message first = Post(Settings.Current.NullIntID, "Hello", "Hello darn world, bad b.d<br/>");
 			Topic topic = Topic.LoadTopic(first.TopicID);
-			Assert.Equal("Hello **** world", Message.LoadMessage(first.ID).Body);
+			Assert.Equal("Hello **** world, bad ***<br />", Message.LoadMessage(first.ID).Body);
 			Assert.True(first.IsTopic);
 			Assert.Equal(0, topic.Replies);
 			Assert.Equal(general.CategoryID, topic.CategoryID);

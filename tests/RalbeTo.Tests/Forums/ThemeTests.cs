@@ -121,6 +121,8 @@ namespace RalbeTo.Tests.Forums
 			p["b"] = "B";
 			Assert.Equal("3", new Template("[%a]1[%a: [b]2[/a]3").Apply(p));
 			Assert.Equal("3", new Template("[%a]1[%a:x]2[/a][/a]3").Apply(p));
+			// an opener never closed is text
+			Assert.Equal("B [%a 1", new Template("[b] [%a 1").Apply(p));
 		}
 
 		[Fact]
