@@ -156,6 +156,10 @@ namespace RalbeTo.Tests.Web
 			Assert.Equal("image/gif", icon.Headers["Content-Type"]);
 			Assert.Equal("GIF8", Encoding.ASCII.GetString(icon.Body.ToArray(), 0, 4));
 
+			string bar = "pollbar.aspx?height=12&innerwidth=50&ud=%23eeeeee&sd=%232c5d8f&width=";
+			Assert.Equal("image/jpeg", Get(bar + "200", null, new PollBarGenerator()).Headers["Content-Type"]);
+			Assert.Throws<ArgumentOutOfRangeException>(() => Get(bar + "0", null, new PollBarGenerator()));
+
 			Avatar avatar = null;
 			FakeRequest.Run("settings.aspx", "", alice.ID, delegate
 			{
