@@ -24,9 +24,17 @@ namespace RalbeTo.Components
 			LoadZones();
 		}
 
+		/// <summary>
+		/// Whether daylight saving time applies now in the zone, by the rules of that zone (not the
+		/// server's). A zone without daylight saving time has no rules.
+		/// </summary>
 		public static bool IsDaylightSavings(int zoneID)
 		{
-			return TimeZone.CurrentTimeZone.IsDaylightSavingTime(DateTime.Now);
+			TimeZones.TimeZoneInfo zone = _zones[zoneID] as TimeZones.TimeZoneInfo;
+			if(zone.Rules == null)
+				return false;
+
+			return System.TimeZoneInfo.FindSystemTimeZoneById(zone.Rules).IsDaylightSavingTime(DateTime.UtcNow);
 		}
 
 		/// <summary>
@@ -75,6 +83,7 @@ namespace RalbeTo.Components
 			private float _utcOffset;
 			private float _dstOffset;
 			private string _text;
+			private string _rules;
 			private int _id;
 
 			public TimeZoneInfo(int id, string text, float utcOffset, float dstOffset)
@@ -120,6 +129,16 @@ namespace RalbeTo.Components
 			{
 				get {return _dstOffset;}
 				set {_dstOffset = value;}
+			}
+
+			/// <summary>
+			/// The tz database zone whose rules say when DstOffset applies, or null.
+			/// </summary>
+			[XmlAttribute("rules")]
+			public string Rules
+			{
+				get {return _rules;}
+				set {_rules = value;}
 			}
 		}
 	}

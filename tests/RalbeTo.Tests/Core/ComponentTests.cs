@@ -22,6 +22,14 @@ namespace RalbeTo.Tests.Core
 		}
 
 		[Fact]
+		public void A_zone_follows_its_own_daylight_saving_rules_not_the_servers()
+		{
+			// London's summer time and Sydney's together cover the whole year; Arizona has none
+			Assert.True(TimeZones.IsDaylightSavings(0) || TimeZones.IsDaylightSavings(47));
+			Assert.False(TimeZones.IsDaylightSavings(7));
+		}
+
+		[Fact]
 		public void Recorded_exceptions_are_read_back_a_page_at_a_time()
 		{
 			CoreDatabase.Open(fixture);
