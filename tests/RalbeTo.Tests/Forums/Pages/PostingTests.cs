@@ -47,6 +47,15 @@ namespace RalbeTo.Tests.Forums.Pages
 				Assert.Equal(302, page.Status);
 				Assert.Equal("Renamed", site.Scalar("select subject from Topic"));
 
+				// the post's one attachment, removed in an edit, is deleted when the edit is saved
+				site.Scalar("insert into Attachment (filename, messageID, extension, contentType, fileSize, created, content) values ('notes.txt', @p0, '.txt', 'text/plain', 1, @p1, 0x41)",
+					first, DateTime.UtcNow);
+				page = host.Get("/post.aspx?p=" + first + "&ed=true");
+				page = ForumSite.Click(host, "/post.aspx?p=" + first + "&ed=true", page, "Remove");
+				Assert.DoesNotContain("notes.txt", page.Body);
+				host.Post("/post.aspx?p=" + first + "&ed=true", ForumSite.Field(page, "postButton"), "Post");
+				Assert.Equal(0, Convert.ToInt32(site.Scalar("select count(*) from Attachment")));
+
 				page = host.Get("/posts.aspx?p=" + first);
 				Assert.Contains("Hello <b>world</b>", page.Body);
 				Assert.Contains("A reply", page.Body);
