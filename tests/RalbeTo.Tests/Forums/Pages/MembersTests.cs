@@ -66,6 +66,12 @@ namespace RalbeTo.Tests.Forums.Pages
 				Assert.Contains("ipinfo.aspx?ip=127.0.0.1\">127.0.0.1</a>", host.Get("/posts.aspx?u=" + site.AliceID).Body);
 				page = host.Get("/ipinfo.aspx?ip=127.0.0.1");
 				Assert.Contains(">alice<", page.Body);
+				// an IPv6 address is banned whole
+				host.Get("/login.aspx?so=y");
+				ForumSite.SignIn(host, "admin");
+				page = host.Get("/ipinfo.aspx?ip=2001:db8::1");
+				ForumSite.Click(host, "/ipinfo.aspx?ip=2001:db8::1", page, "Ban this address");
+				Assert.Equal("2001:db8::1", site.Scalar("select ip from BannedIPs"));
 				Assert.Contains("<title>IP Information (1&lt;b&gt;)", host.Get("/ipinfo.aspx?ip=1%3Cb%3E").Body);
 				Assert.Contains("<title>Posts from IP (1&lt;b&gt;)", host.Get("/posts.aspx?ip=1%3Cb%3E").Body);
 
