@@ -274,9 +274,11 @@ namespace RalbeTo.Forums.UI
             }
 
             byte[] buffer = new byte[_uploadFile.PostedFile.ContentLength];
-            // A single Read call may return fewer bytes than asked for; the return value is not
-            // checked.
-            _uploadFile.PostedFile.InputStream.Read(buffer, 0, _uploadFile.PostedFile.ContentLength);
+            // A single Read call may return fewer bytes than asked for, so it reads until the buffer is
+            // full or the stream ends.
+            int read = 0, n;
+            while (read < buffer.Length && (n = _uploadFile.PostedFile.InputStream.Read(buffer, read, buffer.Length - read)) > 0)
+                read += n;
             x.Content = buffer;
             x.Save();
             // Content is dropped after saving so the file bytes are not kept in ViewState along
