@@ -13,7 +13,7 @@
 set -euo pipefail
 cd "$(dirname "$0")"
 repo=$(pwd)
-web="$repo/002_RalbeToForums/src"
+web="$repo/RalbeToForums/src"
 vendor="$repo/stubs/vendor"
 data=${RALBETO_DATA:-$repo/data}
 mkdir -p "$data"

@@ -19,13 +19,13 @@ namespace RalbeTo.Tests.Installation
 			this.sql = sql;
 		}
 
-		/// <summary>The web root (002_RalbeToForums/src, with the built bin/) above the test assembly.</summary>
+		/// <summary>The web root (RalbeToForums/src, with the built bin/) above the test assembly.</summary>
 		static string WebRoot()
 		{
 			string dir = AppDomain.CurrentDomain.BaseDirectory;
-			while (!Directory.Exists(Path.Combine(dir, "002_RalbeToForums")))
+			while (!Directory.Exists(Path.Combine(dir, "RalbeToForums")))
 				dir = Path.GetDirectoryName(dir);
-			return Path.Combine(Path.Combine(dir, "002_RalbeToForums"), "src");
+			return Path.Combine(Path.Combine(dir, "RalbeToForums"), "src");
 		}
 
 		/// <summary>web.config as the product's setup action writes it into TARGETDIR.</summary>

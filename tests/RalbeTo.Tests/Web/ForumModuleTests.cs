@@ -45,9 +45,9 @@ namespace RalbeTo.Tests.Web
 		private PageHost Start()
 		{
 			string dir = AppDomain.CurrentDomain.BaseDirectory;
-			while (!Directory.Exists(Path.Combine(dir, "002_RalbeToForums")))
+			while (!Directory.Exists(Path.Combine(dir, "RalbeToForums")))
 				dir = Path.GetDirectoryName(dir);
-			string web = Path.Combine(Path.Combine(dir, "002_RalbeToForums"), "src");
+			string web = Path.Combine(Path.Combine(dir, "RalbeToForums"), "src");
 			string config = File.ReadAllText(Path.Combine(Path.Combine(web, "Deployment"), "EmbedWeb.config"))
 				.Replace("[--VirtualDirectory--]", "test")
 				.Replace("<appSettings>", "<appSettings><add key=\"DB:RalbeTo.Forums\" value=\"" + SecurityElement.Escape(connection) + "\" /><add key=\"DBTableNameFormat:RalbeTo.Forums\" value=\"{0}\" />");
