@@ -84,7 +84,7 @@ namespace RalbeTo.Forums.UI
 			if( !Initialized )
 			{
 				PrivateMessage pmsg = null;
-				ReadOnlyUser rmsgUser = null;
+				ReadOnlyUser author = null;
 
 				if( ForumContext.Current.PrivateMessageEditMode != PrivateMessageEditMode.Create )
 				{
@@ -96,10 +96,10 @@ namespace RalbeTo.Forums.UI
 							// The recipient or the author may forward a message, but only a
 							// recipient may reply.
 							if( !pmsg.IsRecipient(CurrentUser.ID) && (pmsg.UserID != CurrentUser.ID) ) throw new SecurityViolationException();
-							rmsgUser = new ReadOnlyUser( pmsg.UserID );
+							author = new ReadOnlyUser( pmsg.UserID );
 
 							this.subjectBox.Text = string.Format("FW:{0}", pmsg.Subject);
-							this.bodyBox.Text = string.Format("[quote user={1}]{0}[/quote]", pmsg.Body, rmsgUser.Username);
+							this.bodyBox.Text = string.Format("[quote user={1}]{0}[/quote]", pmsg.Body, author.Username);
 							this.attachmentBox.MessageID = pmsg.MessageID;
 							this.attachmentBox.MessageID = Settings.Current.NullIntID;
 							this.draftSavedLabel.Text = "Draft unsaved";
@@ -107,26 +107,26 @@ namespace RalbeTo.Forums.UI
 				
 						case PrivateMessageEditMode.Reply:
 							if( !pmsg.IsRecipient(CurrentUser.ID) ) throw new SecurityViolationException();
-							rmsgUser = new ReadOnlyUser( pmsg.UserID );
+							author = new ReadOnlyUser( pmsg.UserID );
 
-							this.recipientBox.Text = rmsgUser.Username;
+							this.recipientBox.Text = author.Username;
 							this.subjectBox.Text = string.Format("RE:{0}", pmsg.Subject);
-							this.bodyBox.Text = string.Format("[quote user={1}]{0}[/quote]", pmsg.Body, rmsgUser.Username);
+							this.bodyBox.Text = string.Format("[quote user={1}]{0}[/quote]", pmsg.Body, author.Username);
 							this.attachmentBox.MessageID = Settings.Current.NullIntID;
 							this.draftSavedLabel.Text = "Draft unsaved";
 						break;
 
 						case PrivateMessageEditMode.ReplyAll:
 							if( !pmsg.IsRecipient(CurrentUser.ID) ) throw new SecurityViolationException();
-							rmsgUser = new ReadOnlyUser( pmsg.UserID );
+							author = new ReadOnlyUser( pmsg.UserID );
 
 
 							// Reply-all addresses the original sender plus the recipient list
 							// built from pmsg.Recipients and the current user's ID, joined with
 							// ';'.
-							this.recipientBox.Text = rmsgUser.Username + ";" + PrivateMessage.GetRecipients( pmsg.Recipients, CurrentUser.ID);
+							this.recipientBox.Text = author.Username + ";" + PrivateMessage.GetRecipients( pmsg.Recipients, CurrentUser.ID);
 							this.subjectBox.Text = string.Format("RE:{0}", pmsg.Subject);
-							this.bodyBox.Text = string.Format("[quote user={1}]{0}[/quote]", pmsg.Body, rmsgUser.Username);
+							this.bodyBox.Text = string.Format("[quote user={1}]{0}[/quote]", pmsg.Body, author.Username);
 							this.attachmentBox.MessageID = Settings.Current.NullIntID;
 							this.draftSavedLabel.Text = "Draft unsaved";
 						break;
