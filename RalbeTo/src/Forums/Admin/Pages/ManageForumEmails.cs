@@ -20,7 +20,7 @@ namespace RalbeTo.Forums.Admin.Pages
 		[MenuItem("Email Templates", "Edit Forum Email Templates", "4cbbac95-534d-4321-ba7a-756849d9cff8", "ef59bd61-1269-44e9-b395-4d629c2c8054", 2000, DisplayCallbackType = typeof(AdminMenuHandler), DisplayCallbackName = "ManageForumEmails")]
 		internal class ManageForumEmails : AdminPageBase
 		{
-			private void BuildControEditFormEmailCtrl()
+			private void BuildControlEditFormEmailCtrl()
 			{
 				editFormEmailCtrl = new EditForumEmail();
 				editFormEmailCtrl.ID = "editFormEmailCtrl"; 
@@ -45,7 +45,7 @@ modifyForumEmailsPanel.ID="modifyForumEmailsPanel";
 modifyForumEmailsPanel.Visible=false;
 
 				IParserAccessor ctrl1 = (IParserAccessor)modifyForumEmailsPanel;
-BuildControEditFormEmailCtrl();
+BuildControlEditFormEmailCtrl();
 ctrl1.AddParsedSubObject(editFormEmailCtrl);
 
 			}
