@@ -21,7 +21,7 @@ namespace RalbeTo.Forums.Admin.Pages
 		[MenuItem("Exceptions", "View Exception Reports", "86743db2-2031-4c4c-8698-3ddc040e5137", "592d25cb-bb8b-49e3-9c86-c2406ef734da", 2000, DisplayCallbackType = typeof(AdminMenuHandler), DisplayCallbackName = "ExceptionsCallback")]
 		internal class ExceptionReports : AdminPageBase
 		{
-			private void BuildControEditFormEmailCtrl()
+			private void BuildControlExceptionReportCtrl()
 			{
 				exceptionReportCtrl = new ExceptionReport();
 				exceptionReportCtrl.ID = "exceptionReportCtrl"; 
@@ -41,7 +41,7 @@ namespace RalbeTo.Forums.Admin.Pages
 			HtmlForm pageForm;
 			
 
-			private Control BuildControldeleteCategoryPanel()
+			private Control BuildControldeleteExceptionPanel()
 				{
 				   
 					// Create controls
@@ -86,7 +86,7 @@ goBackBtn.CausesValidation=false;
 
 			return goBackBtn;
 			}
-			private void BuildControlModifyForumEmailsPanel()
+			private void BuildControlViewExceptionReportPanel()
 			{
 			   
 				// Create controls
@@ -95,7 +95,7 @@ viewExceptionReportPanel.ID="viewExceptionReportPanel";
 viewExceptionReportPanel.Visible=false;
 
 				IParserAccessor ctrl2 = (IParserAccessor)viewExceptionReportPanel;
-BuildControEditFormEmailCtrl();
+BuildControlExceptionReportCtrl();
 ctrl2.AddParsedSubObject(exceptionReportCtrl);
 BuildControlgoBackBtnCtrl();
 ctrl2.AddParsedSubObject(new LiteralControl("<p style=\"text-align:center\">"));
@@ -104,7 +104,7 @@ ctrl2.AddParsedSubObject(new LiteralControl("</p>"));
 
 			}
 
-			private void BuildControlForumEmailListCtrl()
+			private void BuildControlExceptionListCtrl()
 			{
 			   
 				// Create controls  
@@ -113,7 +113,7 @@ exceptionListCtrl.ID="exceptionListCtrl";
 
 			}
 			
-			private void BuildControlListForumEmailsPanel()
+			private void BuildControlListExceptionReportsPanel()
 			{
 			   
 				// Create controls
@@ -122,7 +122,7 @@ listExceptionReportsPanel.ID="listExceptionReportsPanel";
 listExceptionReportsPanel.Visible=true;
 
 				IParserAccessor ctrl3 = (IParserAccessor)listExceptionReportsPanel;
-BuildControlForumEmailListCtrl();
+BuildControlExceptionListCtrl();
 ctrl3.AddParsedSubObject(exceptionListCtrl);
 
 			}
@@ -136,11 +136,11 @@ pageForm.ID="pageForm";
 pageForm.Method="post";
 
 				IParserAccessor ctrl4 = pageForm;
-BuildControlModifyForumEmailsPanel();
+BuildControlViewExceptionReportPanel();
 ctrl4.AddParsedSubObject(viewExceptionReportPanel);
-BuildControlListForumEmailsPanel();
+BuildControlListExceptionReportsPanel();
 ctrl4.AddParsedSubObject(listExceptionReportsPanel);
-BuildControldeleteCategoryPanel();
+BuildControldeleteExceptionPanel();
 ctrl4.AddParsedSubObject(deleteExceptionPanel);
 
 			}
@@ -164,7 +164,7 @@ this.AddParsedSubObject(Template);
 			override protected void FrameworkInitialize() 
 			{
 				BuildControlTree();
-exceptionListCtrl.Edit +=new EditDeleteListEventHandler(forumEmailListCtrl_Edit);
+exceptionListCtrl.Edit +=new EditDeleteListEventHandler(exceptionListCtrl_Edit);
 exceptionListCtrl.Delete += new EditDeleteListEventHandler(exceptionListCtrl_Delete);
 
 confirmDeleteExceptionCtrl.Yes += new EventHandler(confirmDeleteExceptionCtrl_Yes);
@@ -205,7 +205,7 @@ goBackBtn.Click +=new EventHandler(goBackBtn_Click);
 				}
 			}
 			
-			private void forumEmailListCtrl_Edit(object sender, EditDeleteListEventArgs e)
+			private void exceptionListCtrl_Edit(object sender, EditDeleteListEventArgs e)
 			{
 				viewExceptionReportPanel.Visible = true;
 				listExceptionReportsPanel.Visible=false;
