@@ -52,8 +52,7 @@ namespace RalbeTo.Forums.Admin.UI
 
 		protected override object GetValue(object row, ListColumn column)
 		{
-			int id = ( int ) column.ID;
-			switch( id )
+			switch( column.ID )
 			{
 				case BannedExtensionsList.ExtensionColumn:
 					return ( row as BannedExtension ).Extension.ToString();

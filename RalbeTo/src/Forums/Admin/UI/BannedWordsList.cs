@@ -56,7 +56,7 @@ namespace RalbeTo.Forums.Admin.UI
 
 		protected override object GetValue(object row, ListColumn column)
 		{
-			switch( ( int ) column.ID )
+			switch( column.ID )
 			{
 				case WordColumn:
 					return ( ( BannedWord ) row ).Word;

@@ -64,7 +64,7 @@ namespace RalbeTo.Forums.Admin.UI
         protected override object GetValue(object row, ListColumn column)
         {
             ExceptionTracker.ReadOnlyException exception = (ExceptionTracker.ReadOnlyException)row;
-            switch ((int)column.ID)
+            switch (column.ID)
             {
                 case OccurredColumn:
                     return String.Format("{0} {1}", RalbeTo.Context.Current.FormatDate(exception.Occurred), RalbeTo.Context.Current.FormatTime(exception.Occurred));

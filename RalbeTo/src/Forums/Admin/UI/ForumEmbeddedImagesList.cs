@@ -55,7 +55,7 @@ namespace RalbeTo.Forums.Admin.UI
 
         protected override object GetValue(object row, ListColumn column)
         {
-            switch ((int)column.ID)
+            switch (column.ID)
             {
                 case NameColumn:
                     return ((ThemeImage)row).Name;

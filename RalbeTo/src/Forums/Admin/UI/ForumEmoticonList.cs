@@ -57,7 +57,7 @@ namespace RalbeTo.Forums.Admin.UI
 
         protected override object GetValue(object row, ListColumn column)
         {
-            switch ((int)column.ID)
+            switch (column.ID)
             {
                 case TextColumn:
                     return ((ThemeEmoticon)row).Text;

@@ -66,7 +66,7 @@ namespace RalbeTo.Forums.Admin.UI
         protected override object GetValue(object row, ListColumn column)
         {
             ForumTheme.ReadOnlyForumTheme theme = (ForumTheme.ReadOnlyForumTheme)row;
-            switch ((int)column.ID)
+            switch (column.ID)
             {
                 case NameColumn:
                     return HttpUtility.HtmlEncode(theme.Name);
