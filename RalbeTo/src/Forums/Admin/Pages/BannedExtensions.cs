@@ -36,9 +36,7 @@ namespace RalbeTo.Forums.Admin.Pages {
         /// Returns an empty array, the same as the base implementation.
         /// </summary>
         internal override MenuDisplayEventArgs[] GetActions() {
-            MenuDisplayEventArgs[] actions = new MenuDisplayEventArgs[0];
-
-            return actions;
+            return new MenuDisplayEventArgs[0];
         }
 
         /// <summary>

@@ -97,8 +97,7 @@ namespace RalbeTo.Forums.Admin.Pages
 			/// </summary>
 			internal override RalbeTo.Menu.MenuDisplayEventArgs[] GetActions()
 			{
-				RalbeTo.Menu.MenuDisplayEventArgs[] actions = new RalbeTo.Menu.MenuDisplayEventArgs[] {};
-				return actions;
+				return new RalbeTo.Menu.MenuDisplayEventArgs[] {};
 			}
 	
 			private Control __BuildControlfpList() {

@@ -267,9 +267,7 @@ namespace RalbeTo.Forums.Admin.UI
 			}
 
             // add another bbcode for editing
-			BBCodeDefinition newBBCode = new BBCodeDefinition();
-
-			newBBCodeList.Add(newBBCode);
+			newBBCodeList.Add(new BBCodeDefinition());
             // Keeps the count equal to the list length; Initialize then sets it again from the
             // list.
             bbcodeCount += 1;
