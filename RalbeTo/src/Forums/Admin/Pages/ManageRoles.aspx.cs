@@ -153,7 +153,7 @@ namespace RalbeTo.Forums.Admin.Pages
 		}
 
 		/// <summary>
-		/// The role id is read from the query string of the delete URL that redirectDelete built.
+		/// The role id is read from the query string of the delete URL that redlCtrl_Delete built.
 		/// The delete then runs only after the confirmation postback.
 		/// </summary>
 		private void confirmDeleteCategoryCtrl_Yes (object sender, EventArgs e)
