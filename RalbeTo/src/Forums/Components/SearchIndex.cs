@@ -125,16 +125,16 @@ namespace RalbeTo.Forums.Components {
 		/// </summary>
 		private void ScoreKeywords(string[] words, double weight) {
 			foreach(string word in words) {
-				string wordx = word.ToLower().Trim();
-				if (wordx == string.Empty) continue;
+				string normalizedWord = word.ToLower().Trim();
+				if (normalizedWord == string.Empty) continue;
 
-				if (!keywords.Contains(wordx)) {
-					Keyword k = new Keyword(wordx);
+				if (!keywords.Contains(normalizedWord)) {
+					Keyword k = new Keyword(normalizedWord);
 					k.Score = weight;
 					k.Occurence = 1;
-					keywords.Add(wordx, k);
+					keywords.Add(normalizedWord, k);
 				} else {
-					Keyword k = keywords[wordx] as Keyword;
+					Keyword k = keywords[normalizedWord] as Keyword;
 					k.Score += weight;
 					k.Occurence += 1;
 				}
