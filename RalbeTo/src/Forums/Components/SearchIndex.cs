@@ -292,7 +292,7 @@ namespace RalbeTo.Forums.Components {
 
 			private static void IndexLoop() {
 				while (true) {
-					// AutoResetEvent collapses several Set calls into one wake-up, so line 771
+					// AutoResetEvent collapses several Set calls into one wake-up, so the loop
 					// sets it again when items remain, one message per wake-up.
 					_queueReady.WaitOne();
 
