@@ -196,8 +196,7 @@ namespace RalbeTo.Forums.Components {
   }
 
   public static Attachment NewAttachment() {
-    Attachment c = new Attachment();
-    return c;
+    return new Attachment();
   }
 
   #region Data access

@@ -114,8 +114,7 @@ namespace RalbeTo.Forums.Components {
 				return;
 			}
 
-			SearchIndex _index = new SearchIndex(msg);
-			_index.Index();
+			new SearchIndex(msg).Index();
 		}
 
 
