@@ -60,7 +60,7 @@ namespace RalbeTo.Forums.Components {
   /// <param name="extension"></param>
   /// <returns></returns>
   public static explicit operator BannedExtensionProxy(BannedExtension extension) {
-   return new BannedExtensionProxy((string)extension.Extension);
+   return new BannedExtensionProxy(extension.Extension);
   }
 
   /// <summary>
