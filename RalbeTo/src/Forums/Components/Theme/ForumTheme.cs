@@ -371,19 +371,19 @@ namespace RalbeTo.Forums.Components.Theme
 			if( t != null ) return t;
 			ArrayList themes = new ArrayList();
 			string next = name;
-			ForumTheme nextt;
+			ForumTheme nextTheme;
 			do
 			{
-				nextt = ForumTheme.Load( ResolveThemePath( next ) );
-				themes.Add( new DictionaryEntry( next, nextt ) );
-				next = nextt.Inherits;
+				nextTheme = ForumTheme.Load( ResolveThemePath( next ) );
+				themes.Add( new DictionaryEntry( next, nextTheme ) );
+				next = nextTheme.Inherits;
 			} while( next != null && next.Trim() != String.Empty );
 			themes.Reverse();
 			t = ForumTheme.BuildDefault().Clone() as ForumTheme;
 			foreach( DictionaryEntry de in themes )
 			{
-				nextt = de.Value as ForumTheme;
-				t.Layouts.Merge( nextt.Layouts );
+				nextTheme = de.Value as ForumTheme;
+				t.Layouts.Merge( nextTheme.Layouts );
 			}
 			string[] files = new string[ themes.Count ];
 			int i = 0;
