@@ -299,7 +299,7 @@ namespace RalbeTo.Forums.Components.Theme
 			try{ t = (ForumTheme)ser.Deserialize( inputStream ); }
 			catch{ return null; }
 			
-			ReadOnlyForumThemeCollection rofc = ForumTheme.GetThemes();
+			ReadOnlyForumThemeCollection themes = ForumTheme.GetThemes();
 			int num = 0;
 			string temp;
 			bool fail;
@@ -307,9 +307,9 @@ namespace RalbeTo.Forums.Components.Theme
 			{
 			    temp = String.Format( "{0}{1}", t.Name, ( num++ > 0 ? String.Format( " ({0})", num ) : "" ) );
 				fail = false;
-				for( int i = 0; i < rofc.Count; i++ )
+				for( int i = 0; i < themes.Count; i++ )
 				{
-					if( String.Compare( rofc[ i ].Name, temp, true ) == 0 )
+					if( String.Compare( themes[ i ].Name, temp, true ) == 0 )
 					{
 						fail = true;
 						break;
@@ -639,7 +639,7 @@ namespace RalbeTo.Forums.Components.Theme
 		{
 			ForumTheme n = this.Clone() as ForumTheme;
 			string name = n.Name;
-			ReadOnlyForumThemeCollection rofc = ForumTheme.GetThemes();
+			ReadOnlyForumThemeCollection themes = ForumTheme.GetThemes();
 			int num = 0;
 			string temp;
 			bool fail;
@@ -647,9 +647,9 @@ namespace RalbeTo.Forums.Components.Theme
 			{
 				temp = String.Format( "Copy of {0}{1}", name, ( num++ > 0 ? String.Format( " ({0})", num ) : "" ) );
 				fail = false;
-				for( int i = 0; i < rofc.Count; i++ )
+				for( int i = 0; i < themes.Count; i++ )
 				{
-					if( String.Compare( rofc[ i ].Name, temp, true ) == 0 )
+					if( String.Compare( themes[ i ].Name, temp, true ) == 0 )
 					{
 						fail = true;
 						break;
