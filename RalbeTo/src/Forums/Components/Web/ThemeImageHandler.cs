@@ -38,13 +38,13 @@ namespace RalbeTo.Forums.Components.Web
 				// ones are sent unchanged in their own format.
 				if (bitmap.Height > 80 | bitmap.Width > 80)
 				{
-					// Scaling keeps the aspect ratio. For a 200x100 image, num = 0.4, giving
+					// Scaling keeps the aspect ratio. For a 200x100 image, scale = 0.4, giving
 					// 80x40, always re-encoded as JPEG.
-					float num = 80f / (float)Math.Max(bitmap.Width, bitmap.Height);
-					using (Bitmap bitmap2 = new Bitmap(bitmap, new Size((int)((float)bitmap.Width * num), (int)((float)bitmap.Height * num))))
+					float scale = 80f / (float)Math.Max(bitmap.Width, bitmap.Height);
+					using (Bitmap thumbnail = new Bitmap(bitmap, new Size((int)((float)bitmap.Width * scale), (int)((float)bitmap.Height * scale))))
 					{
 						context.Response.ContentType = "image/jpeg";
-						bitmap2.Save(context.Response.OutputStream, System.Drawing.Imaging.ImageFormat.Jpeg);
+						thumbnail.Save(context.Response.OutputStream, System.Drawing.Imaging.ImageFormat.Jpeg);
 					}
 					return;
 				}
