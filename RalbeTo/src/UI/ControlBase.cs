@@ -61,8 +61,7 @@ namespace RalbeTo.UI {
 		{
 			if( RalbeTo.Context.Current == null )
 				return null;
-			ILayoutProvider provider = RalbeTo.Context.Current.LayoutProvider;
-			return provider;
+			return RalbeTo.Context.Current.LayoutProvider;
 		}
 		/// <summary>
 		///		Retrieves a layout from the layout provider.
@@ -84,9 +83,9 @@ namespace RalbeTo.UI {
 				HtmlTextWriter writer = new HtmlTextWriter( capture );
 				ctrl.RenderControl( writer );
 				
-				string contols = capture.ToString();
-				if( contols != string.Empty )
-					parameters[ parameter ] = contols;
+				string html = capture.ToString();
+				if( html != string.Empty )
+					parameters[ parameter ] = html;
 				else
 					parameters[ parameter ] = string.Empty;
 			}
