@@ -34,9 +34,7 @@ namespace RalbeTo.UI {
                 return null;
             }
 
-            ILayoutProvider obj = RalbeTo.Context.Current.LayoutProvider;
-
-            return obj;
+            return RalbeTo.Context.Current.LayoutProvider;
         }
 
         protected RalbeTo.Components.Theme.Layout GetLayout(string layoutID) {
@@ -56,9 +54,9 @@ namespace RalbeTo.UI {
         protected void AddToParameters(IDictionary parameters, string parameter, Control ctrl) {
             if (ctrl.Visible) {
                 StringWriter temp = new StringWriter();
-                HtmlTextWriter insert = new HtmlTextWriter(temp);
+                HtmlTextWriter writer = new HtmlTextWriter(temp);
 
-                ctrl.RenderControl(insert);
+                ctrl.RenderControl(writer);
 
                 string val = temp.ToString();
 
