@@ -54,7 +54,7 @@ namespace RalbeTo.UI
 
 		protected override object GetValue(object row, ListColumn column)
 		{
-			int col = (int)column.ID;
+			int col = column.ID;
 
 			if(col == UsernameColumn) return ((RalbeTo.Security.BannedUsername)row).Name.ToString();
 

@@ -47,7 +47,7 @@ namespace RalbeTo.UI
 
 		protected override object GetValue(object row, ListColumn column)
 		{
-			switch ((int)column.ID)
+			switch (column.ID)
 			{
 			case NameColumn:
 				return ((RalbeTo.Security.Role.ReadOnlyRole)row).Name;

@@ -144,7 +144,7 @@ namespace RalbeTo.UI {
 		/// <param name="column"></param>
 		/// <returns></returns>
 		protected override object GetValue(object row, ListColumn column) {
-			switch((int)column.ID) {
+			switch(column.ID) {
 				case UsernameColumn		: return ((User.ReadOnlyUser)row).Username;
 				case EmailColumn		: return (((User.ReadOnlyUser)row).IsGuest) ? "-" : ((User.ReadOnlyUser)row).Email;
 				case LastLoggedInColumn	: {
