@@ -774,11 +774,11 @@ namespace RalbeTo.Forums.Admin.UI
 		}
 		protected override ComponentBase ExtractComponent(ComponentBase component)
 		{
-			Forums.Components.Theme.CssSheet cat = (Forums.Components.Theme.CssSheet)component;
-			cat.Name = nameBox.Text;
-			cat.Description = descriptionBox.Text;
-			cat.Content = contentBox.Text;
-			return cat;
+			Forums.Components.Theme.CssSheet sheet = (Forums.Components.Theme.CssSheet)component;
+			sheet.Name = nameBox.Text;
+			sheet.Description = descriptionBox.Text;
+			sheet.Content = contentBox.Text;
+			return sheet;
 		}
 		protected override void OnAction()
 		{
