@@ -46,7 +46,7 @@ namespace RalbeTo.UI.SettingsUI
 		private void BuildValidationRow()
 		{
 			validationSummary = new ComponentValidationSummary();
-			Controls.Add(new LiteralControl(String.Format("<tr class=\"{0}\"><td colspan=\"2\">", "validationSummary")));
+			Controls.Add(new LiteralControl(String.Format("<tr class=\"{0}\"><td colspan=\"2\">", CreateEditFormBase.ValidationSummaryRowClass)));
 			Controls.Add(validationSummary);
 			Controls.Add(new LiteralControl("</td></tr>"));
 		}
@@ -54,7 +54,7 @@ namespace RalbeTo.UI.SettingsUI
 		private void BuildButtonRow()
 		{
 			saveButton = new System.Web.UI.WebControls.Button();
-			Controls.Add(new LiteralControl(String.Format("<tr class=\"{0}\"><td colspan=\"2\">", "buttons")));
+			Controls.Add(new LiteralControl(String.Format("<tr class=\"{0}\"><td colspan=\"2\">", CreateEditFormBase.ButtonsRowClass)));
 			Controls.Add(saveButton);
 			Controls.Add(new LiteralControl("</td></tr>"));
 		}
@@ -71,7 +71,7 @@ namespace RalbeTo.UI.SettingsUI
 
 		private void BuildSettingsCategory(Core.Settings.Category category)
 		{
-			Controls.Add(new LiteralControl(String.Format("<tr class=\"{0}\"><td colspan=\"2\">{1}</td></tr>", "header", category.Name)));
+			Controls.Add(new LiteralControl(String.Format("<tr class=\"{0}\"><td colspan=\"2\">{1}</td></tr>", CreateEditFormBase.HeaderRowClass, category.Name)));
 
 			foreach (Setting setting in category.Settings)
 			{
@@ -106,7 +106,7 @@ namespace RalbeTo.UI.SettingsUI
 			//wrap the editor in cells
 
 			Controls.Add(new LiteralControl(String.Format("<tr><td class=\"{1}\">{0}</td><td class=\"{2}\">",
-				setting.Name, "label", "control")));
+				setting.Name, CreateEditFormBase.LabelCellClass, CreateEditFormBase.ControlCellClass)));
 			Controls.Add(editor);
 			Controls.Add(new LiteralControl("</td></tr>"));
 
@@ -117,7 +117,7 @@ namespace RalbeTo.UI.SettingsUI
 
 		protected override void CreateChildControls()
 		{
-			Controls.Add(new LiteralControl(String.Format("<div class=\"{1}\"><table cellpadding=\"0\" cellspacing=\"0\" class=\"{0}\">", "compositeTable", "compositeDiv")));
+			Controls.Add(new LiteralControl(String.Format("<div class=\"{1}\"><table cellpadding=\"0\" cellspacing=\"0\" class=\"{0}\">", CreateEditFormBase.TableClass, CreateEditFormBase.DivClass)));
 			BuildValidationRow();
 			BuildSettingCategories();
 			BuildButtonRow();
