@@ -4,8 +4,7 @@ namespace RalbeTo.UI
 	using System;
 
 	/// <summary>
-	/// Defined in this file but carries PreUserSaveEventArgs, which are raised before a user is
-	/// saved.
+	/// Carries PreUserSaveEventArgs, which are raised before a user is saved.
 	/// </summary>
 	internal delegate void PreUserSaveEventHandler(Object sender, PreUserSaveEventArgs e);
 }
