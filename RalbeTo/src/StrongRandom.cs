@@ -29,9 +29,9 @@ namespace RalbeTo {
             while (indexPosition < data.Length) {
                 // Each Next() call supplies four bytes in the platform's byte order.
                 byte[] bytes = BitConverter.GetBytes(Next());
-                for (int byztesIndex = 0; indexPosition < data.Length && byztesIndex < bytes.Length; )
+                for (int bytesIndex = 0; indexPosition < data.Length && bytesIndex < bytes.Length; )
                 {
-                    byte nextByte = bytes[byztesIndex++];
+                    byte nextByte = bytes[bytesIndex++];
                     // Zero bytes are dropped, so filling the array may use more than one Next()
                     // call per four bytes.
                     if (nextByte != 0) { data[indexPosition++] = nextByte; }
@@ -48,8 +48,8 @@ namespace RalbeTo {
             while (indexPosition < data.Length) {
                 byte[] bytes = BitConverter.GetBytes(Next());
                 // Any bytes left over from the last integer are thrown away.
-                for (int byztesIndex = 0; indexPosition < data.Length && byztesIndex < bytes.Length; ) {
-                    data[indexPosition++] = bytes[byztesIndex++];
+                for (int bytesIndex = 0; indexPosition < data.Length && bytesIndex < bytes.Length; ) {
+                    data[indexPosition++] = bytes[bytesIndex++];
                 }
             }
         }
@@ -207,8 +207,8 @@ namespace RalbeTo {
             // has run past zero.
             if (count-- == 0) {
                 Isaac();
-                // 0xFF is 255, the top index, because this call uses that slot itself.
-                count = 0xFF;
+                // SIZE - 1 is 255, the top index, because this call uses that slot itself.
+                count = SIZE - 1;
             }
             return rsl[count];
         }
