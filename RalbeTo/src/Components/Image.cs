@@ -360,14 +360,14 @@ namespace RalbeTo.Components
 			{
 				using(System.Drawing.Image bmpSource = System.Drawing.Image.FromStream(str))
 				{
-					System.Drawing.Image smallIage = new Bitmap( width, height );
-					smallIage.Dispose();
+					System.Drawing.Image smallImage = new Bitmap( width, height );
+					smallImage.Dispose();
 					// The output is scaled to exactly width by height, with no regard for the source's
 					// aspect ratio. Any decode or encode failure returns null.
-					using(smallIage = bmpSource.GetThumbnailImage(width, height, new System.Drawing.Image.GetThumbnailImageAbort( DummyCB ),System.IntPtr.Zero))
+					using(smallImage = bmpSource.GetThumbnailImage(width, height, new System.Drawing.Image.GetThumbnailImageAbort( DummyCB ),System.IntPtr.Zero))
 					{
 						MemoryStream memoryStream = new MemoryStream();
-						smallIage.Save(memoryStream,  JpegEncoder, JpegParams);
+						smallImage.Save(memoryStream,  JpegEncoder, JpegParams);
 						memoryStream.Position = 0;
 						memoryStream.Close();
 						// ToArray still works after Close and holds just the encoded image.
