@@ -118,24 +118,24 @@ namespace RalbeTo.Components.Theme
 				}
 
 				// Candidates cover the tag plus three characters ("[/x]") and plus four ("[$!x]").
-				string doublepartone = c.Substring(index, tag.Length + 3);
-				string doubleparttwo = string.Empty;
+				string shortCandidate = c.Substring(index, tag.Length + 3);
+				string longCandidate = string.Empty;
 
 				if (tag.Length + 4 + index <= c.Length) {
-					doubleparttwo = c.Substring(index, tag.Length + 4);
+					longCandidate = c.Substring(index, tag.Length + 4);
 				}
 
-				if (doublepartone == String.Format("{1}/{0}{2}", tag, _tagStartCharacter, _tagEndCharacter)) {
+				if (shortCandidate == String.Format("{1}/{0}{2}", tag, _tagStartCharacter, _tagEndCharacter)) {
 					depth--;
-				} else if (doublepartone == String.Format("{1}${0}{2}", tag, _tagStartCharacter, _tagEndCharacter) ||
-					doublepartone == String.Format("{1}%{0}{2}", tag, _tagStartCharacter, _tagEndCharacter) ||
-					doubleparttwo == String.Format("{1}$!{0}{2}", tag, _tagStartCharacter, _tagEndCharacter) ||
-					doubleparttwo == String.Format("{1}%!{0}{2}", tag, _tagStartCharacter, _tagEndCharacter)) {
+				} else if (shortCandidate == String.Format("{1}${0}{2}", tag, _tagStartCharacter, _tagEndCharacter) ||
+					shortCandidate == String.Format("{1}%{0}{2}", tag, _tagStartCharacter, _tagEndCharacter) ||
+					longCandidate == String.Format("{1}$!{0}{2}", tag, _tagStartCharacter, _tagEndCharacter) ||
+					longCandidate == String.Format("{1}%!{0}{2}", tag, _tagStartCharacter, _tagEndCharacter)) {
 					depth++;
-				} else if (doublepartone == String.Format("{1}${0}:", tag, _tagStartCharacter, _tagEndCharacter) ||
-					doublepartone == String.Format("{1}%{0}:", tag, _tagStartCharacter, _tagEndCharacter) ||
-					doubleparttwo == String.Format("{1}$!{0}:", tag, _tagStartCharacter, _tagEndCharacter) ||
-					doubleparttwo == String.Format("{1}%!{0}:", tag, _tagStartCharacter, _tagEndCharacter)) {
+				} else if (shortCandidate == String.Format("{1}${0}:", tag, _tagStartCharacter, _tagEndCharacter) ||
+					shortCandidate == String.Format("{1}%{0}:", tag, _tagStartCharacter, _tagEndCharacter) ||
+					longCandidate == String.Format("{1}$!{0}:", tag, _tagStartCharacter, _tagEndCharacter) ||
+					longCandidate == String.Format("{1}%!{0}:", tag, _tagStartCharacter, _tagEndCharacter)) {
 					
 					// An opening with a condition after the colon counts only when its bracket
 					// closes before the next opening bracket.
