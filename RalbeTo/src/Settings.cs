@@ -144,7 +144,7 @@ namespace RalbeTo
 		private void BuildSettings()
 		{
 			ArrayList allCategoryDescriptors = new ArrayList();
-			Hashtable atomicDictionary = new Hashtable();
+			Hashtable descriptorsByCategory = new Hashtable();
 
 			foreach(Assembly ass in RalbeTo.Globals.GetLinkedAssemblies())
 			{
@@ -161,14 +161,14 @@ namespace RalbeTo
 
 					foreach(SettingsDescriptor d in descriptors)
 					{
-						if(atomicDictionary.ContainsKey(d.CategoryID))
-							(atomicDictionary[d.CategoryID] as ArrayList).Add(d);
+						if(descriptorsByCategory.ContainsKey(d.CategoryID))
+							(descriptorsByCategory[d.CategoryID] as ArrayList).Add(d);
 						else
 						{
 							ArrayList descriptorSet = new ArrayList();
 							descriptorSet.Add(d);
 
-							atomicDictionary.Add(d.CategoryID, descriptorSet);
+							descriptorsByCategory.Add(d.CategoryID, descriptorSet);
 						}
 					}
 				}
@@ -181,10 +181,10 @@ namespace RalbeTo
 			{
 				Category newCat = new Category(cd.Name, cd.Description);
 
-				if(atomicDictionary.ContainsKey(cd.ID))
+				if(descriptorsByCategory.ContainsKey(cd.ID))
 				{
-					(atomicDictionary[cd.ID] as ArrayList).Sort();
-					foreach(SettingsDescriptor d in atomicDictionary[cd.ID] as ArrayList)
+					(descriptorsByCategory[cd.ID] as ArrayList).Sort();
+					foreach(SettingsDescriptor d in descriptorsByCategory[cd.ID] as ArrayList)
 						newCat.Settings.Add(new Setting(d.ID, d.Name, d.Description, d.DefaultValue, d.EditorType));
 				}
 
@@ -194,9 +194,9 @@ namespace RalbeTo
 			_categories = categories;
 			_settingValues = new Hashtable();
 
-			foreach(ArrayList column in atomicDictionary.Values)
+			foreach(ArrayList descriptorSet in descriptorsByCategory.Values)
 			{
-				foreach(SettingsDescriptor d in column)
+				foreach(SettingsDescriptor d in descriptorSet)
 					_settingValues[d.ID] = new Setting(d.ID, d.Name, d.Description, d.DefaultValue, d.EditorType);
 			}
 		}
