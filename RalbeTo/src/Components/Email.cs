@@ -74,9 +74,7 @@ namespace RalbeTo.Components
 		/// </summary>
 		public static Email NewEmail()
 		{
-			Email newObject = new Email();
-
-			return newObject;
+			return new Email();
 		}
 
 		private static int MaxAttempts
