@@ -17,7 +17,7 @@ namespace RalbeTo.Components
 	/// <summary>
 	/// Summary description for ExceptionTracker.
 	/// </summary>
-	[Serializable, Permission( "Manage Exceptions", "The ability to manage exception reports.", "9c3adac9-bf25-4fcd-bea6-6eeb6ca3a927" )]
+	[Serializable, Permission( "Manage Exceptions", "The ability to manage exception reports.", ExceptionTracker.ManagePermission )]
 	public class ExceptionTracker : ComponentBase
 	{
 		#region private members
