@@ -12,6 +12,6 @@ namespace RalbeTo.Components.Deployment
 		/// <summary>
 		/// Called with a context holding the setup values gathered for installation.
 		/// </summary>
-		public abstract void Execute(DeploymentContext content);
+		public abstract void Execute(DeploymentContext context);
 	}
 }
