@@ -135,9 +135,7 @@ namespace RalbeTo.Components.Theme
 				section._template = new Template(section.Content);
 			}
 
-			string rt = section._template.Apply(parameters);
-
-			return rt;
+			return section._template.Apply(parameters);
 		}
 
 		public string EvaluateSection(string sectionID, string name, IDictionary parameters)
