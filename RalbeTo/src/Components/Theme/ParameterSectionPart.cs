@@ -23,13 +23,13 @@ namespace RalbeTo.Components.Theme
 		/// </summary>
 		public override string Apply(IDictionary parameters)
 		{
-			object ro = parameters[_parameter];
+			object value = parameters[_parameter];
 
-			if (ro == null) {
+			if (value == null) {
 				return string.Empty;
 			}
 
-			return ro.ToString();
+			return value.ToString();
 		}
 	}
 }
