@@ -125,26 +125,26 @@ namespace RalbeTo.Core
 		/// Not serialized, so clones and deserialized copies start with no subscribers.
 		/// </summary>
 		[NonSerialized()]
-		private EventHandler h;
+		private EventHandler _isDirtyChanged;
 		
 		public event EventHandler IsDirtyChanged
 		{
 			// Synchronized accessors keep concurrent subscribes from losing handlers.
 			[MethodImpl(MethodImplOptions.Synchronized)]
 			add {
-				h += value;
+				_isDirtyChanged += value;
 			}
 			
 			[MethodImpl(MethodImplOptions.Synchronized)]
 			remove {
-				h -= value;
+				_isDirtyChanged -= value;
 			}
 		}
 		
 		protected virtual void OnIsDirtyChanged()
 		{
-			if (h != null) {
-				h(this, EventArgs.Empty);
+			if (_isDirtyChanged != null) {
+				_isDirtyChanged(this, EventArgs.Empty);
 			}
 		}
 
