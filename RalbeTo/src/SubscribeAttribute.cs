@@ -4,7 +4,7 @@ namespace RalbeTo
 {
 	/// <summary>
 	/// A <see cref="System.Attribute"/> used for methods to mark
-	/// subscribing <see cref="RalbeTo.Core.EventManager"/> handlers.
+	/// subscribing <see cref="RalbeTo.ComponentCoordinator"/> handlers.
 	/// </summary>
 	[AttributeUsage(AttributeTargets.Method, Inherited=false, AllowMultiple=true)]
 	internal class SubscribeAttribute : Attribute
@@ -21,7 +21,7 @@ namespace RalbeTo
 		/// <remarks>
 		/// This <see cref="T:System.Attribute"/> should be used on non-public
 		///	<see langword="methods"/> which will receive the event from
-		///	<see cref="RalbeTo.Core.EventManager"/>.
+		///	<see cref="RalbeTo.ComponentCoordinator"/>.
 		/// </remarks>
 		public SubscribeAttribute(string key)
 		{
