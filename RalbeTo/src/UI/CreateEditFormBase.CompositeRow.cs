@@ -10,7 +10,7 @@ namespace RalbeTo.UI
 			/// A labelled row of one input, with the validators shown beside the label.
 			/// </summary>
 			public CompositeRow(string label, string[] validators, string input)
-				: this(label, (string)null, validators, input)
+				: this(label, null, validators, input)
 			{
 			}
 

@@ -95,7 +95,7 @@ namespace RalbeTo.UI
 			/// A row with one input and no label or validators.
 			/// </summary>
 			public CompositeRow(string input)
-				: this((string)null, (string)null, (string[])null, input)
+				: this(null, null, null, input)
 			{
 				
 			}
