@@ -36,8 +36,8 @@ namespace RalbeTo.Web {
 			}
 
 			// Create an image with an error message on it
-			using(System.Drawing.Image image2 = new Bitmap(250, 70)) {
-				using(Graphics g = Graphics.FromImage(image2)) {
+			using(System.Drawing.Image errorImage = new Bitmap(250, 70)) {
+				using(Graphics g = Graphics.FromImage(errorImage)) {
 					g.FillRectangle(Brushes.White, 0, 0, 250, 70);
 					using(Font font = new Font("Verdana", 10, FontStyle.Bold)) {
 						StringFormat format = new StringFormat(StringFormat.GenericDefault);
@@ -48,7 +48,7 @@ namespace RalbeTo.Web {
 					}
 
 					context.Response.ContentType	= "image/jpeg";
-					image2.Save(context.Response.OutputStream, Components.Image.JpegEncoder, Components.Image.JpegParams);
+					errorImage.Save(context.Response.OutputStream, Components.Image.JpegEncoder, Components.Image.JpegParams);
 				}
 			}
 		}
