@@ -488,7 +488,7 @@ namespace RalbeTo.Forums.Components.Theme
 			{
 				string mrg = content.Substring( args + 1, argsClose - args - 1 );
 				string[] param = mrg.Split( ',' );
-				string lbl2 = content.Substring( 0, content.IndexOf( '(' ) );
+				string labelName = content.Substring( 0, content.IndexOf( '(' ) );
 				string[] merge = new string[ param.Length ];
 
 				for( int i = 0; i < param.Length; i++ )
@@ -499,15 +499,15 @@ namespace RalbeTo.Forums.Components.Theme
 					else merge[ i ] = "[Not Found]";
 				}
 
-				lbl = __labels[ lbl2 ];
+				lbl = __labels[ labelName ];
 				if( lbl != null ) return String.Format( lbl, merge );
 				try
 				{
-					return InternalRM.GetString( lbl2, merge );
+					return InternalRM.GetString( labelName, merge );
 				}
 				catch
 				{
-					return HttpUtility.HtmlEncode( String.Format( "Problem resolving Label [{0}] -- Tag [{1}]", lbl2, name ) );
+					return HttpUtility.HtmlEncode( String.Format( "Problem resolving Label [{0}] -- Tag [{1}]", labelName, name ) );
 				}
 			}
 		}
